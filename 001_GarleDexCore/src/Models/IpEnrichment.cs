@@ -1,0 +1,3 @@
+namespace GarleDex.Core.Models
+{
+}

@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace GarleDex.App.Views;
+
+public partial class FilteringView : UserControl
+{
+    /// <summary>
+    /// This page has no code-behind logic; everything is defined in its markup.
+    /// </summary>
+    public FilteringView() => InitializeComponent();
+}
