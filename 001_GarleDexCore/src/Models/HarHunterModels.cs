@@ -162,8 +162,8 @@ public sealed record BypassRuntimeStats
     /// <summary>True when DnsBridge owns the current per-user Windows Internet Settings proxy hijack.</summary>
     public bool WindowsProxyApplied { get; init; }
 
-    /// <summary>Selected mode when Windows proxy supervision applied settings, or Off when not applied.</summary>
-    public WindowsProxyMode ActiveWindowsProxyMode { get; init; } = WindowsProxyMode.Off;
+    /// <summary>Selected mode when Windows proxy supervision applied settings, or ManualOnly when not applied.</summary>
+    public WindowsProxyMode ActiveWindowsProxyMode { get; init; } = WindowsProxyMode.ManualOnly;
 
     /// <summary>Total proxied connections handled in this session.</summary>
     public long TotalConnections { get; init; }
@@ -205,7 +205,7 @@ public sealed record BypassRuntimeStats
     public bool HasProxyBackup { get; init; }
 
     /// <summary>Selected whole-PC bypass coverage mode.</summary>
-    public BypassCoverageMode CoverageMode { get; init; } = BypassCoverageMode.TrustedHostsOnly;
+    public BypassCoverageMode CoverageMode { get; init; } = BypassCoverageMode.RuleListOnly;
 
     /// <summary>Number of still-valid learned host entries.</summary>
     public int LearnedHostCount { get; init; }

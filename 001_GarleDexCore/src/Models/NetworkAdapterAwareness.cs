@@ -9,6 +9,7 @@ public enum AdapterKind
 {
     Ethernet,
     Wifi,
+    Cellular,
     VirtualPrivate,
     Loopback,
     Other

@@ -20,11 +20,11 @@ public static class IpBlockerGuard
         {
             return new IpBlockValidationResult(
                 IsValid: false,
-                IsProtected: false,
+                IsProtectedViolation: false,
                 RequiresConfirmation: false,
-                ValidatedTarget: null,
-                ErrorReason: "InvalidTarget",
-                ErrorMessage: error);
+                NormalizedNetwork: null,
+                ErrorCode: "InvalidTarget",
+                Message: error);
         }
 
         // 1. Protected Thresholds & Hardcoded Essential Range Checks
@@ -40,11 +40,11 @@ public static class IpBlockerGuard
         {
             return new IpBlockValidationResult(
                 IsValid: false,
-                IsProtected: true,
+                IsProtectedViolation: true,
                 RequiresConfirmation: false,
-                ValidatedTarget: target,
-                ErrorReason: "Loopback",
-                ErrorMessage: "Protected target cannot be blocked: overlaps Loopback or Unspecified address space.");
+                NormalizedNetwork: target,
+                ErrorCode: "Loopback",
+                Message: "Protected target cannot be blocked: overlaps Loopback or Unspecified address space.");
         }
 
         // 2. Dynamic Protected IP Context Check
@@ -58,11 +58,11 @@ public static class IpBlockerGuard
                 {
                     return new IpBlockValidationResult(
                         IsValid: false,
-                        IsProtected: true,
+                        IsProtectedViolation: true,
                         RequiresConfirmation: false,
-                        ValidatedTarget: target,
-                        ErrorReason: entry.ReasonCode,
-                        ErrorMessage: $"Protected target cannot be blocked: overlaps {entry.Detail}.");
+                        NormalizedNetwork: target,
+                        ErrorCode: entry.ReasonCode,
+                        Message: $"Protected target cannot be blocked: overlaps {entry.Detail}.");
                 }
             }
         }
@@ -98,22 +98,22 @@ public static class IpBlockerGuard
 
             return new IpBlockValidationResult(
                 IsValid: true,
-                IsProtected: false,
+                IsProtectedViolation: false,
                 RequiresConfirmation: true,
-                ValidatedTarget: target,
-                ErrorReason: null,
-                ErrorMessage: null,
-                ConfirmationReason: confirmationReason,
+                NormalizedNetwork: target,
+                ErrorCode: null,
+                Message: null,
+                WarningCode: confirmationReason,
                 WarningMessage: msg);
         }
 
         return new IpBlockValidationResult(
             IsValid: true,
-            IsProtected: false,
+            IsProtectedViolation: false,
             RequiresConfirmation: false,
-            ValidatedTarget: target,
-            ErrorReason: null,
-            ErrorMessage: null);
+            NormalizedNetwork: target,
+            ErrorCode: null,
+            Message: null);
     }
 
     private static (CidrNetwork Network, string ProviderName)[] InitializeMajorRanges()

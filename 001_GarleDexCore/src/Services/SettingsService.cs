@@ -189,7 +189,7 @@ public sealed class SettingsService : ISettingsService, IDisposable
             var result = _store.Load();
             // When both files were unreadable, the store's reset defaults are not allowed to
             // overwrite good in-memory settings.
-            if (result.Outcome == SettingsLoadOutcome.ResetAfterCorruption)
+            if (result.Outcome == SettingsLoadOutcome.Defaulted)
             {
                 _logger.LogWarning("Skipping disk settings reload because primary and backup settings files were unreadable.");
                 return false;
@@ -245,7 +245,7 @@ public sealed class SettingsService : ISettingsService, IDisposable
     {
         get
         {
-            if (LoadOutcome != SettingsLoadOutcome.NewerSchemaReadOnly)
+            if (LoadOutcome != SettingsLoadOutcome.RefusedNewerDocument)
             {
                 return true;
             }
