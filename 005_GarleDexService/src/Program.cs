@@ -79,7 +79,7 @@ namespace GarleDex.Service
                     new SettingsService(sp.GetRequiredService<ISettingsStore>(), sp.GetRequiredService<ILogger<SettingsService>>(), initial));
                 builder.Services.AddSingleton<INetworkInfoService, NetworkInfoService>();
                 builder.Services.AddSingleton<IBootRecoveryRegistrar, RegistryBootRecoveryRegistrar>();
-                builder.Services.AddSingleton<IWindowsDnsManager, LeasedWindowsDnsManager>();
+                builder.Services.AddSingleton<IWindowsDnsManager, WindowsNetworkDnsService>();
                 builder.Services.AddSingleton<IWindowsProxyManager, WindowsSystemProxyService>();
                 builder.Services.AddSingleton<IDnsCryptProxyManager, DnsCryptProxyManager>();
                 // Several upstream clients share one interface; consumers resolving IEnumerable

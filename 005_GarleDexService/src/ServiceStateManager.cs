@@ -109,9 +109,9 @@ public sealed class ServiceStateManager : GarleDex.Core.Ipc.IServiceIpcHandler
                 .ConfigureAwait(false);
         }
 
-        // Runs before any auto-start, with force off, so leftover adapter DNS state from a prior
+        // Runs before any auto-start, with proxyIsRunning false, so leftover adapter DNS state from a prior
         // crash is dealt with before the engine touches adapters again.
-        await _windowsDns.RecoverAfterCrashIfNeededAsync(force: false, cancellationToken)
+        await _windowsDns.RecoverAfterCrashIfNeededAsync(proxyIsRunning: false, cancellationToken)
             .ConfigureAwait(false);
 
         _logger.LogInformation(
@@ -221,7 +221,7 @@ public sealed class ServiceStateManager : GarleDex.Core.Ipc.IServiceIpcHandler
                 connections.BlockedRules,
                 connections.BlockedApps,
                 EnableDnsLeakGuard: true,
-                EnableGamingLockdown: false,
+                EnableEmergencyLockdown: false,
                 AllowedDnsResolverIps: allowedResolvers);
 
             var result = await _firewallManager.SyncSecurityPoliciesAsync(
@@ -356,7 +356,7 @@ public sealed class ServiceStateManager : GarleDex.Core.Ipc.IServiceIpcHandler
             case GarleDex.Core.Ipc.IpcRequestKind.GetStatus:
                 return new GarleDex.Core.Ipc.IpcResponse(true, GetSnapshot());
 
-            case GarleDex.Core.Ipc.IpcRequestKind.StartEngine:
+            case GarleDex.Core.Ipc.IpcRequestKind.SetEngineEnabled:
                 {
                     // A missing BoolValue means start, and false means stop. Stop always reports
                     // success.
@@ -378,7 +378,7 @@ public sealed class ServiceStateManager : GarleDex.Core.Ipc.IServiceIpcHandler
                         ok ? null : "EngineRestartFailed", error);
                 }
 
-            case GarleDex.Core.Ipc.IpcRequestKind.ReloadSettings:
+            case GarleDex.Core.Ipc.IpcRequestKind.ReloadConfiguration:
                 {
                     // v1.4.9: Reload from disk first so CLI writes that updated settings.json
                     // out-of-process are picked up by a running service.
@@ -458,7 +458,7 @@ public sealed class ServiceStateManager : GarleDex.Core.Ipc.IServiceIpcHandler
                         ok ? null : "SetGamingModeFailed", error);
                 }
 
-            case GarleDex.Core.Ipc.IpcRequestKind.StartBypass:
+            case GarleDex.Core.Ipc.IpcRequestKind.SetBypassEnabled:
                 {
                     if (_bypassEngine is null)
                     {
@@ -481,7 +481,7 @@ public sealed class ServiceStateManager : GarleDex.Core.Ipc.IServiceIpcHandler
                     return new GarleDex.Core.Ipc.IpcResponse(true, GetSnapshot());
                 }
 
-            case GarleDex.Core.Ipc.IpcRequestKind.SetSafeLan:
+            case GarleDex.Core.Ipc.IpcRequestKind.RestoreOriginalDns:
                 {
                     var restoreResult = await _windowsDns.RestoreOriginalDnsAsync(
                         cancellationToken: cancellationToken).ConfigureAwait(false);
@@ -489,7 +489,7 @@ public sealed class ServiceStateManager : GarleDex.Core.Ipc.IServiceIpcHandler
                         restoreResult.Success ? null : "RestoreFailed", restoreResult.ErrorMessage);
                 }
 
-            case GarleDex.Core.Ipc.IpcRequestKind.SyncFirewallRules:
+            case GarleDex.Core.Ipc.IpcRequestKind.SyncFirewallBlocklist:
                 {
                     if (_firewallManager is null)
                     {
@@ -513,7 +513,7 @@ public sealed class ServiceStateManager : GarleDex.Core.Ipc.IServiceIpcHandler
                             System.Array.Empty<GarleDex.Core.Models.BlockedIpRule>(),
                             null,
                             EnableDnsLeakGuard: false,
-                            EnableGamingLockdown: false,
+                            EnableEmergencyLockdown: false,
                             AllowedDnsResolverIps: null);
 
                     // When leak guard is on but no allowed resolvers were sent, the current
@@ -560,7 +560,7 @@ public sealed class ServiceStateManager : GarleDex.Core.Ipc.IServiceIpcHandler
                         syncResult.Success ? null : "FirewallSyncFailed", syncJson);
                 }
 
-            case GarleDex.Core.Ipc.IpcRequestKind.ClearFirewallRules:
+            case GarleDex.Core.Ipc.IpcRequestKind.ClearFirewallBlocklist:
                 {
                     if (_firewallManager is null)
                     {
@@ -586,7 +586,7 @@ public sealed class ServiceStateManager : GarleDex.Core.Ipc.IServiceIpcHandler
                         clearResult.Success ? null : "FirewallClearFailed", clearJson);
                 }
 
-            case GarleDex.Core.Ipc.IpcRequestKind.GetFirewallStatus:
+            case GarleDex.Core.Ipc.IpcRequestKind.GetFirewallBlocklistStatus:
                 {
                     if (_firewallManager is null)
                     {
@@ -603,11 +603,11 @@ public sealed class ServiceStateManager : GarleDex.Core.Ipc.IServiceIpcHandler
                         null, statusPayload);
                 }
 
-            case GarleDex.Core.Ipc.IpcRequestKind.GetReverseLookupMappings:
+            case GarleDex.Core.Ipc.IpcRequestKind.GetReverseDnsSnapshot:
                 {
                     // The result is capped at 600 mappings to keep the response size bounded. When
                     // no cache is registered, an empty array is returned.
-                    var mappings = _reverseLookupCache?.GetSnapshot(maxEntries: 600)
+                    var mappings = _reverseLookupCache?.GetSnapshot(maxItems: 600)
                         ?? System.Array.Empty<GarleDex.Core.Models.ReverseDnsMapping>();
 
                     var reverseLookupJson = JsonSerializer.Serialize(
@@ -618,7 +618,7 @@ public sealed class ServiceStateManager : GarleDex.Core.Ipc.IServiceIpcHandler
                         null, reverseLookupJson);
                 }
 
-            case GarleDex.Core.Ipc.IpcRequestKind.GetDiagnostics:
+            case GarleDex.Core.Ipc.IpcRequestKind.GetEngineDetailedStats:
                 {
                     var stats = _dnsEngine.GetStats();
                     var payload = JsonSerializer.Serialize(
@@ -629,7 +629,7 @@ public sealed class ServiceStateManager : GarleDex.Core.Ipc.IServiceIpcHandler
                     return new GarleDex.Core.Ipc.IpcResponse(true, BuildSnapshot(stats, _bypassEngine?.GetStats()), null, payload);
                 }
 
-            case GarleDex.Core.Ipc.IpcRequestKind.GetBypassStatus:
+            case GarleDex.Core.Ipc.IpcRequestKind.GetBypassDetailedStats:
                 {
                     var bypassStats = _bypassEngine?.GetStats() ?? new BypassRuntimeStats();
                     var payload = JsonSerializer.Serialize(
@@ -638,7 +638,7 @@ public sealed class ServiceStateManager : GarleDex.Core.Ipc.IServiceIpcHandler
                     return new GarleDex.Core.Ipc.IpcResponse(true, GetSnapshot(), null, payload);
                 }
 
-            case GarleDex.Core.Ipc.IpcRequestKind.GetBypassLog:
+            case GarleDex.Core.Ipc.IpcRequestKind.GetBypassEventsSnapshot:
                 {
                     // At most 200 recent events are returned.
                     var payload = JsonSerializer.Serialize(
@@ -647,7 +647,7 @@ public sealed class ServiceStateManager : GarleDex.Core.Ipc.IServiceIpcHandler
                     return new GarleDex.Core.Ipc.IpcResponse(true, GetSnapshot(), null, payload);
                 }
 
-            case GarleDex.Core.Ipc.IpcRequestKind.RestartBypass:
+            case GarleDex.Core.Ipc.IpcRequestKind.RestartBypassEngine:
                 {
                     if (_bypassEngine is null)
                     {
@@ -660,7 +660,7 @@ public sealed class ServiceStateManager : GarleDex.Core.Ipc.IServiceIpcHandler
                         ok ? null : "BypassRestartFailed", error);
                 }
 
-            case GarleDex.Core.Ipc.IpcRequestKind.ProbeResolver:
+            case GarleDex.Core.Ipc.IpcRequestKind.ProbeActiveResolver:
                 {
                     var probe = await _dnsEngine.ProbeActiveResolverAsync(cancellationToken)
                         .ConfigureAwait(false);
@@ -671,7 +671,7 @@ public sealed class ServiceStateManager : GarleDex.Core.Ipc.IServiceIpcHandler
                         probe.Success ? null : "ProbeFailed", probeJson);
                 }
 
-            case GarleDex.Core.Ipc.IpcRequestKind.LocalProxyTest:
+            case GarleDex.Core.Ipc.IpcRequestKind.TestLocalProxy:
                 {
                     var (ok, latencyMs, message) = await _dnsEngine.TestLocalProxyAsync(cancellationToken)
                         .ConfigureAwait(false);
@@ -681,7 +681,7 @@ public sealed class ServiceStateManager : GarleDex.Core.Ipc.IServiceIpcHandler
                     return new GarleDex.Core.Ipc.IpcResponse(ok, GetSnapshot(), ok ? null : "LocalProxyTestFailed", localProxyJson);
                 }
 
-            case GarleDex.Core.Ipc.IpcRequestKind.GetLiveQueryMonitor:
+            case GarleDex.Core.Ipc.IpcRequestKind.GetLiveQueriesSnapshot:
                 {
                     // The query string has the form "after=N&limit=M". Keys are case-insensitive,
                     // and unknown or malformed pairs are ignored. For example,
@@ -722,7 +722,7 @@ public sealed class ServiceStateManager : GarleDex.Core.Ipc.IServiceIpcHandler
                     return new GarleDex.Core.Ipc.IpcResponse(true, GetSnapshot(), null, monitorJson);
                 }
 
-            case GarleDex.Core.Ipc.IpcRequestKind.GetQueryAnalytics:
+            case GarleDex.Core.Ipc.IpcRequestKind.GetQueryAnalyticsSnapshot:
                 {
                     var topN = 50;
                     if (!string.IsNullOrWhiteSpace(request.StringValue) &&
@@ -749,7 +749,7 @@ public sealed class ServiceStateManager : GarleDex.Core.Ipc.IServiceIpcHandler
                     return new GarleDex.Core.Ipc.IpcResponse(true, GetSnapshot(), null, analyticsJson);
                 }
 
-            case GarleDex.Core.Ipc.IpcRequestKind.GetFailoverHistory:
+            case GarleDex.Core.Ipc.IpcRequestKind.GetFailoverEventsSnapshot:
                 {
                     // At most 100 failover entries are returned.
                     var history = _failover?.GetFailoverHistory().Take(100).ToList()
@@ -760,7 +760,7 @@ public sealed class ServiceStateManager : GarleDex.Core.Ipc.IServiceIpcHandler
                     return new GarleDex.Core.Ipc.IpcResponse(true, GetSnapshot(), null, failoverJson);
                 }
 
-            case GarleDex.Core.Ipc.IpcRequestKind.PauseForCaptivePortal:
+            case GarleDex.Core.Ipc.IpcRequestKind.PauseCaptivePortal:
                 {
                     int seconds = 300;
                     // Values under 30 or unparsable values fall back to 300 seconds, not 30.
@@ -778,7 +778,7 @@ public sealed class ServiceStateManager : GarleDex.Core.Ipc.IServiceIpcHandler
                         ok ? null : "CaptivePauseFailed", error);
                 }
 
-            case GarleDex.Core.Ipc.IpcRequestKind.ResumeFromCaptivePortal:
+            case GarleDex.Core.Ipc.IpcRequestKind.ResumeCaptivePortal:
                 {
                     var (ok, error) = await _dnsEngine.ResumeFromCaptivePortalAsync(cancellationToken)
                         .ConfigureAwait(false);
@@ -786,13 +786,13 @@ public sealed class ServiceStateManager : GarleDex.Core.Ipc.IServiceIpcHandler
                         ok ? null : "CaptiveResumeFailed", error);
                 }
 
-            case GarleDex.Core.Ipc.IpcRequestKind.ClearCache:
+            case GarleDex.Core.Ipc.IpcRequestKind.ClearDnsCache:
                 {
                     _cache?.Clear();
                     return new GarleDex.Core.Ipc.IpcResponse(true, GetSnapshot());
                 }
 
-            case GarleDex.Core.Ipc.IpcRequestKind.GetCacheAndBlockingStats:
+            case GarleDex.Core.Ipc.IpcRequestKind.GetFilterAndCacheStats:
                 {
                     var cacheStats = _cache?.GetStats();
                     // When filtering is not registered, the counts report zero and the log list is
@@ -816,7 +816,7 @@ public sealed class ServiceStateManager : GarleDex.Core.Ipc.IServiceIpcHandler
                     return new GarleDex.Core.Ipc.IpcResponse(true, GetSnapshot(), null, cacheJson);
                 }
 
-            case GarleDex.Core.Ipc.IpcRequestKind.ReloadBlocklists:
+            case GarleDex.Core.Ipc.IpcRequestKind.ReloadFilteringBlocklists:
                 {
                     // Settings are reloaded first so that blocklist paths written out-of-process
                     // take effect.
@@ -841,11 +841,11 @@ public sealed class ServiceStateManager : GarleDex.Core.Ipc.IServiceIpcHandler
                 _bypassEngine?.ClearLearnedHosts();
                 return new GarleDex.Core.Ipc.IpcResponse(true, GetSnapshot());
 
-            case GarleDex.Core.Ipc.IpcRequestKind.ClearBypassLog:
+            case GarleDex.Core.Ipc.IpcRequestKind.ClearBypassEvents:
                 _bypassEngine?.ClearRecentEvents();
                 return new GarleDex.Core.Ipc.IpcResponse(true, GetSnapshot());
 
-            case GarleDex.Core.Ipc.IpcRequestKind.ClearLogs:
+            case GarleDex.Core.Ipc.IpcRequestKind.ClearDiagnosticMonitors:
                 _diagnostics?.ClearMonitorEntries();
                 _filtering?.ClearLogs();
                 return new GarleDex.Core.Ipc.IpcResponse(true, GetSnapshot());

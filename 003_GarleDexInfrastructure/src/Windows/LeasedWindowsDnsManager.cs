@@ -8,6 +8,7 @@ using GarleDex.Network;
 namespace GarleDex.Infrastructure.Windows;
 
 public sealed class LeasedWindowsDnsManager(IBootRecoveryRegistrar recovery): IWindowsDnsManager,IDisposable{
+ const string NotSupported="Adapter DNS configuration is only supported on Windows.";
  static readonly string Helper = Path.Combine(AppContext.BaseDirectory,"GarleDex.AdapterHelper.exe");
  readonly IBootRecoveryRegistrar cr = recovery;
  readonly SemaphoreSlim _gate = new(1);
@@ -15,6 +16,7 @@ public sealed class LeasedWindowsDnsManager(IBootRecoveryRegistrar recovery): IW
  Process? _worker;
  bool _ownsJournal;
  public bool HasActiveBackup(){
+  if(!OperatingSystem.IsWindows())return false;
   return Microsoft.Win32.Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Fendatia\\GarleDex","AdapterDnsBackupV1",null)!=null;
  }
  public Core.Models.AdapterDnsBackupDocument? ReadBackup(){
@@ -69,6 +71,7 @@ public sealed class LeasedWindowsDnsManager(IBootRecoveryRegistrar recovery): IW
  static bool Recoverable(Exception ex)=>ex is IOException or InvalidOperationException or UnauthorizedAccessException or System.ComponentModel.Win32Exception;
  public async Task<WindowsDnsOperationResult> ApplyLocalProxyDnsAsync(string targetAdapterId,string ipv4Dns,string? ipv6Dns,
   Func<CancellationToken,Task<bool>> connectivityProbe,CancellationToken cancellationToken=default){
+  if(!OperatingSystem.IsWindows())return new(false,NotSupported,false);
   if(!IPAddress.TryParse(ipv4Dns,out var ip)||ip.AddressFamily!=System.Net.Sockets.AddressFamily.InterNetwork||!IPAddress.IsLoopback(ip))
    return new(false,"Windows DNS requires an IPv4 loopback listener.",false);
   var target="*";
@@ -98,7 +101,9 @@ public sealed class LeasedWindowsDnsManager(IBootRecoveryRegistrar recovery): IW
    return new(false,ex.Message,false);
   }finally{_gate.Release();}
  }
- public async Task<WindowsDnsOperationResult> RestoreOriginalDnsAsync(string? targetAdapterId=null,CancellationToken cancellationToken=default){await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);try{
+ public async Task<WindowsDnsOperationResult> RestoreOriginalDnsAsync(string? targetAdapterId=null,CancellationToken cancellationToken=default){
+  if(!OperatingSystem.IsWindows())return new(false,NotSupported,false);
+  await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);try{
   if(HasActiveBackup()){
    // A restore that finds a backup journal it does not own skips the restore while the helper
    // reports ACTIVE, since another session still holds the adapters.

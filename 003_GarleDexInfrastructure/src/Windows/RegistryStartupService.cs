@@ -46,6 +46,8 @@ public sealed class RegistryStartupService : IStartupService
 
     public bool IsRegistered()
     {
+        if (!OperatingSystem.IsWindows())
+            return false;
         try
         {
             using RegistryKey? key = Registry.CurrentUser.OpenSubKey(_runSubKey, false);
@@ -66,6 +68,12 @@ public sealed class RegistryStartupService : IStartupService
     /// </summary>
     public void SetRegistration(bool enabled, bool startMinimized)
     {
+        if (!OperatingSystem.IsWindows())
+        {
+            _logger.LogWarning("Windows startup registration is only supported on Windows.");
+            return;
+        }
+
         using RegistryKey key = Registry.CurrentUser.CreateSubKey(_runSubKey, writable: true)
             ?? throw new IOException($@"Unable to open registry key HKCU\{_runSubKey}.");
 

@@ -10,6 +10,8 @@ public static class SystemAccent
 {
     public static string? TryRead()
     {
+        if (!OperatingSystem.IsWindows())
+            return null;
         try
         {
             using RegistryKey? key = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\DWM");

@@ -9,6 +9,9 @@ public sealed class WindowsBrowserPolicyInspector : IBrowserPolicyInspector
 {
     public IReadOnlyList<string> InspectConfiguredBrowserDohPolicies()
     {
+        // Off Windows there are no browser policy keys to find.
+        if (!OperatingSystem.IsWindows())
+            return Array.Empty<string>();
         var findings = new List<string>();
         // Machine and user hives are both checked, so one browser can produce two findings.
         InspectChromiumPolicy(Registry.LocalMachine, "HKLM", @"SOFTWARE\Policies\Microsoft\Edge", "Microsoft Edge", findings);

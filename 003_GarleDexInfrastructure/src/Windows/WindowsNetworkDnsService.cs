@@ -20,6 +20,7 @@ namespace GarleDex.Infrastructure.Windows;
 /// </summary>
 public sealed class WindowsNetworkDnsService : IWindowsDnsManager, IDisposable
 {
+    private const string NotSupportedMessage = "Adapter DNS configuration is only supported on Windows.";
     private readonly IAppPaths _paths;
     private readonly INetworkInfoService _networkInfo;
     private readonly IAdapterDnsConfigurator _configurator;
@@ -141,6 +142,8 @@ public sealed class WindowsNetworkDnsService : IWindowsDnsManager, IDisposable
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(ipv4Dns);
         ArgumentNullException.ThrowIfNull(connectivityProbe);
+        if (!OperatingSystem.IsWindows())
+            return new WindowsDnsOperationResult(false, NotSupportedMessage);
 
         await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
@@ -207,6 +210,8 @@ public sealed class WindowsNetworkDnsService : IWindowsDnsManager, IDisposable
 
                 var doc = new AdapterDnsBackupDocument
                 {
+                    // Set just below, once the adapter list exists.
+                    IntegrityHash = string.Empty,
                     CreatedAt = DateTimeOffset.UtcNow,
                     IsActive = true,
                     Adapters =
@@ -319,6 +324,8 @@ public sealed class WindowsNetworkDnsService : IWindowsDnsManager, IDisposable
 
     public async Task<WindowsDnsOperationResult> RestoreOriginalDnsAsync(string? targetAdapterId = null, CancellationToken cancellationToken = default)
     {
+        if (!OperatingSystem.IsWindows())
+            return new WindowsDnsOperationResult(false, NotSupportedMessage);
         await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
