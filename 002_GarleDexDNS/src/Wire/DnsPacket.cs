@@ -104,6 +104,65 @@ public sealed class DnsPacket
     }
 
     /// <summary>
+    /// Builds a single-question query (class IN) with a fresh random transaction id.
+    /// </summary>
+    public static byte[] CreateQuery(string domain, DnsRecordType type, bool recursionDesired = true)
+    {
+        using var stream = new MemoryStream();
+        Span<byte> header = stackalloc byte[HeaderSize];
+        BinaryPrimitives.WriteUInt16BigEndian(header, GenerateTransactionId());
+        BinaryPrimitives.WriteUInt16BigEndian(header[2..], recursionDesired ? (ushort)0x0100 : (ushort)0);
+        BinaryPrimitives.WriteUInt16BigEndian(header[4..], 1);
+        stream.Write(header);
+        WriteDomainName(stream, domain);
+        Span<byte> typeAndClass = stackalloc byte[4];
+        BinaryPrimitives.WriteUInt16BigEndian(typeAndClass, (ushort)type);
+        BinaryPrimitives.WriteUInt16BigEndian(typeAndClass[2..], 1);
+        stream.Write(typeAndClass);
+        return stream.ToArray();
+    }
+
+    /// <summary>
+    /// Answers the request's first question with one locally made record: value is the address
+    /// text for A/AAAA and the target name for CNAME. Returns an empty array when the request has
+    /// no question to echo.
+    /// </summary>
+    public static byte[] CreateAnswerResponse(ReadOnlySpan<byte> requestWire, DnsRecordType type, string value, uint ttlSeconds)
+    {
+        var head = CreateErrorResponse(requestWire, DnsResponseCode.NoError);
+        if (head.Length <= HeaderSize)
+            return [];
+
+        using var stream = new MemoryStream();
+        stream.Write(head);
+        byte[] rdata;
+        if (type == DnsRecordType.CNAME)
+        {
+            using var nameStream = new MemoryStream();
+            WriteDomainName(nameStream, value);
+            rdata = nameStream.ToArray();
+        }
+        else
+        {
+            rdata = IPAddress.Parse(value).GetAddressBytes();
+        }
+
+        // The owner name is a compression pointer to the echoed question name at offset 12.
+        Span<byte> fixedPart = stackalloc byte[12];
+        BinaryPrimitives.WriteUInt16BigEndian(fixedPart, 0xC00C);
+        BinaryPrimitives.WriteUInt16BigEndian(fixedPart[2..], (ushort)type);
+        BinaryPrimitives.WriteUInt16BigEndian(fixedPart[4..], 1);
+        BinaryPrimitives.WriteUInt32BigEndian(fixedPart[6..], ttlSeconds);
+        BinaryPrimitives.WriteUInt16BigEndian(fixedPart[10..], (ushort)rdata.Length);
+        stream.Write(fixedPart);
+        stream.Write(rdata);
+
+        var response = stream.ToArray();
+        BinaryPrimitives.WriteUInt16BigEndian(response.AsSpan(6, 2), 1);
+        return response;
+    }
+
+    /// <summary>
     /// Lowers each answer TTL to at most newTtlSeconds and never raises it; e.g. 3600 with a cap of
     /// 300 becomes 300, while 60 stays 60.
     /// </summary>
