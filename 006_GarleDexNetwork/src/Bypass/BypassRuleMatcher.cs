@@ -34,7 +34,7 @@ public sealed class BypassRuleMatcher
 
         // Upstream counts as available only when it is enabled and its kind is not the enum's
         // default value.
-        var hasWorkingSocks = settings.Upstream.Enabled && settings.Upstream.Kind != default(BypassUpstreamKind);
+        var hasWorkingSocks = settings.Upstream.Enabled && settings.Upstream.Kind != default(UpstreamTunnelKind);
         var learnedActive = TryGetActiveLearnedEntry(normalizedHost, out var learnedEntry);
 
         if (settings.Rules is not null)
@@ -48,7 +48,7 @@ public sealed class BypassRuleMatcher
                 // A matching rule asking for the persisted decision still falls back to its own
                 // mode when there is no active hint, self-healing is off, or the hint maps to
                 // nothing.
-                if (rule.Mode is BypassMode.UsePersistedDecision && learnedActive && learnedEntry is not null
+                if (rule.Mode is BypassMode.AutoHybrid && learnedActive && learnedEntry is not null
                     && settings.EnableSmartSelfHealing)
                 {
                     var adaptive = MapLearnedMode(learnedEntry.Strategy, hasWorkingSocks);
@@ -68,9 +68,9 @@ public sealed class BypassRuleMatcher
                 return (adaptive.Value, learnedEntry.Strategy);
         }
 
-        // Unmatched hosts use the configured default mode only when coverage is Everything; any
+        // Unmatched hosts use the configured default mode only when coverage is AllWebsitesSmart; any
         // other coverage sends them direct.
-        if (settings.CoverageMode != BypassCoverageMode.Everything)
+        if (settings.CoverageMode != BypassCoverageMode.AllWebsitesSmart)
             return (BypassMode.Direct, null);
 
         return (settings.DefaultUnmatchedMode, null);
@@ -78,7 +78,7 @@ public sealed class BypassRuleMatcher
 
     public void RecordAutoFallbackHint(string host)
     {
-        RecordLearnedHost(host, LearnedHostStrategy.ForceUpstream, "Auto-fallback after DPI failure");
+        RecordLearnedHost(host, LearnedHostStrategy.UpstreamTunnel, "Auto-fallback after DPI failure");
     }
 
     public void RecordLearnedHost(string host, LearnedHostStrategy strategy, string reason)
@@ -177,9 +177,9 @@ public sealed class BypassRuleMatcher
     {
         return strategy switch
         {
-            LearnedHostStrategy.ForceDirect => BypassMode.Direct,
-            LearnedHostStrategy.ForceTunnel => BypassMode.Tunnel,
-            LearnedHostStrategy.ForceUpstream => upstreamAvailable ? BypassMode.Upstream : null,
+            LearnedHostStrategy.Direct => BypassMode.Direct,
+            LearnedHostStrategy.EscalatedDpi16B => BypassMode.DpiFragment,
+            LearnedHostStrategy.UpstreamTunnel => upstreamAvailable ? BypassMode.UpstreamTunnel : null,
             _ => null
         };
     }

@@ -29,7 +29,7 @@ public sealed class LocalSmartBypassProxy : IAsyncDisposable
     private readonly Func<bool> _getAllowIpv6;
     private readonly BypassRuleMatcher _matcher;
     private readonly UpstreamTunnelConnector _connector;
-    private readonly Action<BypassActionKind, string, int, string, string, double, string> _recordEvent;
+    private readonly Action<BypassActionKind, string, int, string, string, double, string?> _recordEvent;
     private readonly ILogger _logger;
     private readonly CancellationTokenSource _cts = new();
     private readonly ConcurrentDictionary<TcpClient, byte> _activeClients = new();
@@ -46,7 +46,7 @@ public sealed class LocalSmartBypassProxy : IAsyncDisposable
         Func<bool> getAllowIpv6,
         BypassRuleMatcher matcher,
         UpstreamTunnelConnector connector,
-        Action<BypassActionKind, string, int, string, string, double, string> recordEvent,
+        Action<BypassActionKind, string, int, string, string, double, string?> recordEvent,
         ILogger logger)
     {
         _listenAddress = listenAddress;
@@ -373,14 +373,14 @@ public sealed class LocalSmartBypassProxy : IAsyncDisposable
         bool allowIpv6 = _getAllowIpv6();
         (BypassMode mode, LearnedHostStrategy? learnedStrategy) = _matcher.EvaluateDecision(targetHost, settings);
 
-        if (mode == BypassMode.ForceDirect)
+        if (mode == BypassMode.Direct)
         {
-            string strategyLabel = learnedStrategy == LearnedHostStrategy.UnfragmentedTls ? "Learned Direct" : "Direct";
+            string strategyLabel = learnedStrategy == LearnedHostStrategy.Direct ? "Learned Direct" : "Direct";
             await ExecuteDirectSessionAsync(client, clientStream, targetHost, targetPort, clientProtocol, strategyLabel, preBufferedPayload, settings, allowIpv6, sw, ct).ConfigureAwait(false);
             return;
         }
 
-        if (mode == BypassMode.AlwaysThroughTunnel)
+        if (mode == BypassMode.UpstreamTunnel)
         {
             if (settings.Upstream.Enabled && settings.Upstream.Kind != UpstreamTunnelKind.None)
             {
@@ -388,7 +388,7 @@ public sealed class LocalSmartBypassProxy : IAsyncDisposable
                 return;
             }
 
-            mode = BypassMode.AlwaysFragmentTls;
+            mode = BypassMode.DpiFragment;
         }
 
         InitialPayloadReadResult initial;
@@ -417,10 +417,10 @@ public sealed class LocalSmartBypassProxy : IAsyncDisposable
             return;
         }
 
-        bool canFallbackToUpstream = mode == BypassMode.SmartFragmentTls && settings.AutoFallbackToTunnelOnDpiFailure && settings.Upstream.Enabled && settings.Upstream.Kind != UpstreamTunnelKind.None;
-        TlsFragmentationStrategy primaryStrategy = learnedStrategy == LearnedHostStrategy.AggressiveFragment ? TlsFragmentationStrategy.Fragment16Bytes : settings.FragmentationStrategy;
-        int effectiveDelay = learnedStrategy == LearnedHostStrategy.AggressiveFragment ? Math.Max(settings.FragmentDelayMs, 2) : settings.FragmentDelayMs;
-        BypassActionKind fragmentActionKind = learnedStrategy == LearnedHostStrategy.AggressiveFragment ? BypassActionKind.Escalated : BypassActionKind.Fragmented;
+        bool canFallbackToUpstream = mode == BypassMode.AutoHybrid && settings.AutoFallbackToTunnelOnDpiFailure && settings.Upstream.Enabled && settings.Upstream.Kind != UpstreamTunnelKind.None;
+        TlsFragmentationStrategy primaryStrategy = learnedStrategy == LearnedHostStrategy.EscalatedDpi16B ? TlsFragmentationStrategy.AggressiveSmallRecords : settings.FragmentationStrategy;
+        int effectiveDelay = learnedStrategy == LearnedHostStrategy.EscalatedDpi16B ? Math.Max(settings.FragmentDelayMs, 2) : settings.FragmentDelayMs;
+        BypassActionKind fragmentActionKind = learnedStrategy == LearnedHostStrategy.EscalatedDpi16B ? BypassActionKind.EscalatedDpi16B : BypassActionKind.DpiFragmented;
         int perAttemptTimeout = Math.Clamp(settings.ConnectTimeoutMs, 1000, settings.EnableSmartSelfHealing ? 3000 : 4000);
 
         FirstFlightOutcome first = await TryConnectAndRelayFirstFlightAsync(
@@ -439,13 +439,13 @@ public sealed class LocalSmartBypassProxy : IAsyncDisposable
             !first.ReceivedTlsAlert &&
             settings.EnableSmartSelfHealing &&
             isTlsHello &&
-            primaryStrategy != TlsFragmentationStrategy.Fragment16Bytes)
+            primaryStrategy != TlsFragmentationStrategy.AggressiveSmallRecords)
         {
             FirstFlightOutcome secondFragment = await TryConnectAndRelayFirstFlightAsync(
                 client, clientStream, targetHost, targetPort, clientProtocol, initial, settings, allowIpv6,
-                fragmentPayload: true, TlsFragmentationStrategy.Fragment16Bytes, 16, Math.Max(settings.FragmentDelayMs, 2),
-                Math.Min(settings.ConnectTimeoutMs, 2500), BypassActionKind.Escalated, "TLS 16B Escalated", sw, ct,
-                onConnectedBeforeRelay: () => _matcher.RecordLearnedHost(targetHost, LearnedHostStrategy.AggressiveFragment, "Auto-escalated to 16B TLS split")).ConfigureAwait(false);
+                fragmentPayload: true, TlsFragmentationStrategy.AggressiveSmallRecords, 16, Math.Max(settings.FragmentDelayMs, 2),
+                Math.Min(settings.ConnectTimeoutMs, 2500), BypassActionKind.EscalatedDpi16B, "TLS 16B Escalated", sw, ct,
+                onConnectedBeforeRelay: () => _matcher.RecordLearnedHost(targetHost, LearnedHostStrategy.EscalatedDpi16B, "Auto-escalated to 16B TLS split")).ConfigureAwait(false);
 
             if (secondFragment.Succeeded)
             {
@@ -460,8 +460,8 @@ public sealed class LocalSmartBypassProxy : IAsyncDisposable
             FirstFlightOutcome secondDirect = await TryConnectAndRelayFirstFlightAsync(
                 client, clientStream, targetHost, targetPort, clientProtocol, initial, settings, allowIpv6,
                 fragmentPayload: false, primaryStrategy, settings.FragmentSizeBytes, 0, Math.Min(settings.ConnectTimeoutMs, 2000),
-                BypassActionKind.Healed, "Self-Healed Direct", sw, ct,
-                onConnectedBeforeRelay: () => _matcher.RecordLearnedHost(targetHost, LearnedHostStrategy.UnfragmentedTls, "Server prefers unfragmented TLS")).ConfigureAwait(false);
+                BypassActionKind.SelfHealedDirect, "Self-Healed Direct", sw, ct,
+                onConnectedBeforeRelay: () => _matcher.RecordLearnedHost(targetHost, LearnedHostStrategy.Direct, "Server prefers unfragmented TLS")).ConfigureAwait(false);
 
             if (secondDirect.Succeeded)
             {
@@ -503,7 +503,7 @@ public sealed class LocalSmartBypassProxy : IAsyncDisposable
             }
 
             sw.Stop();
-            _recordEvent(BypassActionKind.Direct, targetHost, targetPort, clientProtocol, strategyLabel, Math.Round(sw.Elapsed.TotalMilliseconds, 1), null);
+            _recordEvent(BypassActionKind.DirectPassthrough, targetHost, targetPort, clientProtocol, strategyLabel, Math.Round(sw.Elapsed.TotalMilliseconds, 1), null);
             await RelayBidirectionalAsync(client, clientStream, direct, directStream, ct).ConfigureAwait(false);
         }
         catch (Exception ex) when (!ct.IsCancellationRequested)
@@ -542,7 +542,7 @@ public sealed class LocalSmartBypassProxy : IAsyncDisposable
 
             await directStream.FlushAsync(ct).ConfigureAwait(false);
             sw.Stop();
-            _recordEvent(BypassActionKind.Direct, targetHost, targetPort, clientProtocol, "DirectStream", Math.Round(sw.Elapsed.TotalMilliseconds, 1), null);
+            _recordEvent(BypassActionKind.DirectPassthrough, targetHost, targetPort, clientProtocol, "DirectStream", Math.Round(sw.Elapsed.TotalMilliseconds, 1), null);
             await RelayBidirectionalAsync(client, clientStream, direct, directStream, ct).ConfigureAwait(false);
         }
         catch (Exception ex) when (!ct.IsCancellationRequested)
@@ -575,7 +575,7 @@ public sealed class LocalSmartBypassProxy : IAsyncDisposable
             }
 
             sw.Stop();
-            _recordEvent(BypassActionKind.Tunneled, targetHost, targetPort, clientProtocol, settings.Upstream.Kind.ToString(), Math.Round(sw.Elapsed.TotalMilliseconds, 1), null);
+            _recordEvent(BypassActionKind.UpstreamTunneled, targetHost, targetPort, clientProtocol, settings.Upstream.Kind.ToString(), Math.Round(sw.Elapsed.TotalMilliseconds, 1), null);
             await RelayBidirectionalAsync(client, clientStream, upstream, upstreamStream, ct).ConfigureAwait(false);
         }
         catch (Exception ex) when (!ct.IsCancellationRequested)
@@ -677,7 +677,7 @@ public sealed class LocalSmartBypassProxy : IAsyncDisposable
                     TlsClientHelloFragmenter.IsTlsClientHelloHeader(initial.FirstPayload) &&
                     ShouldLearnDirectForSlowFragmentedTls(tcpConnectMs, handshakeWaitMs))
                 {
-                    _matcher.RecordLearnedHost(targetHost, LearnedHostStrategy.UnfragmentedTls,
+                    _matcher.RecordLearnedHost(targetHost, LearnedHostStrategy.Direct,
                         string.Create(CultureInfo.InvariantCulture,
                             $"Slow fragmented TLS ({handshakeWaitMs:0} ms vs TCP {tcpConnectMs:0} ms)"));
                 }
@@ -727,7 +727,7 @@ public sealed class LocalSmartBypassProxy : IAsyncDisposable
             await tunnelStream.FlushAsync(ct).ConfigureAwait(false);
             _matcher.RecordLearnedHost(targetHost, LearnedHostStrategy.UpstreamTunnel, $"Fallback -> {settings.Upstream.Kind}");
             sw.Stop();
-            _recordEvent(BypassActionKind.FallbackTunneled, targetHost, targetPort, clientProtocol, $"Fallback -> {settings.Upstream.Kind}", Math.Round(sw.Elapsed.TotalMilliseconds, 1), null);
+            _recordEvent(BypassActionKind.AutoFallbackTunnel, targetHost, targetPort, clientProtocol, $"Fallback -> {settings.Upstream.Kind}", Math.Round(sw.Elapsed.TotalMilliseconds, 1), null);
             await RelayBidirectionalAsync(client, clientStream, fallbackTunnel, tunnelStream, ct).ConfigureAwait(false);
             return true;
         }
@@ -753,8 +753,8 @@ public sealed class LocalSmartBypassProxy : IAsyncDisposable
         {
             return strategy switch
             {
-                TlsFragmentationStrategy.SniSplit => "TLS SNI Split",
-                TlsFragmentationStrategy.Fragment16Bytes => "TLS 16B Split",
+                TlsFragmentationStrategy.SniMidpointSplit => "TLS SNI Split",
+                TlsFragmentationStrategy.AggressiveSmallRecords => "TLS 16B Split",
                 _ => $"TLS {fragmentSizeBytes}B Split"
             };
         }

@@ -37,7 +37,7 @@ public static class PacScriptGenerator
 
         foreach (var rule in settings.Rules ?? [])
         {
-            if (!rule.Enabled || rule.Mode != BypassMode.Excluded) continue;
+            if (!rule.Enabled || rule.Mode != BypassMode.Direct) continue;
             var pat = RoutingMatcher.NormalizeDomain(rule.Pattern);
             if (string.IsNullOrEmpty(pat)) continue;
             AppendHostMatchCheck(sb, pat, rule.MatchKind, "'DIRECT'");
@@ -47,8 +47,8 @@ public static class PacScriptGenerator
 
         // Режим «всё»: без include — весь трафик идёт через прокси.
         // Иначе на прокси идут только включённые правила.
-        if (settings.WindowsProxyMode == WindowsProxyMode.Everything ||
-            settings.CoverageMode == BypassCoverageMode.Everything)
+        if (settings.WindowsProxyMode == WindowsProxyMode.GlobalSystemProxy ||
+            settings.CoverageMode == BypassCoverageMode.AllWebsitesSmart)
         {
             sb.AppendLine("  return proxy;");
             sb.AppendLine("}");
@@ -57,7 +57,7 @@ public static class PacScriptGenerator
 
         foreach (var rule in settings.Rules ?? [])
         {
-            if (!rule.Enabled || rule.Mode == BypassMode.Excluded) continue;
+            if (!rule.Enabled || rule.Mode == BypassMode.Direct) continue;
             var pat = RoutingMatcher.NormalizeDomain(rule.Pattern);
             if (string.IsNullOrEmpty(pat)) continue;
             AppendHostMatchCheck(sb, pat, rule.MatchKind, "proxy");
@@ -76,7 +76,7 @@ public static class PacScriptGenerator
             case RoutingMatchKind.Exact:
                 sb.Append("  if (h === '").Append(EscapeJs(pat)).Append("') return ").Append(resultExpr).AppendLine(";");
                 break;
-            case RoutingMatchKind.Subdomains:
+            case RoutingMatchKind.DomainSuffix:
                 if (pat.StartsWith("*.", StringComparison.Ordinal))
                     pat = pat[2..];
                 else if (pat.StartsWith('.'))

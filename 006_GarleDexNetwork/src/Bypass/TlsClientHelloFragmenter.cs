@@ -112,8 +112,8 @@ public static class TlsClientHelloFragmenter
             sniSplitIndex = hs - 5 + Math.Max(1, hl / 2);
         }
 
-        // MidSni: two records, split inside the SNI value.
-        if (strategy == TlsFragmentationStrategy.MidSni && sniSplitIndex is { } mid && mid > 0 && mid < handshakeLength)
+        // SniMidpointSplit: two records, split inside the SNI value.
+        if (strategy == TlsFragmentationStrategy.SniMidpointSplit && sniSplitIndex is { } mid && mid > 0 && mid < handshakeLength)
         {
             return
             [
@@ -122,7 +122,7 @@ public static class TlsClientHelloFragmenter
             ];
         }
 
-        var maxFragment = strategy == TlsFragmentationStrategy.Tiny15
+        var maxFragment = strategy == TlsFragmentationStrategy.AggressiveSmallRecords
             ? 16
             : Math.Clamp(fragmentSizeBytes, 8, 256);
 

@@ -115,19 +115,19 @@ public sealed class GamingEngineService : IGamingEngineService, IDisposable
     {
         if (IsSessionPinned && !string.IsNullOrWhiteSpace(_pinnedResolverId))
         {
-            return _resolverLibrary.GetByIdOrDefault(_pinnedResolverId);
+            return _resolverLibrary.GetByIdOrDefault(_pinnedResolverId) ?? _resolverLibrary.GetPrimaryResolver();
         }
 
         var manual = _settings.Current.Gaming.ManualOverrideResolverId;
         if (!string.IsNullOrWhiteSpace(manual))
         {
-            return _resolverLibrary.GetByIdOrDefault(manual);
+            return _resolverLibrary.GetByIdOrDefault(manual) ?? _resolverLibrary.GetPrimaryResolver();
         }
 
         var profile = GetActiveGamingProfile();
         if (!string.IsNullOrWhiteSpace(profile.PreferredResolverId))
         {
-            return _resolverLibrary.GetByIdOrDefault(profile.PreferredResolverId);
+            return _resolverLibrary.GetByIdOrDefault(profile.PreferredResolverId) ?? _resolverLibrary.GetPrimaryResolver();
         }
 
         var results = GetLastBenchmarkResults();
@@ -136,7 +136,7 @@ public sealed class GamingEngineService : IGamingEngineService, IDisposable
             var best = SelectBestBenchmarkResult(results, SelectionProfile);
             if (best is not null)
             {
-                return _resolverLibrary.GetByIdOrDefault(best.ResolverId);
+                return _resolverLibrary.GetByIdOrDefault(best.ResolverId) ?? _resolverLibrary.GetPrimaryResolver();
             }
         }
 
@@ -199,7 +199,7 @@ public sealed class GamingEngineService : IGamingEngineService, IDisposable
         RaiseGamingStateChanged();
     }
 
-    public async Task<(bool Success, GamingPlatformProfile? Profile, string? Error)> AddCustomGamingProfileAsync(
+    public async Task<(bool Success, GamingPlatformProfile? Profile, string? ErrorMessage)> AddCustomGamingProfileAsync(
         string name,
         IReadOnlyList<string> domains,
         string? preferredResolverId = null,
@@ -277,7 +277,7 @@ public sealed class GamingEngineService : IGamingEngineService, IDisposable
 
     public Task<IReadOnlyList<ResolverBenchmarkResult>> RunBenchmarkAsync(
         int roundsPerDomain = 2,
-        IProgress<(int Tested, int Total, string CurrentName)>? progress = null,
+        IProgress<(int, int, string)>? progress = null,
         CancellationToken cancellationToken = default)
     {
         return RunBenchmarkCoreAsync(roundsPerDomain, progress, null, cancellationToken);
@@ -355,16 +355,16 @@ public sealed class GamingEngineService : IGamingEngineService, IDisposable
                         domains[0],
                         Round: 1,
                         TotalRounds: roundsPerDomain,
-                        ResolversCompleted: startedCount,
-                        ResolversTotal: totalResolvers,
-                        QueriesCompleted: Volatile.Read(ref completedQueries),
-                        QueriesTotal: totalQueriesTarget,
+                        CompletedResolvers: startedCount,
+                        TotalResolvers: totalResolvers,
+                        CompletedQueries: Volatile.Read(ref completedQueries),
+                        TotalQueries: totalQueriesTarget,
                         Success: true,
-                        IsTimeout: false,
+                        TimedOut: false,
                         LatencyMs: 0,
                         AverageLatencyMs: 0,
                         ReliabilityScore: 0,
-                        ErrorMessage: null,
+                        Error: string.Empty,
                         Timestamp: DateTimeOffset.Now));
 
                     var upstream = _upstreams[resolver.Protocol];
@@ -406,9 +406,9 @@ public sealed class GamingEngineService : IGamingEngineService, IDisposable
                                 // successes are added there.
                                 queryResult = new DnsQueryResult(
                                     Success: false,
-                                    DnsResponse: Array.Empty<byte>(),
+                                    ResponseBytes: Array.Empty<byte>(),
                                     LatencyMs: perQueryTimeout.TotalMilliseconds,
-                                    UpstreamId: resolver.Id,
+                                    ResolverId: resolver.Id,
                                     Protocol: resolver.Protocol,
                                     Error: "Timed out");
                             }
@@ -416,9 +416,9 @@ public sealed class GamingEngineService : IGamingEngineService, IDisposable
                             {
                                 queryResult = new DnsQueryResult(
                                     Success: false,
-                                    DnsResponse: Array.Empty<byte>(),
+                                    ResponseBytes: Array.Empty<byte>(),
                                     LatencyMs: 0,
-                                    UpstreamId: resolver.Id,
+                                    ResolverId: resolver.Id,
                                     Protocol: resolver.Protocol,
                                     Error: ex.Message);
                             }
@@ -445,23 +445,23 @@ public sealed class GamingEngineService : IGamingEngineService, IDisposable
 
                             var done = Interlocked.Increment(ref completedQueries);
                             detailedProgress?.Report(new GamingBenchmarkProgress(
-                                GamingBenchmarkProgressStage.QueryFinished,
+                                GamingBenchmarkProgressStage.DomainProbed,
                                 resolver.Id,
                                 resolver.Name,
                                 resolver.Protocol,
                                 domain,
                                 Round: round + 1,
                                 TotalRounds: roundsPerDomain,
-                                ResolversCompleted: Volatile.Read(ref completedResolvers),
-                                ResolversTotal: totalResolvers,
-                                QueriesCompleted: done,
-                                QueriesTotal: totalQueriesTarget,
+                                CompletedResolvers: Volatile.Read(ref completedResolvers),
+                                TotalResolvers: totalResolvers,
+                                CompletedQueries: done,
+                                TotalQueries: totalQueriesTarget,
                                 Success: queryResult.Success,
-                                IsTimeout: queryTimedOut,
+                                TimedOut: queryTimedOut,
                                 LatencyMs: queryResult.LatencyMs,
                                 AverageLatencyMs: 0,
                                 ReliabilityScore: 0,
-                                ErrorMessage: queryResult.Error,
+                                Error: queryResult.Error ?? string.Empty,
                                 Timestamp: DateTimeOffset.Now));
                         }
                     }
@@ -481,23 +481,23 @@ public sealed class GamingEngineService : IGamingEngineService, IDisposable
                     var finished = Interlocked.Increment(ref completedResolvers);
                     legacyProgress?.Report((finished, totalResolvers, resolver.Name));
                     detailedProgress?.Report(new GamingBenchmarkProgress(
-                        GamingBenchmarkProgressStage.ResolverFinished,
+                        GamingBenchmarkProgressStage.ResolverCompleted,
                         resolver.Id,
                         resolver.Name,
                         resolver.Protocol,
                         string.Join(", ", domains.Take(2)),
                         Round: roundsPerDomain,
                         TotalRounds: roundsPerDomain,
-                        ResolversCompleted: finished,
-                        ResolversTotal: totalResolvers,
-                        QueriesCompleted: Volatile.Read(ref completedQueries),
-                        QueriesTotal: totalQueriesTarget,
+                        CompletedResolvers: finished,
+                        TotalResolvers: totalResolvers,
+                        CompletedQueries: Volatile.Read(ref completedQueries),
+                        TotalQueries: totalQueriesTarget,
                         Success: metric.SuccessfulQueries > 0,
-                        IsTimeout: metric.TimeoutQueries == metric.TotalQueries,
+                        TimedOut: metric.TimeoutQueries == metric.TotalQueries,
                         LatencyMs: metric.AverageLatencyMs,
                         AverageLatencyMs: metric.AverageLatencyMs,
                         ReliabilityScore: metric.ReliabilityScore,
-                        ErrorMessage: metric.SuccessfulQueries == 0 ? "All probes failed" : null,
+                        Error: metric.SuccessfulQueries == 0 ? "All probes failed" : string.Empty,
                         Timestamp: DateTimeOffset.Now));
                 }
                 catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
@@ -523,10 +523,10 @@ public sealed class GamingEngineService : IGamingEngineService, IDisposable
             if (cancelled)
             {
                 detailedProgress?.Report(new GamingBenchmarkProgress(
-                    GamingBenchmarkProgressStage.Finished,
+                    GamingBenchmarkProgressStage.Cancelled,
                     string.Empty,
                     string.Empty,
-                    DnsProtocol.Udp,
+                    DnsProtocol.UdpTcp,
                     string.Empty,
                     roundsPerDomain,
                     roundsPerDomain,
@@ -586,8 +586,8 @@ public sealed class GamingEngineService : IGamingEngineService, IDisposable
 
         return profile switch
         {
-            GamingSelectionProfile.LowLatency => SelectLowLatency(candidates),
-            GamingSelectionProfile.MostReliable => SelectMostReliable(candidates),
+            GamingSelectionProfile.LowestLatency => SelectLowLatency(candidates),
+            GamingSelectionProfile.MaximumReliability => SelectMostReliable(candidates),
             _ => SelectBalanced(candidates),
         };
     }
@@ -630,7 +630,7 @@ public sealed class GamingEngineService : IGamingEngineService, IDisposable
             .First();
     }
 
-    public async Task<(bool Success, string? Error)> SetGamingModeAsync(
+    public async Task<(bool Success, string Message)> SetGamingModeAsync(
         bool enabled,
         CancellationToken cancellationToken = default)
     {
@@ -642,7 +642,7 @@ public sealed class GamingEngineService : IGamingEngineService, IDisposable
             _pinnedResolverId = null;
             _logger.LogInformation("Gaming Mode disabled; session resolver unpinned.");
             RaiseGamingStateChanged();
-            return (true, null);
+            return (true, string.Empty);
         }
 
         // The pin is set before the switch completes, so the pin is kept even if
@@ -670,7 +670,7 @@ public sealed class GamingEngineService : IGamingEngineService, IDisposable
             gamingProfile.Name);
 
         RaiseGamingStateChanged();
-        return (success, error);
+        return (success, error ?? string.Empty);
     }
 
     public void Dispose()
@@ -789,7 +789,7 @@ public sealed class GamingEngineService : IGamingEngineService, IDisposable
                     ProfileId = "gaming",
                     Name = $"{gamingProfile.Name} ({domain})",
                     Pattern = normalized,
-                    MatchKind = RoutingMatchKind.ExactDomain,
+                    MatchKind = RoutingMatchKind.Exact,
                     ResolverId = resolver.Id,
                     Priority = 5,
                     IsEnabled = true,

@@ -145,10 +145,10 @@ public sealed class NetworkInfoService : INetworkInfoService, IDisposable
     internal static LocalConnectivity ClassifyConnectivity(IReadOnlyList<NetworkAdapterInfo> adapters)
     {
         var up = adapters.Where(a => a.IsUp).ToList();
-        if (up.Count == 0) return LocalConnectivity.None;
+        if (up.Count == 0) return LocalConnectivity.Offline;
         // Up adapters with no gateway on either family count as link-local only.
-        if (!up.Any(a => a.HasIPv4Gateway || a.HasIPv6Gateway)) return LocalConnectivity.LinkLocalOnly;
-        return LocalConnectivity.AddressedWithGateway;
+        if (!up.Any(a => a.HasIPv4Gateway || a.HasIPv6Gateway)) return LocalConnectivity.LocalOnly;
+        return LocalConnectivity.GatewayAvailable;
     }
 
     internal static AdapterKind Classify(NetworkInterfaceType type, string description)

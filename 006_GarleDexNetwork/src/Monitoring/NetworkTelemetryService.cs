@@ -296,8 +296,10 @@ public sealed partial class NetworkTelemetryService : INetworkTelemetryService, 
                 if (sample.PingSucceeded is { } latest)
                 {
                     lastPingMs = latest;
-                    lastPingAt = sample.Sample.CollectedAt;
+                    lastPingAt = sample.Sample.Timestamp;
                 }
+
+                Publish(sample.Sample);
 
                 tickIndex++;
             }
