@@ -70,47 +70,7 @@ namespace GarleDex.Service
                 // below.
                 builder.Logging.ClearProviders();
 
-                builder.Services.AddSingleton(loggerFactory);
-                builder.Services.AddSingleton<IAppPaths>(paths);
-                builder.Services.AddSingleton<ISettingsStore, JsonSettingsStore>();
-                // Seeded with the settings already loaded so the service starts from the same
-                // values used to configure logging.
-                builder.Services.AddSingleton<ISettingsService>(sp =>
-                    new SettingsService(sp.GetRequiredService<ISettingsStore>(), sp.GetRequiredService<ILogger<SettingsService>>(), initial));
-                builder.Services.AddSingleton<INetworkInfoService, NetworkInfoService>();
-                builder.Services.AddSingleton<IBootRecoveryRegistrar, RegistryBootRecoveryRegistrar>();
-                builder.Services.AddSingleton<IWindowsDnsManager, WindowsNetworkDnsService>();
-                builder.Services.AddSingleton<IWindowsProxyManager, WindowsSystemProxyService>();
-                builder.Services.AddSingleton<IDnsCryptProxyManager, DnsCryptProxyManager>();
-                // Several upstream clients share one interface; consumers resolving IEnumerable
-                // receive all four.
-                builder.Services.AddSingleton<IDnsUpstreamClient, DohDnsUpstream>();
-                builder.Services.AddSingleton<IDnsUpstreamClient, DotDnsUpstream>();
-                builder.Services.AddSingleton<IDnsUpstreamClient, UdpTcpDnsUpstream>();
-                builder.Services.AddSingleton<IDnsUpstreamClient>(sp =>
-                {
-                    var settings = sp.GetRequiredService<ISettingsService>();
-                    // The port is read through a delegate on each use, so a settings change
-                    // applies without rebuilding the client.
-                    return new DnsCryptUpstream(sp.GetRequiredService<IDnsCryptProxyManager>(), () => settings.Current.Dns.DnsCryptInternalPort);
-                });
-                builder.Services.AddSingleton<IResolverLibraryService, ResolverLibraryService>();
-                builder.Services.AddSingleton<IDnsRoutingService, DnsRoutingService>();
-                builder.Services.AddSingleton<IDnsFilteringService, DnsFilteringService>();
-                builder.Services.AddSingleton<IDnsCacheService, DnsCacheService>();
-                builder.Services.AddSingleton<IDnsReverseLookupCache, DnsReverseLookupCache>();
-                builder.Services.AddSingleton<IDnsFailoverService, DnsFailoverService>();
-                builder.Services.AddSingleton<IBrowserPolicyInspector, WindowsBrowserPolicyInspector>();
-                builder.Services.AddSingleton<INetworkDiagnosticsService, NetworkDiagnosticsService>();
-                builder.Services.AddSingleton<IWindowsFirewallManager, WindowsFirewallService>();
-                builder.Services.AddSingleton<IDnsEngine, DnsEngineService>();
-                builder.Services.AddSingleton<IGamingEngineService, GamingEngineService>();
-                builder.Services.AddSingleton<IBypassEngineService, BypassEngineService>();
-                builder.Services.AddSingleton<ServiceStateManager>();
-                // The state manager is one singleton that is also exposed as the IPC handler.
-                builder.Services.AddSingleton<IServiceIpcHandler>(sp => sp.GetRequiredService<ServiceStateManager>());
-                builder.Services.AddSingleton<NamedPipeIpcServer>();
-                builder.Services.AddHostedService<DnsBackgroundWorker>();
+                ConfigureServices(builder, paths, initial, loggerFactory);
 
                 using var host = builder.Build();
                 await host.RunAsync().ConfigureAwait(false);
@@ -128,6 +88,54 @@ namespace GarleDex.Service
                 // Runs on both success and failure so buffered log output is flushed.
                 LoggingSetup.Shutdown();
             }
+        }
+
+        /// <summary>
+        /// The service's object graph; the tests build the same graph through this method.
+        /// </summary>
+        public static void ConfigureServices(HostApplicationBuilder builder, IAppPaths paths, SettingsLoadResult initial, ILoggerFactory loggerFactory)
+        {
+            builder.Services.AddSingleton(loggerFactory);
+            builder.Services.AddSingleton<IAppPaths>(paths);
+            builder.Services.AddSingleton<ISettingsStore, JsonSettingsStore>();
+            // Seeded with the settings already loaded so the service starts from the same
+            // values used to configure logging.
+            builder.Services.AddSingleton<ISettingsService>(sp =>
+                new SettingsService(sp.GetRequiredService<ISettingsStore>(), sp.GetRequiredService<ILogger<SettingsService>>(), initial));
+            builder.Services.AddSingleton<INetworkInfoService, NetworkInfoService>();
+            builder.Services.AddSingleton<IBootRecoveryRegistrar, RegistryBootRecoveryRegistrar>();
+            builder.Services.AddSingleton<IWindowsDnsManager, WindowsNetworkDnsService>();
+            builder.Services.AddSingleton<IWindowsProxyManager, WindowsSystemProxyService>();
+            builder.Services.AddSingleton<IDnsCryptProxyManager, DnsCryptProxyManager>();
+            // Several upstream clients share one interface; consumers resolving IEnumerable
+            // receive all four.
+            builder.Services.AddSingleton<IDnsUpstreamClient, DohDnsUpstream>();
+            builder.Services.AddSingleton<IDnsUpstreamClient, DotDnsUpstream>();
+            builder.Services.AddSingleton<IDnsUpstreamClient, UdpTcpDnsUpstream>();
+            builder.Services.AddSingleton<IDnsUpstreamClient>(sp =>
+            {
+                var settings = sp.GetRequiredService<ISettingsService>();
+                // The port is read through a delegate on each use, so a settings change
+                // applies without rebuilding the client.
+                return new DnsCryptUpstream(sp.GetRequiredService<IDnsCryptProxyManager>(), () => settings.Current.Dns.DnsCryptInternalPort);
+            });
+            builder.Services.AddSingleton<IResolverLibraryService, ResolverLibraryService>();
+            builder.Services.AddSingleton<IDnsRoutingService, DnsRoutingService>();
+            builder.Services.AddSingleton<IDnsFilteringService, DnsFilteringService>();
+            builder.Services.AddSingleton<IDnsCacheService, DnsCacheService>();
+            builder.Services.AddSingleton<IDnsReverseLookupCache, DnsReverseLookupCache>();
+            builder.Services.AddSingleton<IDnsFailoverService, DnsFailoverService>();
+            builder.Services.AddSingleton<IBrowserPolicyInspector, WindowsBrowserPolicyInspector>();
+            builder.Services.AddSingleton<INetworkDiagnosticsService, NetworkDiagnosticsService>();
+            builder.Services.AddSingleton<IWindowsFirewallManager, WindowsFirewallService>();
+            builder.Services.AddSingleton<IDnsEngine, DnsEngineService>();
+            builder.Services.AddSingleton<IGamingEngineService, GamingEngineService>();
+            builder.Services.AddSingleton<IBypassEngineService, BypassEngineService>();
+            builder.Services.AddSingleton<ServiceStateManager>();
+            // The state manager is one singleton that is also exposed as the IPC handler.
+            builder.Services.AddSingleton<IServiceIpcHandler>(sp => sp.GetRequiredService<ServiceStateManager>());
+            builder.Services.AddSingleton<NamedPipeIpcServer>();
+            builder.Services.AddHostedService<DnsBackgroundWorker>();
         }
     }
 }
