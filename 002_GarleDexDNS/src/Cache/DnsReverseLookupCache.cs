@@ -125,7 +125,7 @@ public sealed class DnsReverseLookupCache : GarleDex.Core.Interfaces.IDnsReverse
         }
     }
 
-    public void RecordFromDnsPacket(string queryDomain, IReadOnlyList<(IPAddress Address, uint Ttl)> answers)
+    public void RecordFromDnsPacket(string queryDomain, IReadOnlyList<(IPAddress Address, uint TtlSeconds)> answers)
     {
         ArgumentNullException.ThrowIfNull(answers);
         if (string.IsNullOrWhiteSpace(queryDomain) || answers.Count == 0)

@@ -122,7 +122,7 @@ public sealed class DnsFilteringService : IDnsFilteringService
     /// count in settings. Any failure returns the message instead of throwing, and the old set
     /// stays in place.
     /// </summary>
-    public async Task<(bool Ok, int DomainCount, string? ErrorMessage)> UpdateBlocklistAsync(
+    public async Task<(bool success, int importedCount, string? error)> UpdateBlocklistAsync(
         string listId, HttpClient? httpClient = null, CancellationToken cancellationToken = default)
     {
         var list = GetBlocklists().FirstOrDefault(b => string.Equals(b.Id, listId, StringComparison.OrdinalIgnoreCase));
@@ -177,10 +177,10 @@ public sealed class DnsFilteringService : IDnsFilteringService
     }
 
     /// <summary>
-    /// Runs the updates one after another and counts only the ones that succeed. Lists without a
-    /// source URL, such as imports, are skipped.
+    /// Runs the updates one after another and counts the ones that succeed and the ones that fail.
+    /// Lists without a source URL, such as imports, are skipped.
     /// </summary>
-    public async Task<(int Updated, int TotalBlockedDomains)> UpdateAllEnabledBlocklistsAsync(
+    public async Task<(int updated, int failed)> UpdateAllEnabledBlocklistsAsync(
         HttpClient? httpClient = null, CancellationToken cancellationToken = default)
     {
         var enabled = GetBlocklists().Where(b => b.IsEnabled && !string.IsNullOrWhiteSpace(b.SourceUrl)).ToList();
@@ -190,10 +190,10 @@ public sealed class DnsFilteringService : IDnsFilteringService
             var (ok, _, _) = await UpdateBlocklistAsync(list.Id, httpClient, cancellationToken).ConfigureAwait(false);
             if (ok) updated++;
         }
-        return (updated, TotalBlockedDomains);
+        return (updated, enabled.Count - updated);
     }
 
-    public async Task<(bool Ok, int DomainCount, string? ErrorMessage)> ImportHostsTextAsync(
+    public async Task<(bool success, int importedCount, string? error)> ImportHostsTextAsync(
         string hostsContent, string? listName = null, CancellationToken cancellationToken = default)
     {
         var (ok, domains, error) = HostsFileParser.ParseAndValidate(hostsContent);
@@ -210,7 +210,7 @@ public sealed class DnsFilteringService : IDnsFilteringService
         {
             Id = listId,
             Name = name,
-            Category = BlocklistCategory.UserImported,
+            Category = BlocklistCategory.Custom,
             SourceUrl = string.Empty,
             IsEnabled = true,
             IsBuiltIn = false,
@@ -303,7 +303,7 @@ public sealed class DnsFilteringService : IDnsFilteringService
         var norm = RoutingMatcher.NormalizeDomain(domain);
         if (string.IsNullOrEmpty(norm))
         {
-            return new FilterDecision { Domain = string.Empty, IsBlocked = false, Action = FilterAction.Passed, Reason = "Empty domain." };
+            return new FilterDecision { Domain = string.Empty, IsBlocked = false, Action = FilterAction.Allowed, Reason = "Empty domain." };
         }
 
         // 1. Windows Essential guard (always first, absolute override)
@@ -313,7 +313,7 @@ public sealed class DnsFilteringService : IDnsFilteringService
             {
                 Domain = norm,
                 IsBlocked = false,
-                Action = FilterAction.ProtectedEssential,
+                Action = FilterAction.AllowedByEssentialWindowsGuard,
                 MatchedRuleOrListName = "Windows Essential Services Guard",
                 Reason = $"'{norm}' is a protected essential Windows service domain and is never blocked."
             }, recordStats);
@@ -328,7 +328,7 @@ public sealed class DnsFilteringService : IDnsFilteringService
             if (entry.IsExpired(now)) continue;
             if (RoutingMatcher.IsMatch(norm, entry.Domain, RoutingMatchKind.DomainSuffix))
             {
-                var action = entry.IsTemporary ? FilterAction.TemporaryAllow : FilterAction.Allowed;
+                var action = entry.IsTemporary ? FilterAction.AllowedByTemporaryException : FilterAction.AllowedByUserAllowlist;
                 return FinalizeDecision(new FilterDecision
                 {
                     Domain = norm,
@@ -349,7 +349,7 @@ public sealed class DnsFilteringService : IDnsFilteringService
             {
                 Domain = norm,
                 IsBlocked = false,
-                Action = FilterAction.Passed,
+                Action = FilterAction.Allowed,
                 Reason = "DNS filtering is currently disabled."
             };
         }
@@ -363,9 +363,9 @@ public sealed class DnsFilteringService : IDnsFilteringService
                 {
                     Domain = norm,
                     IsBlocked = true,
-                    Action = FilterAction.BlockedCustomDomain,
+                    Action = FilterAction.BlockedByCustomRule,
                     MatchedRuleOrListName = $"Custom Block ({rule})",
-                    Category = BlocklistCategory.UserImported,
+                    Category = BlocklistCategory.Custom,
                     Reason = $"Blocked by custom domain rule '{rule}'."
                 }, recordStats);
             }
@@ -381,7 +381,7 @@ public sealed class DnsFilteringService : IDnsFilteringService
                 {
                     Domain = norm,
                     IsBlocked = true,
-                    Action = FilterAction.BlockedByList,
+                    Action = FilterAction.BlockedByBlocklist,
                     MatchedRuleOrListId = listId,
                     MatchedRuleOrListName = listName,
                     Category = category,
@@ -395,7 +395,7 @@ public sealed class DnsFilteringService : IDnsFilteringService
         {
             Domain = norm,
             IsBlocked = false,
-            Action = FilterAction.Passed,
+            Action = FilterAction.Allowed,
             Reason = $"'{norm}' is not on any enabled blocklist."
         };
     }

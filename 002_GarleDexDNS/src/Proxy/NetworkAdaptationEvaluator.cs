@@ -65,9 +65,9 @@ public static class NetworkAdaptationEvaluator
                 return true;
         }
 
-        // Generic TUN or PPP names count only on Tunnel adapters, and never for Hyper-V,
+        // Generic TUN or PPP names count only on VirtualPrivate adapters, and never for Hyper-V,
         // VirtualBox or VMware adapters.
-        if (adapter.Kind == AdapterKind.Tunnel &&
+        if (adapter.Kind == AdapterKind.VirtualPrivate &&
             (hay.Contains("TUN", StringComparison.OrdinalIgnoreCase) ||
              hay.Contains("PPP", StringComparison.OrdinalIgnoreCase)) &&
             !hay.Contains("Hyper-V", StringComparison.OrdinalIgnoreCase) &&

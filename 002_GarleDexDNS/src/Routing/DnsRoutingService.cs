@@ -126,8 +126,8 @@ public sealed class DnsRoutingService : IDnsRoutingService
         RaiseRoutingChanged();
     }
 
-    public async Task<(bool Success, DnsRoutingProfile? Profile, string? Error)> AddCustomProfileAsync(
-        string name, string? description, string fallbackResolverId, CancellationToken cancellationToken = default)
+    public async Task<(bool success, DnsRoutingProfile? profile, string? error)> AddCustomProfileAsync(
+        string name, string description, string? fallbackResolverId, CancellationToken cancellationToken = default)
     {
         if (string.IsNullOrWhiteSpace(name))
         {
@@ -230,7 +230,7 @@ public sealed class DnsRoutingService : IDnsRoutingService
             .ToList();
     }
 
-    public async Task<(bool Success, DnsRoutingRule? Saved, string? Error)> AddOrUpdateRuleAsync(
+    public async Task<(bool success, DnsRoutingRule? rule, string? error)> AddOrUpdateRuleAsync(
         DnsRoutingRule rule, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(rule);
@@ -472,7 +472,7 @@ public sealed class DnsRoutingService : IDnsRoutingService
             .ToList();
     }
 
-    public async Task<(bool Success, LocalDnsRewriteRule? Saved, string? Error)> AddOrUpdateLocalRewriteAsync(
+    public async Task<(bool success, LocalDnsRewriteRule? rule, string? error)> AddOrUpdateLocalRewriteAsync(
         LocalDnsRewriteRule rule, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(rule);
@@ -499,7 +499,7 @@ public sealed class DnsRoutingService : IDnsRoutingService
         }
 
         // For CNAME, also normalize the target
-        if (normalized.RecordType == LocalDnsRewriteRecordType.Cname)
+        if (normalized.RecordType == LocalDnsRewriteRecordType.CNAME)
         {
             normalized = normalized with { TargetValue = RoutingMatcher.NormalizeDomain(normalized.TargetValue) };
         }
@@ -591,13 +591,13 @@ public sealed class DnsRoutingService : IDnsRoutingService
         }
 
         // Fallback: A and AAAA queries may be answered by a CNAME rewrite
-        if (type == LocalDnsRewriteRecordType.A || type == LocalDnsRewriteRecordType.Aaaa)
+        if (type == LocalDnsRewriteRecordType.A || type == LocalDnsRewriteRecordType.AAAA)
         {
             // An exact-type rewrite always wins over a CNAME rewrite, because the CNAME pass runs
             // only after the first pass finds nothing.
             foreach (var rule in rewrites)
             {
-                if (rule.IsEnabled && rule.RecordType == LocalDnsRewriteRecordType.Cname && RoutingMatcher.IsMatch(normalized, rule.Pattern, rule.MatchKind))
+                if (rule.IsEnabled && rule.RecordType == LocalDnsRewriteRecordType.CNAME && RoutingMatcher.IsMatch(normalized, rule.Pattern, rule.MatchKind))
                 {
                     return rule;
                 }
@@ -687,12 +687,11 @@ public sealed class DnsRoutingService : IDnsRoutingService
         IReadOnlyDictionary<string, IReadOnlyList<DnsRoutingRule>> RulesByProfile,
         IReadOnlyList<LocalDnsRewriteRule> Rewrites);
 
-    private DnsResolverEndpoint ResolveEndpoint(string resolverId)
+    private DnsResolverEndpoint ResolveEndpoint(string? resolverId)
     {
         // The resolver library is optional. Without it, only the built-in resolvers are known.
-        return _resolverLibrary is not null
-            ? _resolverLibrary.GetByIdOrDefault(resolverId)
-            : BuiltInResolvers.GetByIdOrDefault(resolverId);
+        return _resolverLibrary?.GetByIdOrDefault(resolverId)
+            ?? BuiltInResolvers.GetByIdOrDefault(resolverId ?? string.Empty);
     }
 
     private static string GenerateSlug(string prefix, string text)
