@@ -137,7 +137,7 @@ public sealed class NetworkInfoService : INetworkInfoService, IDisposable
         // then fastest. An unknown speed is -1, so it sorts last among equals. Returns null when
         // no adapter is up.
         return adapters.Where(a => a.IsUp).OrderByDescending(a => a.HasIPv4Gateway || a.HasIPv6Gateway)
-            .ThenBy(a => a.Kind == AdapterKind.VirtualOrVpn)
+            .ThenBy(a => a.Kind == AdapterKind.VirtualPrivate)
             .ThenByDescending(a => a.SpeedBitsPerSecond)
             .FirstOrDefault();
     }
@@ -161,17 +161,17 @@ public sealed class NetworkInfoService : INetworkInfoService, IDisposable
             || description.Contains("VirtualBox", StringComparison.OrdinalIgnoreCase)
             || description.Contains("TAP-", StringComparison.OrdinalIgnoreCase)
             || description.Contains("WireGuard", StringComparison.OrdinalIgnoreCase))
-            return AdapterKind.VirtualOrVpn;
+            return AdapterKind.VirtualPrivate;
 
         return type switch
         {
-            NetworkInterfaceType.Tunnel => AdapterKind.VirtualOrVpn,
+            NetworkInterfaceType.Tunnel => AdapterKind.VirtualPrivate,
             NetworkInterfaceType.Ethernet or NetworkInterfaceType.Ethernet3Megabit
                 or NetworkInterfaceType.FastEthernetT or NetworkInterfaceType.FastEthernetFx
                 or NetworkInterfaceType.GigabitEthernet => AdapterKind.Ethernet,
             NetworkInterfaceType.Wireless80211 => AdapterKind.Wifi,
             NetworkInterfaceType.Wman or NetworkInterfaceType.Wwanpp or NetworkInterfaceType.Wwanpp2 => AdapterKind.Cellular,
-            _ => AdapterKind.Unknown
+            _ => AdapterKind.Other
         };
     }
 
