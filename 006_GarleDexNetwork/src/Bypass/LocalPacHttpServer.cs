@@ -38,7 +38,9 @@ public sealed class LocalPacHttpServer : IAsyncDisposable
 
     public int BoundPort { get; private set; }
 
-    public string PacUrl => $"http://{_listenAddress}:{BoundPort}/proxy.pac";
+    public string PacUrl => _listenAddress.AddressFamily == AddressFamily.InterNetworkV6
+        ? $"http://[{_listenAddress}]:{BoundPort}/proxy.pac"
+        : $"http://{_listenAddress}:{BoundPort}/proxy.pac";
 
     public void Start()
     {
