@@ -72,3 +72,14 @@ internal sealed class ServiceGraph : IAsyncDisposable
 
     public ValueTask DisposeAsync() => ((IAsyncDisposable)_host).DisposeAsync();
 }
+
+/// <summary>Ports and names served by the stub upstream (stubs/upstream/unbound.conf).</summary>
+internal static class StubUpstream
+{
+    public const int UdpPort = 5390;
+
+    /// <summary>Answers 127.0.0.1, so the bypass proxy can reach a loopback server by a name its rules see.</summary>
+    public const string LoopbackName = "bypass.garledex.test";
+
+    public static readonly string[] GameNames = ["udp.garledex.test", "dot.garledex.test", "doh.garledex.test"];
+}
