@@ -87,10 +87,11 @@ public class LocalizationKeysTests
             used.UnionWith(values.Select(v => prefix + v));
         }
 
-        var markup = new Regex(@"\{\s*\w+:Loc(?:Extension)?\s+(?:Key\s*=\s*)?([A-Za-z0-9_]+)\s*\}");
+        // XAML takes text as {loc:Loc Key} or as a binding to LocalizationManager's indexer, [Key].
+        var markup = new Regex(@"\{\s*\w+:Loc(?:Extension)?\s+(?:Key\s*=\s*)?([A-Za-z0-9_]+)\s*\}|\[([A-Z][a-z][A-Za-z0-9]*_[A-Za-z0-9_]*)\]");
         foreach (var file in Directory.EnumerateFiles(AppSrc, "*.xaml", SearchOption.AllDirectories))
         {
-            used.UnionWith(markup.Matches(File.ReadAllText(file)).Select(m => m.Groups[1].Value));
+            used.UnionWith(markup.Matches(File.ReadAllText(file)).Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value));
         }
 
         return used;
