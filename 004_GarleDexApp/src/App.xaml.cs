@@ -113,6 +113,7 @@ public partial class App : Application
     /// </summary>
     public async Task RequestExitAsync()
     {
+        ReleaseUiServices();
         await (_cleanup ??= CleanupAsync()).ConfigureAwait(true);
         ReadyToExit = true;
         Shutdown(0);
@@ -125,11 +126,29 @@ public partial class App : Application
         // off the UI thread so async disposal cannot wait on this dispatcher.
         if (!ReadyToExit)
         {
+            ReleaseUiServices();
             var cleanup = _cleanup ??= Task.Run(CleanupAsync);
             cleanup.Wait(TimeSpan.FromSeconds(10));
         }
 
         base.OnExit(e);
+    }
+
+    /// <summary>The tray icon and the mode monitor go first, on the UI thread that created them.</summary>
+    private void ReleaseUiServices()
+    {
+        if (_services is null)
+        {
+            return;
+        }
+
+        if (_settings is not null)
+        {
+            _settings.Changed -= OnSettingsChanged;
+        }
+
+        _services.GetService<ITrayIconService>()?.Dispose();
+        _services.GetService<IOperationModeService>()?.Dispose();
     }
 
     private async Task CleanupAsync()
@@ -140,12 +159,9 @@ public partial class App : Application
             {
                 if (_settings is not null)
                 {
-                    _settings.Changed -= OnSettingsChanged;
                     await _settings.FlushAsync();
                 }
 
-                _services.GetService<ITrayIconService>()?.Dispose();
-                _services.GetService<IOperationModeService>()?.Dispose();
                 // The engine proxies are only IAsyncDisposable, so a synchronous Dispose throws.
                 await _services.DisposeAsync();
                 _services = null;
