@@ -75,7 +75,7 @@ public sealed class HybridBypassEngineProxy : IBypassEngineService, IAsyncDispos
     {
         if (!IsDelegatingToService) return null;
 
-        var statsResponse = await _serviceClient.SendAsync(new IpcRequest(IpcRequestKind.GetBypassStats, Version: 1), cancellationToken).ConfigureAwait(false);
+        var statsResponse = await _serviceClient.SendAsync(new IpcRequest(IpcRequestKind.GetBypassDetailedStats, ProtocolVersion: 1), cancellationToken).ConfigureAwait(false);
         if (statsResponse is null)
             return null;
 
@@ -95,7 +95,7 @@ public sealed class HybridBypassEngineProxy : IBypassEngineService, IAsyncDispos
 
         if (includeEvents)
         {
-            var eventsResponse = await _serviceClient.SendAsync(new IpcRequest(IpcRequestKind.GetBypassEventsSnapshot, Version: 1), cancellationToken).ConfigureAwait(false);
+            var eventsResponse = await _serviceClient.SendAsync(new IpcRequest(IpcRequestKind.GetBypassEventsSnapshot, ProtocolVersion: 1), cancellationToken).ConfigureAwait(false);
             if (eventsResponse is { Success: true, Message: { } eventsJson })
             {
                 try
@@ -257,8 +257,8 @@ public sealed class HybridBypassEngineProxy : IBypassEngineService, IAsyncDispos
         // Settings are flushed to disk and the service is told to reload before enabling, so the
         // service starts with the current configuration rather than its previous copy.
         await _settings.FlushAsync(cancellationToken).ConfigureAwait(false);
-        await _serviceClient.SendAsync(new IpcRequest(IpcRequestKind.ReloadSettings, Version: 1), cancellationToken).ConfigureAwait(false);
-        var response = await _serviceClient.SendAsync(new IpcRequest(IpcRequestKind.SetBypassEnabled, IsBypassEnabled: true, Version: 1), cancellationToken).ConfigureAwait(false);
+        await _serviceClient.SendAsync(new IpcRequest(IpcRequestKind.ReloadConfiguration, ProtocolVersion: 1), cancellationToken).ConfigureAwait(false);
+        var response = await _serviceClient.SendAsync(new IpcRequest(IpcRequestKind.SetBypassEnabled, BoolValue: true, ProtocolVersion: 1), cancellationToken).ConfigureAwait(false);
         await RefreshFromServiceAsync(cancellationToken).ConfigureAwait(false);
 
         // A null reply means the service never answered, which is reported as failure rather than
@@ -276,7 +276,7 @@ public sealed class HybridBypassEngineProxy : IBypassEngineService, IAsyncDispos
             return;
         }
 
-        await _serviceClient.SendAsync(new IpcRequest(IpcRequestKind.SetBypassEnabled, IsBypassEnabled: false, Version: 1), cancellationToken).ConfigureAwait(false);
+        await _serviceClient.SendAsync(new IpcRequest(IpcRequestKind.SetBypassEnabled, BoolValue: false, ProtocolVersion: 1), cancellationToken).ConfigureAwait(false);
         await RefreshFromServiceAsync(cancellationToken).ConfigureAwait(false);
     }
 
@@ -288,8 +288,8 @@ public sealed class HybridBypassEngineProxy : IBypassEngineService, IAsyncDispos
         // Same flush-then-reload order as StartAsync, so the restarted engine picks up unsaved
         // edits.
         await _settings.FlushAsync(cancellationToken).ConfigureAwait(false);
-        await _serviceClient.SendAsync(new IpcRequest(IpcRequestKind.ReloadSettings, Version: 1), cancellationToken).ConfigureAwait(false);
-        var response = await _serviceClient.SendAsync(new IpcRequest(IpcRequestKind.RestartBypassEngine, Version: 1), cancellationToken).ConfigureAwait(false);
+        await _serviceClient.SendAsync(new IpcRequest(IpcRequestKind.ReloadConfiguration, ProtocolVersion: 1), cancellationToken).ConfigureAwait(false);
+        var response = await _serviceClient.SendAsync(new IpcRequest(IpcRequestKind.RestartBypassEngine, ProtocolVersion: 1), cancellationToken).ConfigureAwait(false);
         await RefreshFromServiceAsync(cancellationToken).ConfigureAwait(false);
 
         return response is null
@@ -319,7 +319,7 @@ public sealed class HybridBypassEngineProxy : IBypassEngineService, IAsyncDispos
         _local.ClearRecentEvents();
 
         if (IsDelegatingToService)
-            _ = _serviceClient.SendAsync(new IpcRequest(IpcRequestKind.ClearBypassEvents, Version: 1));
+            _ = _serviceClient.SendAsync(new IpcRequest(IpcRequestKind.ClearBypassEvents, ProtocolVersion: 1));
     }
 
     /// <inheritdoc />
@@ -397,7 +397,7 @@ public sealed class HybridBypassEngineProxy : IBypassEngineService, IAsyncDispos
     {
         _local.ClearLearnedHosts();
         if (IsDelegatingToService)
-            _ = _serviceClient.SendAsync(new IpcRequest(IpcRequestKind.ForgetAllLearnedHosts, Version: 1));
+            _ = _serviceClient.SendAsync(new IpcRequest(IpcRequestKind.ClearLearnedHosts, ProtocolVersion: 1));
     }
 
     public async Task<(bool Success, string Message)> PromoteLearnedHostAsync(
@@ -458,7 +458,7 @@ public sealed class HybridBypassEngineProxy : IBypassEngineService, IAsyncDispos
     private async Task SyncConfigurationWithServiceAsync(CancellationToken cancellationToken)
     {
         await _settings.FlushAsync(cancellationToken).ConfigureAwait(false);
-        await _serviceClient.SendAsync(new IpcRequest(IpcRequestKind.ReloadSettings, Version: 1), cancellationToken).ConfigureAwait(false);
+        await _serviceClient.SendAsync(new IpcRequest(IpcRequestKind.ReloadConfiguration, ProtocolVersion: 1), cancellationToken).ConfigureAwait(false);
         await RefreshFromServiceAsync(cancellationToken).ConfigureAwait(false);
     }
 

@@ -64,7 +64,7 @@ public sealed class HybridDnsEngineProxy : IDnsEngine, IAsyncDisposable
         }
 
         var response = await _serviceClient.SendAsync(
-            new IpcRequest(IpcRequestKind.GetStats),
+            new IpcRequest(IpcRequestKind.GetEngineDetailedStats),
             cancellationToken).ConfigureAwait(false);
 
         if (response is null)
@@ -136,9 +136,9 @@ public sealed class HybridDnsEngineProxy : IDnsEngine, IAsyncDisposable
         // the service reads its configuration from disk and would otherwise start with stale
         // values.
         await _settings.FlushAsync(cancellationToken).ConfigureAwait(false);
-        await _serviceClient.SendAsync(new IpcRequest(IpcRequestKind.ReloadSettings), cancellationToken).ConfigureAwait(false);
+        await _serviceClient.SendAsync(new IpcRequest(IpcRequestKind.ReloadConfiguration), cancellationToken).ConfigureAwait(false);
         // StartEngine with false is the stop command; true here means start.
-        var response = await _serviceClient.SendAsync(new IpcRequest(IpcRequestKind.StartEngine, true), cancellationToken).ConfigureAwait(false);
+        var response = await _serviceClient.SendAsync(new IpcRequest(IpcRequestKind.SetEngineEnabled, true), cancellationToken).ConfigureAwait(false);
         // Refreshing after the command lets subscribers see the new engine state without waiting
         // for the next poll.
         await RefreshFromServiceAsync(cancellationToken).ConfigureAwait(false);
@@ -157,7 +157,7 @@ public sealed class HybridDnsEngineProxy : IDnsEngine, IAsyncDisposable
 
         // A null response or Success false throws instead of returning, so callers cannot treat an
         // unconfirmed stop as done.
-        var stopped = await _serviceClient.SendAsync(new IpcRequest(IpcRequestKind.StartEngine, false), cancellationToken).ConfigureAwait(false);
+        var stopped = await _serviceClient.SendAsync(new IpcRequest(IpcRequestKind.SetEngineEnabled, false), cancellationToken).ConfigureAwait(false);
         await RefreshFromServiceAsync(cancellationToken).ConfigureAwait(false);
         if (stopped?.Success != true)
         {
@@ -173,7 +173,7 @@ public sealed class HybridDnsEngineProxy : IDnsEngine, IAsyncDisposable
         }
 
         await _settings.FlushAsync(cancellationToken).ConfigureAwait(false);
-        await _serviceClient.SendAsync(new IpcRequest(IpcRequestKind.ReloadSettings), cancellationToken).ConfigureAwait(false);
+        await _serviceClient.SendAsync(new IpcRequest(IpcRequestKind.ReloadConfiguration), cancellationToken).ConfigureAwait(false);
         var response = await _serviceClient.SendAsync(new IpcRequest(IpcRequestKind.RestartEngine), cancellationToken).ConfigureAwait(false);
         await RefreshFromServiceAsync(cancellationToken).ConfigureAwait(false);
         return response is null
@@ -192,7 +192,7 @@ public sealed class HybridDnsEngineProxy : IDnsEngine, IAsyncDisposable
         // first so the service applies the switch on top of the current file.
         await _settings.FlushAsync(cancellationToken).ConfigureAwait(false);
         var response = await _serviceClient.SendAsync(
-            new IpcRequest(IpcRequestKind.ReloadSettings, Payload: resolverId),
+            new IpcRequest(IpcRequestKind.ReloadConfiguration, StringValue: resolverId),
             cancellationToken).ConfigureAwait(false);
         // The service may rewrite the settings file when it accepts the switch, so the in-memory
         // copy is reloaded only on success to pick up that change.
@@ -308,7 +308,7 @@ public sealed class HybridDnsEngineProxy : IDnsEngine, IAsyncDisposable
         // formatting.
         var seconds = ((int)Math.Max(30, duration.TotalSeconds)).ToString(System.Globalization.CultureInfo.InvariantCulture);
         var response = await _serviceClient.SendAsync(
-            new IpcRequest(IpcRequestKind.PauseCaptivePortal, Payload: seconds),
+            new IpcRequest(IpcRequestKind.PauseCaptivePortal, StringValue: seconds),
             cancellationToken).ConfigureAwait(false);
         await RefreshFromServiceAsync(cancellationToken).ConfigureAwait(false);
         return response is null

@@ -1002,7 +1002,7 @@ public sealed partial class BypassViewModel : PageViewModel
 
             List<LearnedHostEntry>? serviceLearned = null;
             var learnedResponse = await _serviceClient.SendAsync(
-                new IpcRequest(IpcRequestKind.BypassGetLearnedHosts)).ConfigureAwait(false);
+                new IpcRequest(IpcRequestKind.GetLearnedHosts)).ConfigureAwait(false);
             // The learned hosts arrive as JSON text in Message. A failed response or an empty
             // message leaves serviceLearned null, and the current list is kept.
             if (learnedResponse is { Success: true, Message: not null })

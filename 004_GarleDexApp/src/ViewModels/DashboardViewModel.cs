@@ -1514,8 +1514,8 @@ public sealed partial class DashboardViewModel : PageViewModel
             {
                 var response = await _serviceClient.SendAsync(
                     new IpcRequest(
-                        IpcRequestKind.GetQueryLogSince,
-                        Message: "after=0&limit=60",
+                        IpcRequestKind.GetLiveQueriesSnapshot,
+                        StringValue: "after=0&limit=60",
                         ProtocolVersion: 1),
                     token).ConfigureAwait(false);
 

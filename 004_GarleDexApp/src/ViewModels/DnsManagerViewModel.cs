@@ -499,7 +499,7 @@ public sealed partial class DnsManagerViewModel : PageViewModel
             var serviceAvailable = _serviceClient?.ConnectionState == ServiceConnectionState.Connected;
             if (serviceAvailable)
             {
-                var ipcResponse = await _serviceClient!.SendAsync(new IpcRequest(IpcRequestKind.EmergencyRestoreDns));
+                var ipcResponse = await _serviceClient!.SendAsync(new IpcRequest(IpcRequestKind.RestoreOriginalDns));
                 if (ipcResponse?.Success == true)
                 {
                     ErrorMessage = null;
@@ -588,7 +588,7 @@ public sealed partial class DnsManagerViewModel : PageViewModel
             var serviceAvailable = _serviceClient?.ConnectionState == ServiceConnectionState.Connected;
             if (serviceAvailable)
             {
-                var ipcResponse = await _serviceClient!.SendAsync(new IpcRequest(IpcRequestKind.DnsCryptInstall));
+                var ipcResponse = await _serviceClient!.SendAsync(new IpcRequest(IpcRequestKind.InstallOrUpdateDnsCrypt));
                 // Any reply from the service is final, including a failure. Only a null reply
                 // falls through to the local install below, unlike the restore command, which also
                 // falls back on failure.

@@ -369,7 +369,7 @@ public sealed partial class FilteringViewModel : PageViewModel
         if (_serviceClient?.ConnectionState == Core.Ipc.ServiceConnectionState.Connected)
         {
             // The service log clear is not awaited; the local list is already empty.
-            _ = _serviceClient.SendAsync(new Core.Ipc.IpcRequest(Core.Ipc.IpcRequestKind.ClearDnsLogs));
+            _ = _serviceClient.SendAsync(new Core.Ipc.IpcRequest(Core.Ipc.IpcRequestKind.ClearDiagnosticMonitors));
         }
     }
 
@@ -391,7 +391,7 @@ public sealed partial class FilteringViewModel : PageViewModel
             await _settings.FlushAsync().ConfigureAwait(false);
         }
 
-        await _serviceClient.SendAsync(new Core.Ipc.IpcRequest(Core.Ipc.IpcRequestKind.InvalidateDnsFiltering))
+        await _serviceClient.SendAsync(new Core.Ipc.IpcRequest(Core.Ipc.IpcRequestKind.ReloadFilteringBlocklists))
             .ConfigureAwait(false);
         // Stats are pulled again after invalidation so the counts reflect the rebuilt filter.
         await SyncServiceStatsAsync().ConfigureAwait(false);
@@ -402,7 +402,7 @@ public sealed partial class FilteringViewModel : PageViewModel
         if (_serviceClient?.ConnectionState != Core.Ipc.ServiceConnectionState.Connected) return;
         try
         {
-            var response = await _serviceClient.SendAsync(new Core.Ipc.IpcRequest(Core.Ipc.IpcRequestKind.GetDnsFilterStats))
+            var response = await _serviceClient.SendAsync(new Core.Ipc.IpcRequest(Core.Ipc.IpcRequestKind.GetFilterAndCacheStats))
                 .ConfigureAwait(false);
             if (response?.Success != true || response.Message is null) return;
             var snapshot = System.Text.Json.JsonSerializer.Deserialize<Core.Ipc.ServiceFilterAndCacheSnapshot>(

@@ -323,7 +323,7 @@ public sealed partial class LiveMonitorViewModel : PageViewModel
         if (_serviceClient?.ConnectionState == ServiceConnectionState.Connected)
         {
             // Fire-and-forget; the local clear does not wait on the service.
-            _ = _serviceClient.SendAsync(new IpcRequest(IpcRequestKind.ClearMonitor));
+            _ = _serviceClient.SendAsync(new IpcRequest(IpcRequestKind.ClearDiagnosticMonitors));
         }
 
         ActionFeedback = Localization.LocalizationManager.Instance["Monitor_Action_Cleared"];
@@ -566,7 +566,7 @@ public sealed partial class LiveMonitorViewModel : PageViewModel
 
         if (_serviceClient?.ConnectionState == ServiceConnectionState.Connected)
         {
-            await _serviceClient.SendAsync(new IpcRequest(IpcRequestKind.ReloadConfig)).ConfigureAwait(false);
+            await _serviceClient.SendAsync(new IpcRequest(IpcRequestKind.ReloadConfiguration)).ConfigureAwait(false);
         }
 
         SetFeedbackOnUi(string.Format(CultureInfo.CurrentCulture, Localization.LocalizationManager.Instance["Monitor_Action_BypassAdded"], targetDomain));
@@ -694,8 +694,8 @@ public sealed partial class LiveMonitorViewModel : PageViewModel
 
         if (_serviceClient?.ConnectionState == ServiceConnectionState.Connected)
         {
-            await _serviceClient.SendAsync(new IpcRequest(IpcRequestKind.ReloadConfig)).ConfigureAwait(false);
-            await _serviceClient.SendAsync(new IpcRequest(IpcRequestKind.RequestFilteringStats)).ConfigureAwait(false);
+            await _serviceClient.SendAsync(new IpcRequest(IpcRequestKind.ReloadConfiguration)).ConfigureAwait(false);
+            await _serviceClient.SendAsync(new IpcRequest(IpcRequestKind.GetFilterAndCacheStats)).ConfigureAwait(false);
         }
     }
 
@@ -708,7 +708,7 @@ public sealed partial class LiveMonitorViewModel : PageViewModel
 
         if (_serviceClient?.ConnectionState == ServiceConnectionState.Connected)
         {
-            await _serviceClient.SendAsync(new IpcRequest(IpcRequestKind.ReloadConfig)).ConfigureAwait(false);
+            await _serviceClient.SendAsync(new IpcRequest(IpcRequestKind.ReloadConfiguration)).ConfigureAwait(false);
         }
     }
 
@@ -992,7 +992,7 @@ public sealed partial class LiveMonitorViewModel : PageViewModel
                 // most 1000 per 1.5 s tick.
                 int limit = afterId == 0 ? 1500 : 1000;
                 var queryResponse = await _serviceClient.SendAsync(
-                    new IpcRequest(IpcRequestKind.RequestRecentQueries, default, $"after={afterId}&limit={limit}")).ConfigureAwait(false);
+                    new IpcRequest(IpcRequestKind.GetLiveQueriesSnapshot, default, $"after={afterId}&limit={limit}")).ConfigureAwait(false);
 
                 if (queryResponse?.Success == true && queryResponse.Message is { } queryJson)
                 {
@@ -1000,7 +1000,7 @@ public sealed partial class LiveMonitorViewModel : PageViewModel
                 }
 
                 var analyticsResponse = await _serviceClient.SendAsync(
-                    new IpcRequest(IpcRequestKind.RequestQueryAnalytics, default, "50")).ConfigureAwait(false);
+                    new IpcRequest(IpcRequestKind.GetQueryAnalyticsSnapshot, default, "50")).ConfigureAwait(false);
 
                 if (analyticsResponse?.Success == true && analyticsResponse.Message is { } analJson)
                 {
@@ -1011,7 +1011,7 @@ public sealed partial class LiveMonitorViewModel : PageViewModel
             // 3. Sync Failover History
             List<FailoverEventEntry>? failovers = null;
             var failoverResponse = await _serviceClient.SendAsync(
-                new IpcRequest(IpcRequestKind.RequestFailoverHistory)).ConfigureAwait(false);
+                new IpcRequest(IpcRequestKind.GetFailoverEventsSnapshot)).ConfigureAwait(false);
 
             if (failoverResponse?.Success == true && failoverResponse.Message is { } failoverJson)
             {

@@ -511,7 +511,7 @@ public sealed partial class ShellViewModel : ObservableObject
                 _cache?.Clear();
                 if (_serviceClient is { ConnectionState: ServiceConnectionState.Connected })
                 {
-                    _ = _serviceClient.SendAsync(new IpcRequest(IpcRequestKind.FlushCache)).ConfigureAwait(false);
+                    _ = _serviceClient.SendAsync(new IpcRequest(IpcRequestKind.ClearDnsCache)).ConfigureAwait(false);
                 }
 
                 break;

@@ -284,7 +284,7 @@ public partial class TrayControlCenterWindow : Window
             {
                 await _serviceClient.SendAsync(new IpcRequest(
                     IpcRequestKind.SetEngineEnabled,
-                    Enabled: enable,
+                    BoolValue: enable,
                     ProtocolVersion: 1)).ConfigureAwait(true);
             }
         }
@@ -318,7 +318,7 @@ public partial class TrayControlCenterWindow : Window
             {
                 await _serviceClient.SendAsync(new IpcRequest(
                     IpcRequestKind.SetBypassEnabled,
-                    Enabled: enable,
+                    BoolValue: enable,
                     ProtocolVersion: 1)).ConfigureAwait(true);
             }
         }
@@ -343,7 +343,7 @@ public partial class TrayControlCenterWindow : Window
             {
                 await _serviceClient.SendAsync(new IpcRequest(
                     IpcRequestKind.SetGamingMode,
-                    Enabled: enable,
+                    BoolValue: enable,
                     ProtocolVersion: 1)).ConfigureAwait(true);
             }
             else if (_gamingEngine is not null)
@@ -437,7 +437,7 @@ public partial class TrayControlCenterWindow : Window
         if (_serviceClient?.ConnectionState == Core.Ipc.ServiceConnectionState.Connected)
         {
             _ = _serviceClient.SendAsync(new IpcRequest(
-                IpcRequestKind.FlushDnsCache,
+                IpcRequestKind.ClearDnsCache,
                 ProtocolVersion: 1));
         }
     }

@@ -83,7 +83,7 @@ public sealed class FirewallBlocklistCoordinator : IFirewallBlocklistCoordinator
             if (_serviceClient.ConnectionState == ServiceConnectionState.Connected)
             {
                 var response = await _serviceClient.SendAsync(
-                    new IpcRequest(IpcRequestKind.ApplyFirewallRules, MessageJson: payloadJson),
+                    new IpcRequest(IpcRequestKind.SyncFirewallBlocklist, StringValue: payloadJson),
                     cancellationToken).ConfigureAwait(false);
 
                 // A null response, an empty message or JSON that deserializes to null all fall
@@ -145,8 +145,8 @@ public sealed class FirewallBlocklistCoordinator : IFirewallBlocklistCoordinator
         {
             var response = await _serviceClient.SendAsync(
                 new IpcRequest(
-                    IpcRequestKind.ClearFirewallRules,
-                    TransientOnly: transientOnly),
+                    IpcRequestKind.ClearFirewallBlocklist,
+                    BoolValue: transientOnly),
                 cancellationToken).ConfigureAwait(false);
 
             if (response is not null && !string.IsNullOrWhiteSpace(response.Message))
@@ -177,7 +177,7 @@ public sealed class FirewallBlocklistCoordinator : IFirewallBlocklistCoordinator
         if (_serviceClient.ConnectionState == ServiceConnectionState.Connected)
         {
             var response = await _serviceClient.SendAsync(
-                new IpcRequest(IpcRequestKind.GetFirewallStatus),
+                new IpcRequest(IpcRequestKind.GetFirewallBlocklistStatus),
                 cancellationToken).ConfigureAwait(false);
 
             if (response?.Success == true && !string.IsNullOrWhiteSpace(response.Message))
