@@ -143,17 +143,17 @@ public sealed class HybridBypassEngineProxy : IBypassEngineService, IAsyncDispos
 
             // Fallback counts as active, so the system proxy stays pointed at the engine while it
             // runs degraded.
-            if ((stats.State is BypassEngineState.Running or BypassEngineState.Fallback) &&
+            if ((stats.State is BypassEngineState.Running or BypassEngineState.Degraded) &&
                 bypass.ApplyWindowsProxyAutomatically &&
-                bypass.WindowsProxyMode != WindowsProxyMode.Disabled)
+                bypass.WindowsProxyMode != WindowsProxyMode.ManualOnly)
             {
-                if (bypass.WindowsProxyMode == WindowsProxyMode.Automatic)
+                if (bypass.WindowsProxyMode == WindowsProxyMode.AutoPac)
                 {
                     // Skip re-applying when the same PAC URL is already in place. A backup must
                     // still exist, so if something restored the original proxy elsewhere, the PAC
                     // is written again.
                     if (_userProxyAppliedForService &&
-                        _lastAppliedProxyMode == WindowsProxyMode.Automatic &&
+                        _lastAppliedProxyMode == WindowsProxyMode.AutoPac &&
                         string.Equals(_lastAppliedPacUrl, stats.PacUrl, StringComparison.Ordinal) &&
                         _windowsProxy.HasActiveBackup())
                         return;
@@ -167,7 +167,7 @@ public sealed class HybridBypassEngineProxy : IBypassEngineService, IAsyncDispos
                         _lastAppliedPacUrl = stats.PacUrl;
                         _lastAppliedProxyServer = null;
                         _lastAppliedBypassList = null;
-                        _lastAppliedProxyMode = WindowsProxyMode.Automatic;
+                        _lastAppliedProxyMode = WindowsProxyMode.AutoPac;
                         changed = true;
                     }
                 }
@@ -202,7 +202,7 @@ public sealed class HybridBypassEngineProxy : IBypassEngineService, IAsyncDispos
                 }
             }
             else if (_userProxyAppliedForService ||
-                     (_windowsProxy.HasActiveBackup() && stats.State == BypassEngineState.Off))
+                     (_windowsProxy.HasActiveBackup() && stats.State == BypassEngineState.Stopped))
             {
                 var restoreResult = await _windowsProxy.RestoreOriginalProxyAsync(cancellationToken).ConfigureAwait(false);
                 if (restoreResult.Success)
@@ -431,7 +431,7 @@ public sealed class HybridBypassEngineProxy : IBypassEngineService, IAsyncDispos
     {
         // Only the in-process engine is touched, and only if it is not already Off; the service
         // engine keeps running.
-        if (_local.GetStats().State != BypassEngineState.Off)
+        if (_local.GetStats().State != BypassEngineState.Stopped)
             await _local.StopAsync(cancellationToken).ConfigureAwait(false);
     }
 
@@ -504,7 +504,7 @@ public sealed class HybridBypassEngineProxy : IBypassEngineService, IAsyncDispos
 
         return localFallback with
         {
-            State = snap.IsBypassRunning ? BypassEngineState.Running : BypassEngineState.Off,
+            State = snap.IsBypassRunning ? BypassEngineState.Running : BypassEngineState.Stopped,
             ProxyEndpoint = endpoint,
             PacUrl = string.IsNullOrWhiteSpace(snap.BypassPacUrl) ? localFallback.PacUrl : snap.BypassPacUrl,
             BoundProxyPort = snap.BoundProxyPort > 0 ? snap.BoundProxyPort : localFallback.BoundProxyPort,

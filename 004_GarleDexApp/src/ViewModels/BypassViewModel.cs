@@ -141,7 +141,7 @@ public sealed partial class BypassViewModel : PageViewModel
     private bool _upstreamEnabled;
 
     [ObservableProperty]
-    private UpstreamTunnelKind _selectedUpstreamKind = UpstreamTunnelKind.Socks5;
+    private UpstreamTunnelKind _selectedUpstreamKind = UpstreamTunnelKind.CloudflareWarpLocal;
 
     [ObservableProperty]
     private string _upstreamHost = "127.0.0.1";
@@ -168,7 +168,7 @@ public sealed partial class BypassViewModel : PageViewModel
     private RoutingMatchKind _newRuleMatchKind = RoutingMatchKind.DomainSuffix;
 
     [ObservableProperty]
-    private BypassMode _newRuleMode = BypassMode.TcpPacketFragmentation;
+    private BypassMode _newRuleMode = BypassMode.DpiFragment;
 
     [ObservableProperty]
     private string _newExclusionInput = string.Empty;
@@ -412,8 +412,8 @@ public sealed partial class BypassViewModel : PageViewModel
             Name = LastTestResult.Host,
             Pattern = LastTestResult.Host,
             MatchKind = RoutingMatchKind.DomainSuffix,
-            Mode = LastTestResult.RecommendedMode == BypassMode.None
-                ? BypassMode.TcpPacketFragmentation
+            Mode = LastTestResult.RecommendedMode == BypassMode.Direct
+                ? BypassMode.DpiFragment
                 : LastTestResult.RecommendedMode,
             Category = "Custom",
             Enabled = true,
@@ -467,7 +467,7 @@ public sealed partial class BypassViewModel : PageViewModel
         UpstreamFeedback = message;
         if (detected)
         {
-            SelectedUpstreamKind = UpstreamTunnelKind.Socks5;
+            SelectedUpstreamKind = UpstreamTunnelKind.CloudflareWarpLocal;
             UpstreamHost = "127.0.0.1";
             UpstreamPortText = "40000";
             UpstreamEnabled = true;
@@ -729,14 +729,14 @@ public sealed partial class BypassViewModel : PageViewModel
         if (_loading)
             return;
 
-        if (value == UpstreamTunnelKind.Socks5)
+        if (value == UpstreamTunnelKind.CloudflareWarpLocal)
         {
             UpstreamHost = "127.0.0.1";
             UpstreamPortText = "40000";
             return;
         }
 
-        if (value == UpstreamTunnelKind.Socks4 && UpstreamPortText == "40000")
+        if (value == UpstreamTunnelKind.Socks5 && UpstreamPortText == "40000")
         {
             UpstreamPortText = "1080";
             return;
@@ -890,9 +890,9 @@ public sealed partial class BypassViewModel : PageViewModel
 
                 // These actions can change the exclusions or learned hosts, so only they trigger a
                 // refresh of those lists.
-                if (entry.Action is BypassActionKind.AutoFallbackToTunnel
+                if (entry.Action is BypassActionKind.AutoFallbackTunnel
                     or BypassActionKind.SelfHealedDirect
-                    or BypassActionKind.PinnedLearned)
+                    or BypassActionKind.EscalatedDpi16B)
                 {
                     RefreshExclusionsAndLearned();
                 }
@@ -904,9 +904,9 @@ public sealed partial class BypassViewModel : PageViewModel
         while (RecentEvents.Count > MaxUiEvents)
             RecentEvents.RemoveAt(RecentEvents.Count - 1);
 
-        if (entry.Action is BypassActionKind.AutoFallbackToTunnel
+        if (entry.Action is BypassActionKind.AutoFallbackTunnel
             or BypassActionKind.SelfHealedDirect
-            or BypassActionKind.PinnedLearned)
+            or BypassActionKind.EscalatedDpi16B)
         {
             RefreshExclusionsAndLearned();
         }

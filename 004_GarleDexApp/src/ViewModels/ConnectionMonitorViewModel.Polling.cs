@@ -147,9 +147,9 @@ public sealed partial class ConnectionMonitorViewModel
         foreach (var (key, agg) in snapshotAggregates)
         {
             var raw = agg.Raw;
-            var isSocket = raw.Protocol is ConnectionProtocol.Tcp or ConnectionProtocol.Udp;
-            // Only TCP and UDP are excluded from LAN tagging, alerts and enrichment; other
-            // protocol values are treated as remote endpoints.
+            var isSocket = raw.RemoteIp == WildcardIp;
+            // Sockets with no remote endpoint ("*", e.g. UDP listeners) are excluded from LAN
+            // tagging, alerts and enrichment; every other row is treated as a remote endpoint.
             var isLanNumeric = !isSocket && CidrNetwork.IsLanOrLocalString(raw.RemoteIp);
 
             var status = EvaluateRowStatus(raw.RemoteIp, activeInSnapshot: true);
@@ -168,10 +168,10 @@ public sealed partial class ConnectionMonitorViewModel
             {
                 trust = new ProcessTrustInfo(
                     raw.ProcessName,
-                    ProcessTrustLevel.Microsoft,
+                    ProcessTrustLevel.TrustedSystem,
                     "Microsoft Windows",
-                    IsValid: false,
-                    IsMicrosoftSigned: false,
+                    IsRiskyPath: false,
+                    IsMasqueradingSystemBinary: false,
                     null);
             }
 
@@ -196,7 +196,7 @@ public sealed partial class ConnectionMonitorViewModel
                 // an exact or range rule.
                 if (AutoBlockDetectedThreats &&
                     threatBlockIp is null &&
-                    status is not ConnectionDisplayStatus.BlockedExact and not ConnectionDisplayStatus.BlockedByCidr)
+                    status is not ConnectionDisplayStatus.BlockedIp and not ConnectionDisplayStatus.BlockedRange)
                 {
                     // Protected addresses are never auto-blocked, even when a feed lists them.
                     var validation = IpBlockerGuard.Evaluate(raw.RemoteIp, GetProtectedIpContext());
@@ -426,10 +426,10 @@ public sealed partial class ConnectionMonitorViewModel
 
         if (exactHit)
         {
-            return ConnectionDisplayStatus.BlockedExact;
+            return ConnectionDisplayStatus.BlockedIp;
         }
 
-        return cidrHit ? ConnectionDisplayStatus.BlockedByCidr : ConnectionDisplayStatus.Active;
+        return cidrHit ? ConnectionDisplayStatus.BlockedRange : ConnectionDisplayStatus.Active;
     }
 
     private void RecomputeAllRowStatuses()

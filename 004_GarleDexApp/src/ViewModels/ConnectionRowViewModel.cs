@@ -134,9 +134,9 @@ public sealed partial class ConnectionRowViewModel : ObservableObject
                 return LocalizationManager.Instance.Get("Conn_AppBlocked_Badge");
 
             var baseBadge = LocalizationManager.Instance.Get("Trust_" + TrustLevel);
-            // Publisher is appended only for these two levels, e.g. "Trust_Microsoft" text plus "
+            // Publisher is appended only for these two levels, e.g. "Trust_TrustedSystem" text plus "
             // (Publisher)".
-            var isKnown = TrustLevel is ProcessTrustLevel.Microsoft or ProcessTrustLevel.KnownVendor;
+            var isKnown = TrustLevel is ProcessTrustLevel.TrustedSystem or ProcessTrustLevel.Signed;
             if (isKnown && !string.IsNullOrWhiteSpace(Publisher))
                 return baseBadge + " (" + Publisher + ")";
 

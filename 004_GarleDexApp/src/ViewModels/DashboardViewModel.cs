@@ -335,7 +335,7 @@ public sealed partial class DashboardViewModel : PageViewModel
         EngineState is DnsEngineState.Running or DnsEngineState.Degraded;
 
     public bool IsUnencryptedDnsActive =>
-        IsEngineRunning && ActiveProtocol == DnsProtocol.Plain;
+        IsEngineRunning && ActiveProtocol == DnsProtocol.UdpTcp;
 
     public bool IsBypassRunning =>
         BypassState is BypassEngineState.Running or BypassEngineState.Degraded;
@@ -957,7 +957,7 @@ public sealed partial class DashboardViewModel : PageViewModel
         try
         {
             var token = _cts?.Token ?? CancellationToken.None;
-            var snapshot = await _network.GetSnapshotAsync(token);
+            var snapshot = await Task.Run(_network.GetSnapshot, token);
             Apply(snapshot);
         }
         catch (OperationCanceledException)
@@ -1041,7 +1041,7 @@ public sealed partial class DashboardViewModel : PageViewModel
         IsCaptivePortalPaused = stats.IsCaptivePortalPaused;
 
         CanFixAdapterDns = stats.TrafficStatus == SystemTrafficStatus.AdapterNotConfigured;
-        CanPauseCaptivePortal = stats.TrafficStatus == SystemTrafficStatus.CaptivePortalMissingProxy && !stats.IsCaptivePortalPaused;
+        CanPauseCaptivePortal = stats.TrafficStatus == SystemTrafficStatus.CaptivePortalDetected && !stats.IsCaptivePortalPaused;
 
         TrafficWarningBanner = FormatTrafficWarning(stats);
         // Overwritten by every stats update, so an error set by a command lasts only until the
@@ -1142,7 +1142,7 @@ public sealed partial class DashboardViewModel : PageViewModel
 
         return stats.TrafficStatus switch
         {
-            SystemTrafficStatus.PortConflictUnresolved =>
+            SystemTrafficStatus.NonStandardPort =>
                 loc.Format("TrafficWarn_NonStandardPort", stats.BoundPort, stats.Port53OwnerDescription ?? loc["Common_Unknown"]),
 
             SystemTrafficStatus.AdapterNotConfigured =>
@@ -1159,7 +1159,7 @@ public sealed partial class DashboardViewModel : PageViewModel
             SystemTrafficStatus.DeferredToVpn =>
                 loc.Format("TrafficWarn_DeferredToVpn", stats.ActiveVpnAdapterName ?? "VPN"),
 
-            SystemTrafficStatus.CaptivePortalMissingProxy =>
+            SystemTrafficStatus.CaptivePortalDetected =>
                 loc["TrafficWarn_CaptivePortal"],
 
             _ => null,
@@ -1761,7 +1761,7 @@ public sealed partial class DashboardViewModel : PageViewModel
         EffectiveOperationMode = effective;
         MinimizeVisualEffects = minimize;
         IsApplyingOperationMode = state?.IsApplying ?? false;
-        OperationModeSummaryText = BuildModeSummaryText(selected, effective, state?.AutoReason ?? AutoModeReason.None, state?.AutoDetail);
+        OperationModeSummaryText = BuildModeSummaryText(selected, effective, state?.AutoReason ?? AutoModeReason.Normal, state?.AutoDetail);
         // Reloads the editor fields each sync, so unsaved edits are replaced whenever the mode
         // state changes.
         LoadModeEditorFields(selected);
@@ -1795,17 +1795,17 @@ public sealed partial class DashboardViewModel : PageViewModel
 
         var reasonText = reason switch
         {
-            AutoModeReason.Fullscreen => loc["Mode_Auto_Reason_Fullscreen"],
-            AutoModeReason.GameProcess =>
+            AutoModeReason.FullscreenGameDetected => loc["Mode_Auto_Reason_Fullscreen"],
+            AutoModeReason.KnownGameProcessDetected =>
                 string.IsNullOrWhiteSpace(detail)
                     ? loc["Mode_Auto_Reason_GameProcess"]
                     : $"{loc["Mode_Auto_Reason_GameProcess"]}: {detail}",
-            AutoModeReason.ThreatDetected => loc["Mode_Auto_Reason_Threat"],
-            AutoModeReason.BlockSpike =>
+            AutoModeReason.ActiveThreatDetected => loc["Mode_Auto_Reason_Threat"],
+            AutoModeReason.HighBlockedQuerySpike =>
                 string.IsNullOrWhiteSpace(detail)
                     ? loc["Mode_Auto_Reason_BlockSpike"]
                     : $"{loc["Mode_Auto_Reason_BlockSpike"]} ({detail})",
-            AutoModeReason.UntrustedNetwork => loc["Mode_Auto_Reason_UntrustedNet"],
+            AutoModeReason.UntrustedNetworkDetected => loc["Mode_Auto_Reason_UntrustedNet"],
             _ => loc["Mode_Auto_Reason_Normal"],
         };
 

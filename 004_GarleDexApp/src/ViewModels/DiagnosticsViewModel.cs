@@ -260,7 +260,7 @@ public sealed partial class DiagnosticsViewModel : PageViewModel
         // state appears.
         if (string.IsNullOrWhiteSpace(LookupDomain)) return;
 
-        var token = StartSession(DiagnosticTestCategory.DnsLookup, indeterminate: true,
+        var token = StartSession(DiagnosticTestCategory.Lookup, indeterminate: true,
             initialTarget: LookupDomain + " (" + SelectedRecordType + ")",
             initialDetail: $"Querying {LookupDomain} ({SelectedRecordType})...");
         try
@@ -280,7 +280,7 @@ public sealed partial class DiagnosticsViewModel : PageViewModel
                     report.Records.Count);
 
                 ScanProgressPercent = 100;
-                AddStepLog(DiagnosticTestCategory.DnsLookup, DiagnosticStepOutcome.Pass,
+                AddStepLog(DiagnosticTestCategory.Lookup, DiagnosticStepOutcome.Pass,
                     $"{report.ResolverName} ({report.Protocol})",
                     report.LatencyMs,
                     $"RCODE={report.ResponseCode}, AD={report.AuthenticDataBit}, {report.Records.Count} record(s)");
@@ -288,7 +288,7 @@ public sealed partial class DiagnosticsViewModel : PageViewModel
                 // row still report the full record count.
                 foreach (var rec in report.Records.Take(10))
                 {
-                    AddStepLog(DiagnosticTestCategory.DnsLookup, DiagnosticStepOutcome.Info,
+                    AddStepLog(DiagnosticTestCategory.Lookup, DiagnosticStepOutcome.Info,
                         $"{rec.Name} [{rec.RecordType}]",
                         null,
                         $"TTL {rec.Ttl}s → {rec.Value}");
@@ -297,7 +297,7 @@ public sealed partial class DiagnosticsViewModel : PageViewModel
             else
             {
                 ErrorMessage = report.ErrorMessage;
-                AddStepLog(DiagnosticTestCategory.DnsLookup, DiagnosticStepOutcome.Fail,
+                AddStepLog(DiagnosticTestCategory.Lookup, DiagnosticStepOutcome.Fail,
                     report.ResolverName,
                     report.LatencyMs > 0 ? (double?)report.LatencyMs : null,
                     report.ErrorMessage ?? report.ResponseCode);
@@ -311,7 +311,7 @@ public sealed partial class DiagnosticsViewModel : PageViewModel
         catch (Exception ex)
         {
             ErrorMessage = ex.Message;
-            AddStepLog(DiagnosticTestCategory.DnsLookup, DiagnosticStepOutcome.Fail, LookupDomain, null, ex.Message);
+            AddStepLog(DiagnosticTestCategory.Lookup, DiagnosticStepOutcome.Fail, LookupDomain, null, ex.Message);
             FinishSession(cancelled: false);
         }
     }
@@ -362,7 +362,7 @@ public sealed partial class DiagnosticsViewModel : PageViewModel
             initialDetail: "Testing TLS + HTTP/2 DNS-over-HTTPS connectivity...");
         try
         {
-            var (passed, latency, msg) = await _diagnostics.TestDohConnectivityAsync(ct: token);
+            var (passed, latency, msg) = await _diagnostics.TestDohConnectivityAsync(cancellationToken: token);
             ExternalTestResult = msg;
 
             ScanProgressPercent = 100;
@@ -393,7 +393,7 @@ public sealed partial class DiagnosticsViewModel : PageViewModel
             initialDetail: "Validating sdns:// stamp & testing DNSCrypt relay connectivity...");
         try
         {
-            var (passed, latency, msg) = await _diagnostics.TestDnsCryptConnectivityAsync(ct: token);
+            var (passed, latency, msg) = await _diagnostics.TestDnsCryptConnectivityAsync(cancellationToken: token);
             ExternalTestResult = msg;
 
             ScanProgressPercent = 100;
@@ -457,7 +457,7 @@ public sealed partial class DiagnosticsViewModel : PageViewModel
     [RelayCommand(AllowConcurrentExecutions = false)]
     private async Task RunRestrictionScanAsync()
     {
-        var token = StartSession(DiagnosticTestCategory.RestrictionScan, indeterminate: true,
+        var token = StartSession(DiagnosticTestCategory.Restrictions, indeterminate: true,
             initialTarget: "UDP/53 · TCP/53 · DoH · DoT · DNSCrypt",
             initialDetail: "Probing ISP / firewall port filtering across DNS protocols...");
         try
@@ -471,12 +471,12 @@ public sealed partial class DiagnosticsViewModel : PageViewModel
             // results are known.
             ScanStepCounterText = "5 / 5";
 
-            AddStepLog(DiagnosticTestCategory.RestrictionScan,
+            AddStepLog(DiagnosticTestCategory.Restrictions,
                 report.Udp53Reachable ? DiagnosticStepOutcome.Pass : DiagnosticStepOutcome.Warning,
                 "UDP / 53 (Plain DNS)",
                 null,
                 report.Udp53Reachable ? "Reachable" : "Blocked or filtered");
-            AddStepLog(DiagnosticTestCategory.RestrictionScan,
+            AddStepLog(DiagnosticTestCategory.Restrictions,
                 report.Tcp53Reachable ? DiagnosticStepOutcome.Pass : DiagnosticStepOutcome.Warning,
                 "TCP / 53 (Plain DNS)",
                 null,
@@ -484,22 +484,22 @@ public sealed partial class DiagnosticsViewModel : PageViewModel
             // DoH on 443 is the only probe whose failure counts as a Fail. A blocked UDP/53,
             // TCP/53, DoT or DNSCrypt probe only raises a Warning, so the pass/fail pills weigh
             // DoH more heavily.
-            AddStepLog(DiagnosticTestCategory.RestrictionScan,
+            AddStepLog(DiagnosticTestCategory.Restrictions,
                 report.Doh443Reachable ? DiagnosticStepOutcome.Pass : DiagnosticStepOutcome.Fail,
                 "DoH / 443 (HTTPS)",
                 null,
                 report.Doh443Reachable ? "Reachable (Recommended if ISP filters DNS)" : "Unreachable / TLS blocked");
-            AddStepLog(DiagnosticTestCategory.RestrictionScan,
+            AddStepLog(DiagnosticTestCategory.Restrictions,
                 report.Dot853Reachable ? DiagnosticStepOutcome.Pass : DiagnosticStepOutcome.Warning,
                 "DoT / 853 (TLS)",
                 null,
                 report.Dot853Reachable ? "Reachable" : "Port 853 filtered");
-            AddStepLog(DiagnosticTestCategory.RestrictionScan,
+            AddStepLog(DiagnosticTestCategory.Restrictions,
                 report.DnsCryptReachable ? DiagnosticStepOutcome.Pass : DiagnosticStepOutcome.Warning,
                 "DNSCrypt (443/UDP+TCP)",
                 null,
                 report.DnsCryptReachable ? "Reachable" : "Unreachable or no DNSCrypt listener");
-            AddStepLog(DiagnosticTestCategory.RestrictionScan, DiagnosticStepOutcome.Info,
+            AddStepLog(DiagnosticTestCategory.Restrictions, DiagnosticStepOutcome.Info,
                 "Recommendation",
                 null,
                 report.Summary);
@@ -512,7 +512,7 @@ public sealed partial class DiagnosticsViewModel : PageViewModel
         catch (Exception ex)
         {
             ErrorMessage = ex.Message;
-            AddStepLog(DiagnosticTestCategory.RestrictionScan, DiagnosticStepOutcome.Fail, "Restrictions Scan", null, ex.Message);
+            AddStepLog(DiagnosticTestCategory.Restrictions, DiagnosticStepOutcome.Fail, "Restrictions Scan", null, ex.Message);
             FinishSession(cancelled: false);
         }
     }
@@ -526,7 +526,7 @@ public sealed partial class DiagnosticsViewModel : PageViewModel
     {
         if (string.IsNullOrWhiteSpace(LookupDomain)) return;
 
-        var token = StartSession(DiagnosticTestCategory.Comparison, indeterminate: false,
+        var token = StartSession(DiagnosticTestCategory.Compare, indeterminate: false,
             initialTarget: LookupDomain + " (" + SelectedRecordType + ")",
             initialDetail: $"Comparing enabled resolvers for {LookupDomain} ({SelectedRecordType})...");
         try
@@ -552,7 +552,7 @@ public sealed partial class DiagnosticsViewModel : PageViewModel
             // failed.
             if (report.Count > 0 && report[0].Success)
             {
-                AddStepLog(DiagnosticTestCategory.Comparison, DiagnosticStepOutcome.Info,
+                AddStepLog(DiagnosticTestCategory.Compare, DiagnosticStepOutcome.Info,
                     "Fastest Resolver",
                     report[0].LatencyMs,
                     $"{report[0].ResolverName} → {report[0].PrimaryAnswerSummary}");
@@ -569,7 +569,7 @@ public sealed partial class DiagnosticsViewModel : PageViewModel
         catch (Exception ex)
         {
             ErrorMessage = ex.Message;
-            AddStepLog(DiagnosticTestCategory.Comparison, DiagnosticStepOutcome.Fail, LookupDomain, null, ex.Message);
+            AddStepLog(DiagnosticTestCategory.Compare, DiagnosticStepOutcome.Fail, LookupDomain, null, ex.Message);
             FinishSession(cancelled: false);
         }
     }
@@ -722,7 +722,7 @@ public sealed partial class DiagnosticsViewModel : PageViewModel
         _elapsedTimer?.Start();
         // The Pending row is written directly because StartSession is the only place it is logged.
         // HandleStreamingStepProgress drops Pending snapshots.
-        AddStepLog(category, DiagnosticStepOutcome.Pending, initialTarget, null, initialDetail);
+        AddStepLog(category, DiagnosticStepOutcome.Running, initialTarget, null, initialDetail);
 
         return _activeTestCts.Token;
     }
@@ -775,7 +775,7 @@ public sealed partial class DiagnosticsViewModel : PageViewModel
 
         // Pending "in-flight" snapshots only move the progress bar — they deliberately do NOT spawn a
         // log line, otherwise a 5-port scan would emit 10+ rows before any real result arrives.
-        if (p.Outcome == DiagnosticStepOutcome.Pending) return;
+        if (p.Outcome == DiagnosticStepOutcome.Running) return;
 
         AddStepLog(p.Category, p.Outcome, p.Target, p.LatencyMs, p.Detail);
     }

@@ -116,8 +116,8 @@ public sealed partial class DnsManagerViewModel : PageViewModel
     /// Degraded counts as running, so the toggle stops a degraded engine rather than starting a
     /// second one.
     /// </summary>
-    public bool IsEngineRunning => EngineState is DnsEngineState.Started or DnsEngineState.Degraded;
-    public bool IsUnencryptedDnsActive => IsEngineRunning && ActiveProtocol == DnsProtocol.UnencryptedDns;
+    public bool IsEngineRunning => EngineState is DnsEngineState.Running or DnsEngineState.Degraded;
+    public bool IsUnencryptedDnsActive => IsEngineRunning && ActiveProtocol == DnsProtocol.UdpTcp;
 
     public override void OnNavigatedTo()
     {
@@ -691,13 +691,13 @@ public sealed partial class DnsManagerViewModel : PageViewModel
         LastLatencyText = stats.LastLatencyMs is { } ms
             ? string.Create(System.Globalization.CultureInfo.InvariantCulture, $"{ms:0.#} ms")
             : "—";
-        IsNonStandardPort = stats.TrafficStatus == SystemTrafficStatus.ObservedCompetition;
+        IsNonStandardPort = stats.TrafficStatus == SystemTrafficStatus.NonStandardPort;
         SuggestedLoopbackIp = stats.SuggestedLoopbackIp ?? stats.PortConflict?.SuggestedLoopbackIp;
         ConflictingServiceName = stats.Port53ServiceName ?? stats.PortConflict?.ConflictingServiceName;
         IsCaptivePortalPaused = stats.IsCaptivePortalPaused;
-        CanFixAdapterDns = stats.TrafficStatus == SystemTrafficStatus.PausedDnsNonLoopback;
+        CanFixAdapterDns = stats.TrafficStatus == SystemTrafficStatus.AdapterNotConfigured;
         // The pause offer is hidden while a pause is already active.
-        CanPauseCaptivePortal = stats.TrafficStatus == SystemTrafficStatus.CaptivePortalOrSecurity && !stats.IsCaptivePortalPaused;
+        CanPauseCaptivePortal = stats.TrafficStatus == SystemTrafficStatus.CaptivePortalDetected && !stats.IsCaptivePortalPaused;
         TrafficWarningBanner = DashboardViewModel.FormatTrafficWarning(stats);
         PortConflict = stats.PortConflict;
         // ApplyStats rewrites ErrorMessage on every call. It shows the engine's last error only

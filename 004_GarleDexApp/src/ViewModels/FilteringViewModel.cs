@@ -342,7 +342,7 @@ public sealed partial class FilteringViewModel : PageViewModel
     {
         if (string.IsNullOrWhiteSpace(InspectDomainInput)) return;
         // The test is evaluated as a fresh lookup, not one served from cache.
-        var decision = _filtering.EvaluateDomain(InspectDomainInput, isCacheHit: false);
+        var decision = _filtering.EvaluateDomain(InspectDomainInput, recordStats: false);
         LastInspectSummary = $"{decision.Action}: {decision.Reason}";
     }
 

@@ -493,7 +493,7 @@ public sealed partial class GamingViewModel : PageViewModel
             case GamingBenchmarkProgressStage.ResolverStarted:
                 BenchmarkCurrentTarget = $"{p.ResolverName} ({DnsProtocolNames.ShortName(p.Protocol)})";
                 break;
-            case GamingBenchmarkProgressStage.DomainCompleted:
+            case GamingBenchmarkProgressStage.DomainProbed:
                 BenchmarkCurrentTarget = $"{p.ResolverName} · {p.Domain} (R{p.Round}/{p.TotalRounds})";
                 if (p.Success) BenchmarkSuccessQueries++;
                 else BenchmarkFailedQueries++;
@@ -562,7 +562,7 @@ public sealed partial class GamingViewModel : PageViewModel
 
         var stats = _bypassEngine.GetStats();
         // The fallback running state also counts as active for the summary.
-        IsBypassActive = stats.State is BypassEngineState.Running or BypassEngineState.RunningFallback;
+        IsBypassActive = stats.State is BypassEngineState.Running or BypassEngineState.Degraded;
         BypassSynergySummary = IsBypassActive
             ? LocalizationManager.Instance.Format("Gaming_BypassSynergy_Active", stats.ProxyEndpoint)
             : LocalizationManager.Instance["Gaming_BypassSynergy_Inactive"];

@@ -502,7 +502,7 @@ public sealed partial class LiveMonitorViewModel : PageViewModel
                     ProfileId = profileId,
                     Name = "Route " + targetDomain,
                     Pattern = targetDomain,
-                    MatchKind = RoutingMatchKind.Suffix,
+                    MatchKind = RoutingMatchKind.DomainSuffix,
                     ResolverId = resolverId,
                 });
             }).ConfigureAwait(false))
@@ -532,8 +532,8 @@ public sealed partial class LiveMonitorViewModel : PageViewModel
                         Id = $"bp-{Guid.NewGuid():N}"[..16],
                         Name = targetDomain,
                         Pattern = targetDomain,
-                        MatchKind = RoutingMatchKind.Suffix,
-                        Mode = BypassMode.Auto,
+                        MatchKind = RoutingMatchKind.DomainSuffix,
+                        Mode = BypassMode.AutoHybrid,
                         Category = "Custom",
                         Enabled = true,
                     });

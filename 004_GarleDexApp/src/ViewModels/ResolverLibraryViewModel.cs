@@ -795,7 +795,7 @@ public sealed partial class ResolverLibraryViewModel : PageViewModel
             "DoH" => protocol == DnsProtocol.DnsOverHttps,
             "DoT" => protocol == DnsProtocol.DnsOverTls,
             "DNSCrypt" => protocol == DnsProtocol.DnsCrypt,
-            "UDP/TCP" => protocol == DnsProtocol.ClassicUdpTcp,
+            "UDP/TCP" => protocol == DnsProtocol.UdpTcp,
             _ => true,
         };
     }
@@ -850,7 +850,7 @@ public sealed partial class ResolverLibraryViewModel : PageViewModel
             EditorPortText = value switch
             {
                 DnsProtocol.DnsOverTls => "853",
-                DnsProtocol.ClassicUdpTcp => "53",
+                DnsProtocol.UdpTcp => "53",
                 _ => "443",
             };
 
@@ -862,7 +862,7 @@ public sealed partial class ResolverLibraryViewModel : PageViewModel
             {
                 EditorEndpoint = "sdns://";
             }
-            else if ((value == DnsProtocol.DnsOverTls || value == DnsProtocol.ClassicUdpTcp) &&
+            else if ((value == DnsProtocol.DnsOverTls || value == DnsProtocol.UdpTcp) &&
                      (EditorEndpoint == "https://" || EditorEndpoint == "sdns://"))
             {
                 EditorEndpoint = string.Empty;

@@ -278,7 +278,7 @@ public sealed partial class RoutingViewModel : PageViewModel
             : GarleDex.App.Localization.LocalizationManager.Instance.Format("Routing_Test_MatchedResult", decision.Domain, decision.MatchedRuleName ?? "Rule", decision.MatchedPattern ?? "", decision.ResolverName, decision.Protocol);
         // The test lookup is logged under source "TEST" so it appears in the recent logs alongside
         // real traffic.
-        _routing.RecordRoutingLog(decision, source: "TEST");
+        _routing.RecordRoutingLog(decision, queryType: "TEST", latencyMs: null);
         RefreshLogs();
     }
 
@@ -296,7 +296,7 @@ public sealed partial class RoutingViewModel : PageViewModel
         var domain = (RewriteDomain ?? string.Empty).Trim();
         // A pattern containing any '*' is stored as a wildcard match. For example, "*.lan" is a
         // wildcard and "nas.lan" is exact.
-        var matchKind = domain.Contains('*') ? RoutingMatchKind.WildcardDomain : RoutingMatchKind.ExactDomain;
+        var matchKind = domain.Contains('*') ? RoutingMatchKind.Wildcard : RoutingMatchKind.Exact;
         // An unparsable TTL silently becomes 60 seconds. Range checks, if any, are left to the
         // service.
         var ttl = int.TryParse(RewriteTtlText, NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsedTtl) ? parsedTtl : 60;

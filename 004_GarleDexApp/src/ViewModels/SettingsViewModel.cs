@@ -643,7 +643,7 @@ public sealed partial class SettingsViewModel : PageViewModel
                     CultureInfo.CurrentCulture,
                     LocalizationManager.Instance["Settings_Updates_UpToDateMsg"],
                     CurrentAppVersion),
-            UpdateCheckStatus.NoReleasesFound =>
+            UpdateCheckStatus.NoReleasesPublished =>
                 LocalizationManager.Instance["Settings_Updates_NoReleasesMsg"],
             UpdateCheckStatus.RateLimited =>
                 LocalizationManager.Instance["Settings_Updates_RateLimitedMsg"],

@@ -479,7 +479,7 @@ public sealed partial class ShellViewModel : ObservableObject
                 {
                     // Starting and BackingOff count as running, so the toggle stops an engine that
                     // is still trying rather than starting it a second time.
-                    if (_dnsEngine.GetStats().State is DnsEngineState.Running or DnsEngineState.Starting or DnsEngineState.BackingOff)
+                    if (_dnsEngine.GetStats().State is DnsEngineState.Running or DnsEngineState.Starting or DnsEngineState.Degraded)
                     {
                         await _dnsEngine.StopAsync().ConfigureAwait(true);
                     }
@@ -494,7 +494,7 @@ public sealed partial class ShellViewModel : ObservableObject
                 if (_bypassEngine is not null)
                 {
                     var dpiState = _bypassEngine.GetStats().State;
-                    if (dpiState is BypassEngineState.Starting or BypassEngineState.Running or BypassEngineState.BackingOff)
+                    if (dpiState is BypassEngineState.Starting or BypassEngineState.Running or BypassEngineState.Degraded)
                     {
                         await _bypassEngine.StopAsync().ConfigureAwait(true);
                     }
@@ -707,10 +707,10 @@ public sealed partial class ShellViewModel : ObservableObject
             var stats = _dnsEngine.GetStats();
             // Starting does not count as protected here, but the toggle action below treats
             // Starting as on and stops it.
-            IsDnsProtected = stats.State is DnsEngineState.Running or DnsEngineState.BackingOff;
-            IsDnsVpnDeferred = stats.TrafficStatus == SystemTrafficStatus.VpnIncompatible;
+            IsDnsProtected = stats.State is DnsEngineState.Running or DnsEngineState.Degraded;
+            IsDnsVpnDeferred = stats.TrafficStatus == SystemTrafficStatus.DeferredToVpn;
             IsDnsCaptivePaused = stats.IsCaptivePortalPaused ||
-                                 stats.TrafficStatus == SystemTrafficStatus.CaptivePortalPaused;
+                                 stats.TrafficStatus == SystemTrafficStatus.CaptivePortalDetected;
             // Priority is captive pause, then VPN deferral, then on, then off. A paused engine
             // still reads "Paused" even while Running. A running engine shows the localized "on"
             // text, " · ", and its active protocol.
@@ -733,7 +733,7 @@ public sealed partial class ShellViewModel : ObservableObject
         if (_bypassEngine is not null)
         {
             var state = _bypassEngine.GetStats().State;
-            IsDpiActive = state is BypassEngineState.Running or BypassEngineState.BackingOff;
+            IsDpiActive = state is BypassEngineState.Running or BypassEngineState.Degraded;
             DpiStripValue = IsDpiActive ? loc.Get("Strip_On") : loc.Get("Strip_Off");
         }
         else
@@ -860,13 +860,13 @@ public sealed partial class ShellViewModel : ObservableObject
         new CommandPaletteItem("nav-connections", "\uE839", "Nav_Connections", "CmdPalette_Cat_Page", "connections firewall leak lockdown threat", "Connections"),
         new CommandPaletteItem("nav-settings", "\uE713", "Nav_Settings", "CmdPalette_Cat_Page", "settings startup language export cai dat", "Settings"),
         new CommandPaletteItem("nav-appearance", "\uE790", "Appearance_Title", "CmdPalette_Cat_Page", "appearance theme dark light accent giao dien", "Appearance"),
-        new CommandPaletteItem("act-dns", "\uE774", "CmdPalette_Action_ToggleDns", "CmdPalette_Cat_Action", "toggle start stop dns engine bat tat", actionKey: "toggle-dns"),
-        new CommandPaletteItem("act-dpi", "\uE705", "CmdPalette_Action_ToggleDpi", "CmdPalette_Cat_Action", "toggle start stop dpi bypass vuot chan", actionKey: "toggle-dpi"),
-        new CommandPaletteItem("act-cache", "\uE74D", "CmdPalette_Action_FlushCache", "CmdPalette_Cat_Action", "flush clear dns cache xoa bo nho dem", actionKey: "flush-cache"),
-        new CommandPaletteItem("act-lockdown", "\uE72E", "CmdPalette_Action_ToggleLockdown", "CmdPalette_Cat_Action", "emergency lockdown kill switch khoa mang", actionKey: "toggle-lockdown"),
-        new CommandPaletteItem("act-captive", "\uE701", "CmdPalette_Action_PauseCaptive", "CmdPalette_Cat_Action", "captive portal pause resume wifi cong cong", actionKey: "pause-captive"),
+        new CommandPaletteItem("act-dns", "\uE774", "CmdPalette_Action_ToggleDns", "CmdPalette_Cat_Action", "toggle start stop dns engine bat tat", ActionKey: "toggle-dns"),
+        new CommandPaletteItem("act-dpi", "\uE705", "CmdPalette_Action_ToggleDpi", "CmdPalette_Cat_Action", "toggle start stop dpi bypass vuot chan", ActionKey: "toggle-dpi"),
+        new CommandPaletteItem("act-cache", "\uE74D", "CmdPalette_Action_FlushCache", "CmdPalette_Cat_Action", "flush clear dns cache xoa bo nho dem", ActionKey: "flush-cache"),
+        new CommandPaletteItem("act-lockdown", "\uE72E", "CmdPalette_Action_ToggleLockdown", "CmdPalette_Cat_Action", "emergency lockdown kill switch khoa mang", ActionKey: "toggle-lockdown"),
+        new CommandPaletteItem("act-captive", "\uE701", "CmdPalette_Action_PauseCaptive", "CmdPalette_Cat_Action", "captive portal pause resume wifi cong cong", ActionKey: "pause-captive"),
         new CommandPaletteItem("act-diag", "\uE9D9", "CmdPalette_Action_RunDiagnostics", "CmdPalette_Cat_Action", "run diagnostics chan doan", "Diagnostics"),
-        new CommandPaletteItem("act-about", "\uE946", "Nav_About", "CmdPalette_Cat_Action", "about version update diagnostics bundle", actionKey: "about")
+        new CommandPaletteItem("act-about", "\uE946", "Nav_About", "CmdPalette_Cat_Action", "about version update diagnostics bundle", ActionKey: "about")
     ];
 
     private void RefreshFilteredPaletteCommands()
