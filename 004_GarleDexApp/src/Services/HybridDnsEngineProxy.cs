@@ -125,7 +125,7 @@ public sealed class HybridDnsEngineProxy : IDnsEngine, IAsyncDisposable
         return IsDelegatingToService;
     }
 
-    public async Task<(bool Success, string Message)> StartAsync(CancellationToken cancellationToken = default)
+    public async Task<(bool enabled, string? error)> StartAsync(CancellationToken cancellationToken = default)
     {
         if (!await EnsureServiceConnectionFreshAsync(cancellationToken).ConfigureAwait(false))
         {
@@ -165,7 +165,7 @@ public sealed class HybridDnsEngineProxy : IDnsEngine, IAsyncDisposable
         }
     }
 
-    public async Task<(bool Success, string Message)> RestartAsync(CancellationToken cancellationToken = default)
+    public async Task<(bool enabled, string? error)> RestartAsync(CancellationToken cancellationToken = default)
     {
         if (!await EnsureServiceConnectionFreshAsync(cancellationToken).ConfigureAwait(false))
         {
@@ -181,7 +181,7 @@ public sealed class HybridDnsEngineProxy : IDnsEngine, IAsyncDisposable
             : (response.Success, response.Message);
     }
 
-    public async Task<(bool Success, string Message)> SwitchResolverAsync(string resolverId, CancellationToken cancellationToken = default)
+    public async Task<(bool enabled, string? error)> SwitchResolverAsync(string resolverId, CancellationToken cancellationToken = default)
     {
         if (!await EnsureServiceConnectionFreshAsync(cancellationToken).ConfigureAwait(false))
         {
@@ -250,7 +250,7 @@ public sealed class HybridDnsEngineProxy : IDnsEngine, IAsyncDisposable
             response?.Message ?? (response is null ? "Background service did not respond." : null));
     }
 
-    public async Task<(bool Success, double LatencyMs, string Summary)> TestLocalProxyAsync(
+    public async Task<(bool success, double latencyMs, string summary)> TestLocalProxyAsync(
         CancellationToken cancellationToken = default)
     {
         if (!IsDelegatingToService)
@@ -294,7 +294,7 @@ public sealed class HybridDnsEngineProxy : IDnsEngine, IAsyncDisposable
         CancellationToken cancellationToken = default) =>
         _local.ResolveHostAsync(host, includeIpv6, cancellationToken);
 
-    public async Task<(bool Success, string Message)> PauseForCaptivePortalAsync(
+    public async Task<(bool success, string? error)> PauseForCaptivePortalAsync(
         TimeSpan duration,
         CancellationToken cancellationToken = default)
     {
@@ -316,7 +316,7 @@ public sealed class HybridDnsEngineProxy : IDnsEngine, IAsyncDisposable
             : (response.Success, response.Message);
     }
 
-    public async Task<(bool Success, string Message)> ResumeFromCaptivePortalAsync(
+    public async Task<(bool success, string? error)> ResumeFromCaptivePortalAsync(
         CancellationToken cancellationToken = default)
     {
         if (!IsDelegatingToService)

@@ -10,5 +10,5 @@ public interface IAppLifecycleService
     /// The delegate reports whether the updater launched; the message is returned to the caller so
     /// it can be shown on failure.
     /// </summary>
-    Task<(bool Ok, string? Message)> ApplyUpdateAndRestartAsync(Func<(bool Ok, string Message)> launchUpdater);
+    Task<(bool Success, string? ErrorMessage)> ApplyUpdateAndRestartAsync(Func<(bool Success, string? ErrorMessage)> launchUpdater);
 }

@@ -114,7 +114,7 @@ public sealed class FirewallBlocklistCoordinator : IFirewallBlocklistCoordinator
                 0,
                 0,
                 0,
-                Fatal: true,
+                IsWindowsFirewallEnabled: true,
                 RequiresElevation: false,
                 "Security policy payload exceeds IPC frame limit.");
         }
