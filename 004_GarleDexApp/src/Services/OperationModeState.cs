@@ -1,7 +1,6 @@
 using Microsoft.Extensions.Logging;
 using GarleDex.Core.Configuration;
 using GarleDex.Core.Services;
-using GarleDex.Infrastructure.System;
 
 namespace GarleDex.App.Services;
 
