@@ -20,7 +20,7 @@ public static class StatusPulseMath
 
         return style switch
         {
-            GarleDex.Core.Configuration.StatusPulseStyle.Breath => EvaluateBreath(seconds),
+            GarleDex.Core.Configuration.StatusPulseStyle.Breathing => EvaluateBreath(seconds),
             GarleDex.Core.Configuration.StatusPulseStyle.Comet => EvaluateComet(seconds),
             GarleDex.Core.Configuration.StatusPulseStyle.Heartbeat => EvaluateHeartbeat(seconds),
             GarleDex.Core.Configuration.StatusPulseStyle.Shimmer => EvaluateShimmer(seconds),

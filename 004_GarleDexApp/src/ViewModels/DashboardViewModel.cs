@@ -294,7 +294,7 @@ public sealed partial class DashboardViewModel : PageViewModel
     private bool _editModeBlockFirefoxDohCanary = true;
 
     [ObservableProperty]
-    private MonitoringMode _editModeMonitoringMode = MonitoringMode.Events;
+    private MonitoringMode _editModeMonitoringMode = MonitoringMode.Balanced;
 
     [ObservableProperty]
     private bool _editModeMinimizeVisualEffects;
@@ -323,7 +323,7 @@ public sealed partial class DashboardViewModel : PageViewModel
     public ObservableCollection<DnsResolverEndpoint> AvailableModeResolvers { get; } = [];
 
     public IReadOnlyList<MonitoringMode> AvailableMonitoringModes { get; } =
-        [MonitoringMode.Silent, MonitoringMode.Events, MonitoringMode.Debug];
+        [MonitoringMode.Silent, MonitoringMode.Balanced, MonitoringMode.Debug];
 
     public bool HasRecentQueries => RecentQueries.Count > 0;
 

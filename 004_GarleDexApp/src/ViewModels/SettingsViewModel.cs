@@ -185,7 +185,7 @@ public sealed partial class SettingsViewModel : PageViewModel
     private string _selectedLanguage = "system";
 
     [ObservableProperty]
-    private MonitoringMode _monitoringMode = MonitoringMode.Normal;
+    private MonitoringMode _monitoringMode = MonitoringMode.Balanced;
 
     [ObservableProperty]
     private string _lastCheckedText = "--";
@@ -234,7 +234,7 @@ public sealed partial class SettingsViewModel : PageViewModel
             .Split('+')[0] ?? "1.7.1";
         OperatingSystemName = WindowsVersion.DisplayName;
         // Shown only when loading had to fall back to a backup or to defaults.
-        ShowLoadWarning = settings.LoadOutcome is SettingsLoadOutcome.RecoveredFromBackup or SettingsLoadOutcome.ResetToDefaults;
+        ShowLoadWarning = settings.LoadOutcome is SettingsLoadOutcome.RestoredFromBackup or SettingsLoadOutcome.Defaulted;
 
         RefreshUpdateSummaryFromService();
     }
