@@ -6,7 +6,7 @@ namespace GarleDex.App.Services;
 public interface IThemeService
 {
     AppTheme EffectiveTheme { get; }
-    ResourceDictionary Palette { get; }
+    ResourceDictionary? Palette { get; }
     event EventHandler ThemeChanged;
     /// <summary>
     /// customBase selects the light or dark base when theme is the custom option; accentHex is a
