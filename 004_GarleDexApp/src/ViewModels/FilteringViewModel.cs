@@ -241,11 +241,11 @@ public sealed partial class FilteringViewModel : PageViewModel
         IsBusy = true;
         try
         {
-            var (updated, total) = await _filtering.UpdateAllEnabledBlocklistsAsync();
+            var (updated, failed) = await _filtering.UpdateAllEnabledBlocklistsAsync();
             // The service is notified even when no list was updated.
             await NotifyServiceFilteringChangedAsync();
             ErrorMessage = null;
-            StatusMessage = LocalizationManager.Instance.Format("Filtering_Msg_AllUpdated", updated, total);
+            StatusMessage = LocalizationManager.Instance.Format("Filtering_Msg_AllUpdated", updated, failed);
             RefreshAll();
         }
         finally
