@@ -709,8 +709,9 @@ public sealed partial class ShellViewModel : ObservableObject
             // Starting as on and stops it.
             IsDnsProtected = stats.State is DnsEngineState.Running or DnsEngineState.Degraded;
             IsDnsVpnDeferred = stats.TrafficStatus == SystemTrafficStatus.DeferredToVpn;
-            IsDnsCaptivePaused = stats.IsCaptivePortalPaused ||
-                                 stats.TrafficStatus == SystemTrafficStatus.CaptivePortalDetected;
+            // Core has no "paused" traffic status; the engine reports a captive-portal pause only
+            // through IsCaptivePortalPaused (CaptivePortalDetected means detected, not paused).
+            IsDnsCaptivePaused = stats.IsCaptivePortalPaused;
             // Priority is captive pause, then VPN deferral, then on, then off. A paused engine
             // still reads "Paused" even while Running. A running engine shows the localized "on"
             // text, " · ", and its active protocol.
