@@ -71,7 +71,7 @@ public static class ServiceRegistration
         services.AddSingleton<INetworkInfoService, NetworkInfoService>();
         services.AddSingleton<INetworkTelemetryService, NetworkTelemetryService>();
         services.AddSingleton<IBootRecoveryRegistrar, RegistryBootRecoveryRegistrar>();
-        services.AddSingleton<IWindowsDnsManager, LeasedWindowsDnsManager>();
+        services.AddSingleton<IWindowsDnsManager, WindowsNetworkDnsService>();
         services.AddSingleton<IWindowsProxyManager, WindowsSystemProxyService>();
         services.AddSingleton<IDnsCryptProxyManager, DnsCryptProxyManager>();
 
