@@ -38,12 +38,18 @@ public sealed class NamedPipeIpcServer : IAsyncDisposable
 
     private async Task AcceptLoopAsync(CancellationToken ct)
     {
+        // The next instance is created before this one accepts: off Windows the instance that
+        // accepts a client lets go of the listening socket, and with no other instance holding it
+        // the pipe name would vanish until the loop came round again.
+        NamedPipeServerStream? spare = null;
         while (!ct.IsCancellationRequested)
         {
             NamedPipeServerStream pipe;
             try
             {
-                pipe = CreatePipe();
+                spare ??= CreatePipe();
+                pipe = spare;
+                spare = CreatePipe();
             }
             catch (IOException ex)
             {
@@ -59,7 +65,7 @@ public sealed class NamedPipeIpcServer : IAsyncDisposable
             catch (Exception ex)
             {
                 await pipe.DisposeAsync().ConfigureAwait(false);
-                if (ct.IsCancellationRequested) return;
+                if (ct.IsCancellationRequested) break;
                 _logger.LogDebug(ex, "IPC client connection attempt failed.");
                 continue;
             }
@@ -69,6 +75,8 @@ public sealed class NamedPipeIpcServer : IAsyncDisposable
             _connections.TryAdd(connection, 0);
             _ = connection.ContinueWith(t => _connections.TryRemove(t, out _), TaskScheduler.Default);
         }
+
+        if (spare is not null) await spare.DisposeAsync().ConfigureAwait(false);
     }
 
     private NamedPipeServerStream CreatePipe()
