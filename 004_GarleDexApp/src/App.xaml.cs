@@ -88,6 +88,12 @@ public partial class App : Application
         {
             main.Show();
         }
+        else
+        {
+            // A window that was never shown raises no visibility change, so the shell pauses here
+            // as MainWindow pauses it whenever it is hidden; the first Show resumes it.
+            _services.GetRequiredService<ShellViewModel>().SetInteractive(false);
+        }
 
         var tray = _services.GetRequiredService<ITrayIconService>();
         tray.OpenRequested += (_, _) => ShowMainWindow();
