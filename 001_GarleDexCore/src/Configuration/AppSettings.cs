@@ -92,7 +92,7 @@ public sealed class DnsSettings
     public string SecondaryResolverId { get; set; } = "quad9-doh";
     public int QueryTimeoutMs { get; set; } = 3500;
     public bool BlockFirefoxDohCanary { get; set; } = true;
-    public int DnsCryptInternalPort { get; set; } = 5353;
+    public int DnsCryptInternalPort { get; set; } = 5053;
     public string ListenAddress { get; set; } = "127.0.0.1";
     public int ListenPort { get; set; } = 53;
     public bool EnableIpv6 { get; set; }
