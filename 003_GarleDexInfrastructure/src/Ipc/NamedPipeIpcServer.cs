@@ -108,7 +108,7 @@ public sealed class NamedPipeIpcServer : IAsyncDisposable
                 {
                     request = await IpcFraming.ReadMessageAsync<IpcRequest>(pipe, IpcConstants.MaxMessageBytes, ct).ConfigureAwait(false);
                 }
-                catch (Exception ex) when (ex is IOException or OperationCanceledException or ObjectDisposedException)
+                catch (Exception ex) when (ex is IOException or InvalidDataException or OperationCanceledException or ObjectDisposedException)
                 {
                     // A framing error or a broken pipe ends this connection only.
                     _logger.LogDebug(ex, "IPC connection closed while reading.");
