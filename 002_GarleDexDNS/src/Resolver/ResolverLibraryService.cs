@@ -172,6 +172,8 @@ public sealed class ResolverLibraryService : IResolverLibraryService
             return false;
 
         _health.TryRemove(resolverId, out _);
+        // Saved first: the settings change below reloads the library from the file.
+        await SaveAsync(cancellationToken).ConfigureAwait(false);
         // A removed primary or secondary falls back to the built-in defaults.
         var dns = _settings.Current.Dns;
         if (string.Equals(dns.ActiveResolverId, resolverId, StringComparison.OrdinalIgnoreCase) ||
@@ -186,7 +188,6 @@ public sealed class ResolverLibraryService : IResolverLibraryService
             }, cancellationToken).ConfigureAwait(false);
         }
 
-        await SaveAsync(cancellationToken).ConfigureAwait(false);
         return true;
     }
 
