@@ -25,12 +25,12 @@ public static class PortConflictDetector
     /// </summary>
     public static PortConflictInfo? CheckConflict(IPAddress address, int port)
     {
-        if (CanBindUdpAndTcp(address, port))
+        var udpFree = CanBind(address, port, SocketType.Dgram, ProtocolType.Udp);
+        var tcpFree = CanBind(address, port, SocketType.Stream, ProtocolType.Tcp);
+        if (udpFree && tcpFree)
             return null;
 
         var endpoint = $"{address}:{port}";
-        var udpFree = CanBind(address, port, SocketType.Dgram, ProtocolType.Udp);
-        var tcpFree = CanBind(address, port, SocketType.Stream, ProtocolType.Tcp);
         var protocol = !udpFree && !tcpFree ? "UDP/TCP" : !udpFree ? "UDP" : "TCP";
         // Suggests the first free port of 5300-5399 other than the one asked for.
         var suggestedPort = Enumerable.Range(5300, 100).FirstOrDefault(p => p != port && CanBindUdpAndTcp(address, p));
