@@ -3,6 +3,7 @@ using System.Text.Json;
 using GarleDex.Core.Configuration;
 using GarleDex.Core.Interfaces;
 using GarleDex.Core.Models;
+using GarleDex.DNS.Routing;
 using GarleDex.DNS.Wire;
 using Microsoft.Extensions.Logging;
 
@@ -114,7 +115,7 @@ public sealed class ResolverLibraryService : IResolverLibraryService
             return (false, null, validation);
 
         var existingIds = GetAll().Select(r => r.Id).ToHashSet(StringComparer.OrdinalIgnoreCase);
-        var id = string.IsNullOrWhiteSpace(resolver.Id) ? CreateId(resolver.Name) : resolver.Id.Trim();
+        var id = string.IsNullOrWhiteSpace(resolver.Id) ? DnsRoutingService.GenerateSlug("custom", resolver.Name) : resolver.Id.Trim();
         // A clash with any catalogue id gets six hex characters appended.
         if (existingIds.Contains(id))
             id = id + "-" + Guid.NewGuid().ToString("N")[..6];
@@ -407,13 +408,6 @@ public sealed class ResolverLibraryService : IResolverLibraryService
         PrimaryIp = resolver.PrimaryIp.Trim(),
         IsCustom = true
     };
-
-    private static string CreateId(string name)
-    {
-        var slug = string.Join('-', new string(name.ToLowerInvariant().Select(c => char.IsLetterOrDigit(c) ? c : '-').ToArray())
-            .Split('-', StringSplitOptions.RemoveEmptyEntries));
-        return "custom-" + (slug.Length > 0 ? slug : Guid.NewGuid().ToString("N")[..8]);
-    }
 
     private ResolverProfileExportDocument CreateDocument()
     {

@@ -694,7 +694,7 @@ public sealed class DnsRoutingService : IDnsRoutingService
             ?? BuiltInResolvers.GetByIdOrDefault(resolverId ?? string.Empty);
     }
 
-    private static string GenerateSlug(string prefix, string text)
+    internal static string GenerateSlug(string prefix, string text)
     {
         // Every character that is not a letter or digit becomes '-'. Runs of dashes are then
         // collapsed and leading and trailing dashes removed. For example, "profile" and "My
