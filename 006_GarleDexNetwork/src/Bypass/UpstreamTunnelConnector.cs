@@ -214,7 +214,7 @@ public sealed class UpstreamTunnelConnector
 
     private static async Task HttpConnectHandshakeAsync(Socket socket, NetworkStream stream, string host, int port, CancellationToken ct)
     {
-        var authority = (host.Contains(':') && !host.StartsWith('[') ? "[" + host + "]" : host) + ":" + port;
+        var authority = FormatHost(host) + ":" + port;
         var request = Encoding.ASCII.GetBytes($"CONNECT {authority} HTTP/1.1\r\nHost: {authority}\r\n\r\n");
         await stream.WriteAsync(request, ct).ConfigureAwait(false);
         var headers = await ReadHttpHeadersExactAsync(socket, stream, 8192, ct).ConfigureAwait(false);
@@ -223,4 +223,7 @@ public sealed class UpstreamTunnelConnector
         if (parts.Length < 2 || parts[1] != "200")
             throw new IOException($"HTTP CONNECT upstream answered '{statusLine}'.");
     }
+
+    /// <summary>Brackets a bare IPv6 address so a port can follow it.</summary>
+    internal static string FormatHost(string host) => host.Contains(':') && !host.StartsWith('[') ? "[" + host + "]" : host;
 }
