@@ -38,9 +38,7 @@ public sealed class LocalPacHttpServer : IAsyncDisposable
 
     public int BoundPort { get; private set; }
 
-    public string PacUrl => _listenAddress.AddressFamily == AddressFamily.InterNetworkV6
-        ? $"http://[{_listenAddress}]:{BoundPort}/proxy.pac"
-        : $"http://{_listenAddress}:{BoundPort}/proxy.pac";
+    public string PacUrl => $"http://{new IPEndPoint(_listenAddress, BoundPort)}/proxy.pac";
 
     public void Start()
     {
