@@ -39,25 +39,23 @@ public sealed class ProcessTrustInspector : IProcessTrustInspector
 
     private static ProcessTrustInfo InspectCore(string path, string? processName)
     {
-        var fileName = Path.GetFileName(path);
-        var inSystemDir = OperatingSystem.IsWindows()
-            && path.StartsWith(Environment.GetFolderPath(Environment.SpecialFolder.Windows), StringComparison.OrdinalIgnoreCase);
-        var masquerading = OperatingSystem.IsWindows() && !inSystemDir
-            && (SystemBinaryNames.Contains(fileName, StringComparer.OrdinalIgnoreCase)
-                || (processName is not null && SystemBinaryNames.Contains(processName + ".exe", StringComparer.OrdinalIgnoreCase)));
         var risky = RiskyFolders.Any(f => path.Contains(f, StringComparison.OrdinalIgnoreCase));
-
         if (!OperatingSystem.IsWindows())
             return new ProcessTrustInfo(path, ProcessTrustLevel.Unknown, string.Empty, risky, false,
                 risky ? "Runs from a temporary or shared folder." : null);
 
+        var windowsDir = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
+        var inSystemDir = path.StartsWith(windowsDir, StringComparison.OrdinalIgnoreCase);
+        var masquerading = !inSystemDir
+            && (SystemBinaryNames.Contains(Path.GetFileName(path), StringComparer.OrdinalIgnoreCase)
+                || (processName is not null && SystemBinaryNames.Contains(processName + ".exe", StringComparer.OrdinalIgnoreCase)));
         var signed = VerifySignature(path);
         var publisher = signed ? ReadPublisher(path) : string.Empty;
         var level = masquerading ? ProcessTrustLevel.Suspicious
             : !signed ? (risky ? ProcessTrustLevel.Suspicious : ProcessTrustLevel.Unsigned)
             : inSystemDir && publisher.StartsWith("Microsoft", StringComparison.OrdinalIgnoreCase) ? ProcessTrustLevel.TrustedSystem
             : ProcessTrustLevel.Signed;
-        var reason = masquerading ? $"Uses the name of a Windows system binary outside {Environment.GetFolderPath(Environment.SpecialFolder.Windows)}."
+        var reason = masquerading ? $"Uses the name of a Windows system binary outside {windowsDir}."
             : risky ? "Runs from a temporary or shared folder."
             : null;
         return new ProcessTrustInfo(path, level, publisher, risky, masquerading, reason);
