@@ -83,13 +83,14 @@ public sealed class WindowsConnectionTableReader : IConnectionMonitorService
             // Row layouts of MIB_TCPROW_OWNER_PID / MIB_TCP6ROW_OWNER_PID / MIB_UDPROW_OWNER_PID /
             // MIB_UDP6ROW_OWNER_PID: addresses in network order, ports in the low 16 bits, big-endian.
             var rowSize = (tcp, v6) switch { (true, false) => 24, (true, true) => 56, (false, false) => 12, _ => 28 };
+            var protocol = tcp ? (v6 ? ConnectionProtocol.Tcp6 : ConnectionProtocol.Tcp4) : (v6 ? ConnectionProtocol.Udp6 : ConnectionProtocol.Udp4);
             var row = new byte[rowSize];
             for (var i = 0; i < count; i++)
             {
                 Marshal.Copy(buffer + 4 + i * rowSize, row, 0, rowSize);
                 var span = row.AsSpan();
                 string localIp, remoteIp = Wildcard, state = string.Empty;
-                int localPort, remotePort = 0, pid;
+                int localPort, remotePort = 0;
                 if (!v6)
                 {
                     var o = tcp ? 4 : 0;
@@ -102,7 +103,6 @@ public sealed class WindowsConnectionTableReader : IConnectionMonitorService
                         remoteIp = new IPAddress(span.Slice(12, 4)).ToString();
                         remotePort = BinaryPrimitives.ReadUInt16BigEndian(span.Slice(16, 2));
                     }
-                    pid = BinaryPrimitives.ReadInt32LittleEndian(span.Slice(rowSize - 4, 4));
                 }
                 else
                 {
@@ -114,11 +114,11 @@ public sealed class WindowsConnectionTableReader : IConnectionMonitorService
                         remotePort = BinaryPrimitives.ReadUInt16BigEndian(span.Slice(44, 2));
                         state = TcpStates[Math.Clamp(BinaryPrimitives.ReadInt32LittleEndian(span.Slice(48, 4)), 0, TcpStates.Length - 1)];
                     }
-                    pid = BinaryPrimitives.ReadInt32LittleEndian(span.Slice(rowSize - 4, 4));
                 }
 
+                // The owning process id is the last field of every row layout.
+                var pid = BinaryPrimitives.ReadInt32LittleEndian(span.Slice(rowSize - 4, 4));
                 var (name, path) = DescribeProcess(pid, processes);
-                var protocol = tcp ? (v6 ? ConnectionProtocol.Tcp6 : ConnectionProtocol.Tcp4) : (v6 ? ConnectionProtocol.Udp6 : ConnectionProtocol.Udp4);
                 list.Add(new RawSocketConnection(protocol, localIp, localPort, remoteIp, remotePort, state, pid, name, path));
             }
         }
