@@ -173,7 +173,7 @@ public sealed class BypassRuleMatcher
         return false;
     }
 
-    private static BypassMode? MapLearnedMode(LearnedHostStrategy strategy, bool upstreamAvailable)
+    internal static BypassMode? MapLearnedMode(LearnedHostStrategy strategy, bool upstreamAvailable)
     {
         return strategy switch
         {
