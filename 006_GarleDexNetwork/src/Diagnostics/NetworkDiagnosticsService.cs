@@ -275,7 +275,7 @@ public sealed class NetworkDiagnosticsService : INetworkDiagnosticsService
     /// </summary>
     public async Task<BrowserDohCheckReport> CheckBrowserDohBypassAsync(CancellationToken cancellationToken = default)
     {
-        var findings = OperatingSystem.IsWindows() ? _browserPolicy.InspectConfiguredBrowserDohPolicies().ToList() : [];
+        var findings = _browserPolicy.InspectConfiguredBrowserDohPolicies().ToList();
         bool canaryBlocked;
         try
         {
