@@ -18,12 +18,13 @@ public static class OfflineOrganizationDatabase
         ("discord.com", "Discord"), ("github.com", "GitHub")
     ];
 
-    private static readonly (string Cidr, string Organization)[] Ranges =
+    /// <summary>Parsed once here, not on every lookup of every connection row.</summary>
+    private static readonly (CidrNetwork Network, string Organization)[] Ranges = Array.ConvertAll(
     [
         ("1.1.1.0/24", "Cloudflare"), ("1.0.0.0/24", "Cloudflare"), ("8.8.8.0/24", "Google"), ("8.8.4.0/24", "Google"),
         ("9.9.9.0/24", "Quad9"), ("3.0.0.0/9", "Amazon AWS"), ("52.0.0.0/11", "Amazon AWS"),
         ("151.101.0.0/16", "Fastly CDN"), ("23.0.0.0/12", "Akamai CDN")
-    ];
+    ], r => (CidrNetwork.TryParse(r.Item1, out var network, out _) ? network : default, r.Item2));
 
     public static bool TryResolve(string ip, string? domain, out OfflineOrgMatch match)
     {
@@ -42,9 +43,9 @@ public static class OfflineOrganizationDatabase
 
         if (System.Net.IPAddress.TryParse(ip, out var address))
         {
-            foreach (var (cidr, organization) in Ranges)
+            foreach (var (network, organization) in Ranges)
             {
-                if (CidrNetwork.TryParse(cidr, out var network, out _) && network.Contains(address))
+                if (network.Contains(address))
                 {
                     match = new OfflineOrgMatch(organization);
                     return true;
