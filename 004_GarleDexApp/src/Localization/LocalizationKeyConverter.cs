@@ -4,22 +4,16 @@ using System.Windows.Data;
 namespace GarleDex.App.Localization;
 
 /// <summary>
-/// Shows a view model's string key (TitleKey, ProtectionStatusLocKey, …) as its text. A
-/// ConverterParameter is a key prefix, so an enum value binds as e.g. <c>ConverterParameter=Trust_</c>.
+/// Shows a view model's string key (TitleKey, ProtectionStatusLocKey, …) as its text; LocKeyBinding
+/// is its one user.
 /// </summary>
-public sealed class LocalizationKeyConverter : IValueConverter, IMultiValueConverter
+public sealed class LocalizationKeyConverter : IMultiValueConverter
 {
-    public object Convert(object? value, Type targetType, object? parameter, CultureInfo culture) =>
-        value is null ? string.Empty : LocalizationManager.Instance[$"{parameter}{value}"];
-
-    public object ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture) =>
-        Binding.DoNothing;
-
     /// <summary>
     /// The first value is the key; the others only make the binding run again.
     /// </summary>
     public object Convert(object?[] values, Type targetType, object? parameter, CultureInfo culture) =>
-        Convert(values[0], targetType, parameter, culture);
+        values[0] is null ? string.Empty : LocalizationManager.Instance[$"{values[0]}"];
 
     public object[] ConvertBack(object? value, Type[] targetTypes, object? parameter, CultureInfo culture) => [];
 }
