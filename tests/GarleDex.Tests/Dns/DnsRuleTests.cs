@@ -138,6 +138,24 @@ public class DnsRuleTests
         Assert.Equal(DnsFailureCategory.DohEndpointFailure, failover.ClassifyFailure(chain[0], "HTTP 502"));
     }
 
+    [Fact]
+    public async Task Removed_custom_primary_stays_removed_and_primary_falls_back_to_the_default()
+    {
+        var settings = CreateSettings(_ => { });
+        var library = new GarleDex.DNS.Resolver.ResolverLibraryService(settings, new AppPaths(Directory.CreateTempSubdirectory("garledex-library-").FullName), NullLogger<GarleDex.DNS.Resolver.ResolverLibraryService>.Instance, []);
+        var (added, resolver, _) = await library.AddCustomResolverAsync(new DnsResolverEndpoint
+        {
+            Id = "", Name = "Local", Provider = "Local", Protocol = DnsProtocol.UdpTcp, Endpoint = "127.0.0.1", PrimaryIp = "127.0.0.1", Port = 5390
+        });
+        Assert.True(added);
+        Assert.True((await library.SetPrimaryResolverAsync(resolver!.Id)).Success);
+
+        Assert.True(await library.RemoveCustomResolverAsync(resolver.Id));
+
+        Assert.DoesNotContain(library.GetAll(), r => r.Id == resolver.Id);
+        Assert.Equal("cloudflare-doh", settings.Current.Dns.ActiveResolverId);
+    }
+
     private sealed class NullStore : ISettingsStore
     {
         public SettingsLoadResult Load() => new(new AppSettings(), SettingsLoadOutcome.NotFound);
