@@ -380,6 +380,8 @@ public sealed class ServiceStateManager : GarleDex.Core.Ipc.IServiceIpcHandler
 
             case GarleDex.Core.Ipc.IpcRequestKind.ReloadConfiguration:
                 {
+                    // The engine reports the saved resolver, so its id is taken before the reload.
+                    var engineResolverId = _dnsEngine.GetStats().ActiveResolverId;
                     // v1.4.9: Reload from disk first so CLI writes that updated settings.json
                     // out-of-process are picked up by a running service.
                     await _settings.ReloadFromDiskAsync(cancellationToken).ConfigureAwait(false);
@@ -402,12 +404,11 @@ public sealed class ServiceStateManager : GarleDex.Core.Ipc.IServiceIpcHandler
                     }
 
                     var desiredResolverId = _settings.Current.Dns.ActiveResolverId;
-                    var currentStats = _dnsEngine.GetStats();
                     // The engine only switches when the saved resolver differs, compared
                     // case-insensitively, so a reload with no change does not interrupt traffic.
                     // The result of the switch is ignored, and the reload still reports success.
                     if (!string.IsNullOrWhiteSpace(desiredResolverId) &&
-                        !string.Equals(desiredResolverId, currentStats.ActiveResolverId,
+                        !string.Equals(desiredResolverId, engineResolverId,
                             StringComparison.OrdinalIgnoreCase))
                     {
                         await _dnsEngine.SwitchResolverAsync(desiredResolverId!, cancellationToken)
@@ -568,9 +569,9 @@ public sealed class ServiceStateManager : GarleDex.Core.Ipc.IServiceIpcHandler
                             "FirewallUnavailable", "Windows Firewall manager is not registered.");
                     }
 
-                    // v1.4.4: ClearFirewallRules(1) targets only the dynamic Gaming Mode lockdown
-                    // rules so the user's persisted Blocked Apps / Blocked IPs custom rules survive
-                    // a Clear Lockdown action. The legacy ClearFirewallRules(0) full-purge behavior
+                    // v1.4.4: BoolValue true targets only the dynamic Gaming Mode lockdown rules
+                    // so the user's persisted Blocked Apps / Blocked IPs custom rules survive a
+                    // Clear Lockdown action. The legacy full purge (BoolValue false or unset)
                     // is preserved for any caller that needs the destructive shape.
                     var clearLockdownOnly = request.BoolValue ?? false;
                     GarleDex.Core.Models.FirewallSyncResult clearResult =

@@ -74,18 +74,23 @@ public sealed class ResolverLibraryService : IResolverLibraryService
     public IReadOnlyList<DnsResolverEndpoint> GetEnabled() => GetAll().Where(r => r.IsEnabled).ToList();
 
     /// <summary>
-    /// Like BuiltInResolvers.GetByIdOrDefault, an unknown id gives the first catalogue entry, so
-    /// the result is never null.
+    /// An unknown id gives null, so callers can fall back to the primary resolver.
     /// </summary>
-    public DnsResolverEndpoint GetByIdOrDefault(string? resolverId)
+    public DnsResolverEndpoint? GetByIdOrDefault(string? resolverId) => FindById(GetAll(), resolverId);
+
+    /// <summary>
+    /// Like BuiltInResolvers.GetByIdOrDefault, an unknown id gives the first catalogue entry, so
+    /// the primary and secondary are never null.
+    /// </summary>
+    public DnsResolverEndpoint GetPrimaryResolver() => GetByIdOrFirst(_settings.Current.Dns.ActiveResolverId);
+
+    public DnsResolverEndpoint GetSecondaryResolver() => GetByIdOrFirst(_settings.Current.Dns.SecondaryResolverId);
+
+    private DnsResolverEndpoint GetByIdOrFirst(string? resolverId)
     {
         var all = GetAll();
         return FindById(all, resolverId) ?? all[0];
     }
-
-    public DnsResolverEndpoint GetPrimaryResolver() => GetByIdOrDefault(_settings.Current.Dns.ActiveResolverId);
-
-    public DnsResolverEndpoint GetSecondaryResolver() => GetByIdOrDefault(_settings.Current.Dns.SecondaryResolverId);
 
     public IReadOnlyList<string> GetGroups()
     {
@@ -460,7 +465,7 @@ public sealed class ResolverLibraryService : IResolverLibraryService
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            // The change still holds in memory for this run.
+            // The change holds in memory only until the next settings change reads the file again.
             _logger.LogWarning(ex, "Could not save the resolver library {File}", LibraryFile);
         }
         finally

@@ -452,7 +452,7 @@ public sealed class HybridBypassEngineProxy : IBypassEngineService, IAsyncDispos
     }
 
     /// <summary>
-    /// The order matters: the disk write must finish before ReloadSettings, and the refresh then
+    /// The order matters: the disk write must finish before ReloadConfiguration, and the refresh then
     /// re-syncs the system proxy with any new endpoint or PAC URL.
     /// </summary>
     private async Task SyncConfigurationWithServiceAsync(CancellationToken cancellationToken)

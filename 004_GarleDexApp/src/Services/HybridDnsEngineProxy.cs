@@ -137,7 +137,7 @@ public sealed class HybridDnsEngineProxy : IDnsEngine, IAsyncDisposable
         // values.
         await _settings.FlushAsync(cancellationToken).ConfigureAwait(false);
         await _serviceClient.SendAsync(new IpcRequest(IpcRequestKind.ReloadConfiguration), cancellationToken).ConfigureAwait(false);
-        // StartEngine with false is the stop command; true here means start.
+        // SetEngineEnabled with false is the stop command; true here means start.
         var response = await _serviceClient.SendAsync(new IpcRequest(IpcRequestKind.SetEngineEnabled, true), cancellationToken).ConfigureAwait(false);
         // Refreshing after the command lets subscribers see the new engine state without waiting
         // for the next poll.
@@ -188,7 +188,7 @@ public sealed class HybridDnsEngineProxy : IDnsEngine, IAsyncDisposable
             return await _local.SwitchResolverAsync(resolverId, cancellationToken).ConfigureAwait(false);
         }
 
-        // The resolver id rides along as the ReloadSettings payload; the settings are flushed
+        // The resolver id rides along as the ReloadConfiguration payload; the settings are flushed
         // first so the service applies the switch on top of the current file.
         await _settings.FlushAsync(cancellationToken).ConfigureAwait(false);
         var response = await _serviceClient.SendAsync(

@@ -1393,7 +1393,7 @@ public sealed partial class DashboardViewModel : PageViewModel
         {
             // PrimaryIp comes from the library entry for the active resolver id and is used as the
             // ping target.
-            targetIp = _resolverLibrary.GetByIdOrDefault(_activeResolverId).PrimaryIp;
+            targetIp = _resolverLibrary.GetByIdOrDefault(_activeResolverId)?.PrimaryIp;
         }
 
         _telemetry.ConfigureTargets(PrimaryAdapter?.Id, targetIp);

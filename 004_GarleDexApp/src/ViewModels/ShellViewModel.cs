@@ -477,7 +477,7 @@ public sealed partial class ShellViewModel : ObservableObject
             case "toggle-dns":
                 if (_dnsEngine is not null)
                 {
-                    // Starting and BackingOff count as running, so the toggle stops an engine that
+                    // Starting and Degraded count as running, so the toggle stops an engine that
                     // is still trying rather than starting it a second time.
                     if (_dnsEngine.GetStats().State is DnsEngineState.Running or DnsEngineState.Starting or DnsEngineState.Degraded)
                     {

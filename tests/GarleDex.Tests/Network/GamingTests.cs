@@ -32,6 +32,17 @@ public class GamingTests
         Assert.Equal(graph.Stub.Id, graph.Get<IDnsEngine>().GetStats().ActiveResolverId);
     }
 
+    [Fact]
+    public async Task Gaming_mode_with_an_unknown_override_resolver_uses_the_primary()
+    {
+        await using var graph = await ServiceGraph.StartAsync(s => s.Gaming.ManualOverrideResolverId = "removed-resolver");
+
+        var (ok, message) = await graph.Get<IGamingEngineService>().SetGamingModeAsync(true);
+
+        Assert.True(ok, message);
+        Assert.Equal(graph.Stub.Id, graph.Get<IDnsEngine>().GetStats().ActiveResolverId);
+    }
+
     private sealed class SyncProgress(Action<GamingBenchmarkProgress> report) : IProgress<GamingBenchmarkProgress>
     {
         public void Report(GamingBenchmarkProgress value) => report(value);

@@ -36,6 +36,7 @@ internal sealed class ServiceGraph : IAsyncDisposable
         paths.EnsureCreated();
         var settings = new AppSettings();
         settings.Dns.ConfigureWindowsAdapter = false;
+        settings.Dns.AutoAdaptNetworkChanges = false;
         settings.Dns.ListenPort = FreePort();
         settings.Bypass.ProxyPort = 0;
         settings.Bypass.PacPort = 0;

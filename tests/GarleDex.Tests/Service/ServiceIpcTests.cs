@@ -31,14 +31,16 @@ public sealed class ServiceIpcTests : IAsyncLifetime
     public async Task InitializeAsync()
     {
         _paths.EnsureCreated();
-        File.WriteAllText(Path.Combine(_paths.DataDirectory, "resolvers.json"), """
+        File.WriteAllText(Path.Combine(_paths.DataDirectory, "resolvers.json"), $$"""
             {"PrimaryResolverId":"custom-stub","CustomResolvers":[
              {"Id":"custom-stub","Name":"Stub","Provider":"Local","Protocol":"UdpTcp","Endpoint":"127.0.0.1","PrimaryIp":"127.0.0.1","Port":5390},
-             {"Id":"custom-stub-2","Name":"Stub 2","Provider":"Local","Protocol":"UdpTcp","Endpoint":"127.0.0.1","PrimaryIp":"127.0.0.1","Port":5390}]}
+             {"Id":"custom-stub-2","Name":"Stub 2","Provider":"Local","Protocol":"UdpTcp","Endpoint":"127.0.0.1","PrimaryIp":"127.0.0.1","Port":5390},
+             {"Id":"custom-dead","Name":"Dead","Provider":"Local","Protocol":"UdpTcp","Endpoint":"127.0.0.1","PrimaryIp":"127.0.0.1","Port":{{FreePort()}}}]}
             """);
         var settings = new AppSettings();
         settings.General.AutoStartDnsEngine = false;
         settings.Dns.ConfigureWindowsAdapter = false;
+        settings.Dns.AutoAdaptNetworkChanges = false;
         settings.Dns.ListenPort = FreePort();
         settings.Dns.ActiveResolverId = settings.Dns.SecondaryResolverId = "custom-stub";
         settings.Routing.IsRoutingEnabled = false;
@@ -112,8 +114,13 @@ public sealed class ServiceIpcTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Reload_applies_an_edited_settings_file()
+    public async Task Reload_switches_to_the_resolver_of_an_edited_settings_file_and_ends_failover()
     {
+        Assert.True((await SendAsync(IpcRequestKind.ReloadConfiguration, text: "custom-dead")).Success);
+        await SendAsync(IpcRequestKind.SetEngineEnabled, true);
+        await AskAsync("udp.garledex.test");
+        Assert.Equal(DnsEngineState.Degraded, (await SendAsync(IpcRequestKind.GetStatus)).Status.EngineState);
+
         var json = JsonNode.Parse(File.ReadAllText(_paths.SettingsFile))!;
         json["Dns"]!["ActiveResolverId"] = "custom-stub-2";
         File.WriteAllText(_paths.SettingsFile, json.ToJsonString());
@@ -122,6 +129,7 @@ public sealed class ServiceIpcTests : IAsyncLifetime
 
         Assert.True(response.Success);
         Assert.Equal("custom-stub-2", response.Status.ActiveResolverId);
+        Assert.Equal(DnsEngineState.Running, response.Status.EngineState);
     }
 
     [Fact]
