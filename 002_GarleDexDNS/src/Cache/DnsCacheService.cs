@@ -324,22 +324,24 @@ public sealed class DnsCacheService : IDnsCacheService
             expiresAt: now.Add(ttl),
             isNegative: isNegative);
 
-        _entries.AddOrUpdate(
-            key,
-            _ =>
+        while (true)
+        {
+            if (_entries.TryAdd(key, entry))
             {
                 IncrementCounter(entry.IsNegative);
-                return entry;
-            },
-            (_, existing) =>
+                break;
+            }
+
+            if (_entries.TryGetValue(key, out var existing) && _entries.TryUpdate(key, entry, existing))
             {
                 if (existing.IsNegative != entry.IsNegative)
                 {
                     IncrementCounter(entry.IsNegative);
                     DecrementCounter(existing.IsNegative);
                 }
-                return entry;
-            });
+                break;
+            }
+        }
 
         // 同 key 已经刷新成新条目,旧的 stale 单值必须丢掉,否则会出现
         // "正向缓存有新响应,stale 仍是旧值"的不一致状态。
