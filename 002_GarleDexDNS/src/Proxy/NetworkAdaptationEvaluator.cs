@@ -1,4 +1,5 @@
 using System.Net;
+using System.Text.RegularExpressions;
 using GarleDex.Core.Models;
 
 namespace GarleDex.DNS.Proxy;
@@ -68,7 +69,7 @@ public static class NetworkAdaptationEvaluator
         // Generic TUN or PPP names count only on VirtualPrivate adapters, and never for Hyper-V,
         // VirtualBox or VMware adapters.
         if (adapter.Kind == AdapterKind.VirtualPrivate &&
-            (hay.Contains("TUN", StringComparison.OrdinalIgnoreCase) ||
+            (Regex.IsMatch(hay, "TUN(?![a-z])", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant) ||
              hay.Contains("PPP", StringComparison.OrdinalIgnoreCase)) &&
             !hay.Contains("Hyper-V", StringComparison.OrdinalIgnoreCase) &&
             !hay.Contains("VirtualBox", StringComparison.OrdinalIgnoreCase) &&
