@@ -291,10 +291,8 @@ public sealed class DnsRoutingService : IDnsRoutingService
         var removed = false;
         await _settings.UpdateAsync(s =>
         {
-            if (s.Routing.Rules is not null)
-            {
-                removed = s.Routing.Rules.RemoveAll(r => string.Equals(r.Id, ruleId, StringComparison.OrdinalIgnoreCase)) > 0;
-            }
+            s.Routing.Rules ??= BuiltInRoutingProfiles.CreateDefaultRules().ToList();
+            removed = s.Routing.Rules.RemoveAll(r => string.Equals(r.Id, ruleId, StringComparison.OrdinalIgnoreCase)) > 0;
         }, cancellationToken).ConfigureAwait(false);
 
         if (removed)
@@ -314,13 +312,11 @@ public sealed class DnsRoutingService : IDnsRoutingService
 
         await _settings.UpdateAsync(s =>
         {
-            if (s.Routing.Rules is not null)
+            s.Routing.Rules ??= BuiltInRoutingProfiles.CreateDefaultRules().ToList();
+            var index = s.Routing.Rules.FindIndex(r => string.Equals(r.Id, ruleId, StringComparison.OrdinalIgnoreCase));
+            if (index >= 0)
             {
-                var index = s.Routing.Rules.FindIndex(r => string.Equals(r.Id, ruleId, StringComparison.OrdinalIgnoreCase));
-                if (index >= 0)
-                {
-                    s.Routing.Rules[index] = s.Routing.Rules[index] with { IsEnabled = enabled };
-                }
+                s.Routing.Rules[index] = s.Routing.Rules[index] with { IsEnabled = enabled };
             }
         }, cancellationToken).ConfigureAwait(false);
 
