@@ -549,7 +549,7 @@ public sealed class WindowsFirewallService : IWindowsFirewallManager, IDisposabl
                     InvokeMethod(rulesType, rules, "Add", firewallRule);
                     added++;
                 }
-                catch (Exception ex) when (ex is not OperationCanceledException)
+                catch (Exception ex) when (ex is not OperationCanceledException && !IsAccessDenied(ex))
                 {
                     // Per-rule resilience: one bad rule must not abort the entire sync.
                     _logger.LogWarning(
