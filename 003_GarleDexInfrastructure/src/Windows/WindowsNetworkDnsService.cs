@@ -281,8 +281,11 @@ public sealed class WindowsNetworkDnsService : IWindowsDnsManager, IDisposable
                     return new WindowsDnsOperationResult(false, applyError);
                 }
 
-                await RollbackFromDocumentAsync(verified, cancellationToken).ConfigureAwait(false);
-                return new WindowsDnsOperationResult(false, applyError, RolledBack: true);
+                var rollbackError = await RollbackFromDocumentAsync(verified, cancellationToken).ConfigureAwait(false);
+                return new WindowsDnsOperationResult(
+                    false,
+                    rollbackError is null ? applyError : $"{applyError} Restoring original adapter DNS also failed: {rollbackError}",
+                    RolledBack: rollbackError is null);
             }
 
             // The resolver cache is flushed before the probe so cached answers from the old
@@ -306,11 +309,13 @@ public sealed class WindowsNetworkDnsService : IWindowsDnsManager, IDisposable
                 _logger.LogWarning(
                     "DNS connectivity verification failed after applying proxy DNS; rolling back adapter {Adapter}.",
                     adapter.Name);
-                await RollbackFromDocumentAsync(verified, cancellationToken).ConfigureAwait(false);
+                var rollbackError = await RollbackFromDocumentAsync(verified, cancellationToken).ConfigureAwait(false);
                 return new WindowsDnsOperationResult(
                     false,
-                    "DNS connectivity check failed after applying settings; original adapter DNS was automatically restored.",
-                    RolledBack: true);
+                    rollbackError is null
+                        ? "DNS connectivity check failed after applying settings; original adapter DNS was automatically restored."
+                        : $"DNS connectivity check failed after applying settings. Restoring original adapter DNS also failed: {rollbackError}",
+                    RolledBack: rollbackError is null);
             }
 
             _logger.LogInformation("Configured adapter '{Adapter}' to use local proxy DNS {Ipv4}", adapter.Name, ipv4Dns);
