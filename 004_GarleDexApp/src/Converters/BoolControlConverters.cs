@@ -149,13 +149,15 @@ namespace GarleDex.App.Converters
                             : 1;
             }
 
-            // Below MaxColumns 5 the result is only 1, 2 or 4, and ThreeColumnMin is not
-            // consulted. With the defaults, width 700 gives 2 and width 760 gives 4.
-            return width >= FourColumnMin
+            // Below MaxColumns 5 the result is 1 to 4, capped at MaxColumns. With the defaults,
+            // width 700 gives 3 and width 760 gives 4.
+            return Math.Max(1, Math.Min(MaxColumns, width >= FourColumnMin
                 ? 4
-                : width >= TwoColumnMin
-                    ? 2
-                    : 1;
+                : width >= ThreeColumnMin
+                    ? 3
+                    : width >= TwoColumnMin
+                        ? 2
+                        : 1));
         }
 
         public object ConvertBack(
