@@ -683,6 +683,7 @@ public sealed partial class DashboardViewModel : PageViewModel
     [RelayCommand(AllowConcurrentExecutions = false)]
     private async Task ToggleEngineAsync()
     {
+        string? commandError = null;
         try
         {
             // Degraded counts as running, so toggling a degraded engine stops it rather than
@@ -703,7 +704,7 @@ public sealed partial class DashboardViewModel : PageViewModel
                 var (ok, error) = await _dnsEngine.StartAsync();
                 if (!ok)
                 {
-                    EngineError = error;
+                    commandError = error;
                     _navigation.Navigate("DnsManager");
                 }
                 else
@@ -730,12 +731,17 @@ public sealed partial class DashboardViewModel : PageViewModel
         catch (Exception ex) when (ex is UnauthorizedAccessException or IOException or InvalidOperationException or OperationCanceledException)
         {
             _logger.LogWarning(ex, "ToggleEngineAsync encountered an error.");
-            EngineError = ex.Message;
+            commandError = ex.Message;
         }
 
         // Runs after success and after a caught failure alike, so the UI shows the real engine
         // state either way.
         ApplyEngineStats(_dnsEngine.GetStats());
+        if (!string.IsNullOrWhiteSpace(commandError))
+        {
+            EngineError = commandError;
+        }
+
         if (_bypassEngine is not null)
         {
             ApplyBypassStats(_bypassEngine.GetStats());
@@ -911,6 +917,7 @@ public sealed partial class DashboardViewModel : PageViewModel
         TestProxyFeedback = null;
 
         var (ok, error) = await _dnsEngine.SwitchResolverAsync("cloudflare-doh");
+        ApplyEngineStats(_dnsEngine.GetStats());
         if (ok)
         {
             TestProxyFeedback = LocalizationManager.Instance["DnsWarn_SwitchedToEncrypted"];
@@ -920,8 +927,6 @@ public sealed partial class DashboardViewModel : PageViewModel
         {
             EngineError = error;
         }
-
-        ApplyEngineStats(_dnsEngine.GetStats());
     }
 
     [RelayCommand]
@@ -1057,6 +1062,7 @@ public sealed partial class DashboardViewModel : PageViewModel
     {
         EngineError = null;
         TestProxyFeedback = null;
+        string? commandError = null;
 
         try
         {
@@ -1078,16 +1084,21 @@ public sealed partial class DashboardViewModel : PageViewModel
             }
             else if (!string.IsNullOrWhiteSpace(message))
             {
-                EngineError = message;
+                commandError = message;
             }
         }
         catch (Exception ex) when (ex is UnauthorizedAccessException or IOException or InvalidOperationException or OperationCanceledException)
         {
-            EngineError = ex.Message;
+            commandError = ex.Message;
         }
         finally
         {
             ApplyEngineStats(_dnsEngine.GetStats());
+            if (!string.IsNullOrWhiteSpace(commandError))
+            {
+                EngineError = commandError;
+            }
+
             _ = RefreshCommand.ExecuteAsync(null);
         }
     }
@@ -1097,24 +1108,22 @@ public sealed partial class DashboardViewModel : PageViewModel
     {
         // Pauses for five minutes so a captive portal login can work without the proxy.
         var (ok, message) = await _dnsEngine.PauseForCaptivePortalAsync(TimeSpan.FromMinutes(5));
+        ApplyEngineStats(_dnsEngine.GetStats());
         if (!ok)
         {
             EngineError = message;
         }
-
-        ApplyEngineStats(_dnsEngine.GetStats());
     }
 
     [RelayCommand(AllowConcurrentExecutions = false)]
     private async Task ResumeFromCaptivePortalAsync()
     {
         var (ok, message) = await _dnsEngine.ResumeFromCaptivePortalAsync();
+        ApplyEngineStats(_dnsEngine.GetStats());
         if (!ok)
         {
             EngineError = message;
         }
-
-        ApplyEngineStats(_dnsEngine.GetStats());
     }
 
     internal static string ExtractListenIp(string listenEndpoint)
