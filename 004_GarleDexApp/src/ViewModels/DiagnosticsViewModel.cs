@@ -27,6 +27,7 @@ public sealed partial class DiagnosticsViewModel : PageViewModel
     private readonly IDnsEngine _dnsEngine;
     private readonly DispatcherTimer? _elapsedTimer;
     private CancellationTokenSource? _activeTestCts;
+    private readonly AsyncLocal<CancellationTokenSource?> _sessionCts = new();
     private DateTimeOffset _testStartedAt;
 
     /// <summary>Raw UTF-8 clipboard-ready export of the latest full scan log (supports right-click Copy All).</summary>
@@ -698,6 +699,7 @@ public sealed partial class DiagnosticsViewModel : PageViewModel
         // field is then replaced at once, so later Cancel calls only ever reach the newest scan.
         _activeTestCts?.Dispose();
         _activeTestCts = new CancellationTokenSource();
+        _sessionCts.Value = _activeTestCts;
 
         IsBusy = true;
         HasScanPanel = true;
@@ -731,6 +733,8 @@ public sealed partial class DiagnosticsViewModel : PageViewModel
     /// final clipboard transcript, and releases the busy gate (runs on the UI thread via await continuation).</summary>
     private void FinishSession(bool cancelled)
     {
+        // A scan replaced by a newer one leaves the console to the newer scan.
+        if (_sessionCts.Value != _activeTestCts) return;
         _elapsedTimer?.Stop();
         ScanElapsedDisplay = string.Create(System.Globalization.CultureInfo.InvariantCulture,
             $"{Math.Max(0, (DateTimeOffset.Now - _testStartedAt).TotalSeconds):0.0}s");
