@@ -150,6 +150,7 @@ public sealed partial class DnsManagerViewModel : PageViewModel
     {
         IsBusy = true;
         InfoMessage = null;
+        string? commandError = null;
         try
         {
             if (IsEngineRunning)
@@ -161,7 +162,7 @@ public sealed partial class DnsManagerViewModel : PageViewModel
                 var (ok, error) = await _dnsEngine.StartAsync();
                 if (!ok)
                 {
-                    ErrorMessage = error;
+                    commandError = error;
                 }
                 else
                 {
@@ -172,11 +173,15 @@ public sealed partial class DnsManagerViewModel : PageViewModel
         }
         catch (Exception ex) when (ex is UnauthorizedAccessException or IOException or InvalidOperationException or OperationCanceledException)
         {
-            ErrorMessage = ex.Message;
+            commandError = ex.Message;
         }
         finally
         {
             ApplyStats(_dnsEngine.GetStats());
+            if (!string.IsNullOrWhiteSpace(commandError))
+            {
+                ErrorMessage = commandError;
+            }
             IsBusy = false;
         }
     }
@@ -186,17 +191,22 @@ public sealed partial class DnsManagerViewModel : PageViewModel
     {
         IsBusy = true;
         InfoMessage = null;
+        string? commandError = null;
         try
         {
             var (ok, error) = await _dnsEngine.RestartAsync();
             if (!ok)
             {
-                ErrorMessage = error;
+                commandError = error;
             }
         }
         finally
         {
             ApplyStats(_dnsEngine.GetStats());
+            if (!string.IsNullOrWhiteSpace(commandError))
+            {
+                ErrorMessage = commandError;
+            }
             IsBusy = false;
         }
     }
@@ -206,6 +216,7 @@ public sealed partial class DnsManagerViewModel : PageViewModel
     {
         IsBusy = true;
         InfoMessage = null;
+        string? commandError = null;
         try
         {
             var (success, _, message) = await _dnsEngine.TestLocalProxyAsync();
@@ -216,12 +227,16 @@ public sealed partial class DnsManagerViewModel : PageViewModel
             }
             else
             {
-                ErrorMessage = message;
+                commandError = message;
             }
         }
         finally
         {
             ApplyStats(_dnsEngine.GetStats());
+            if (!string.IsNullOrWhiteSpace(commandError))
+            {
+                ErrorMessage = commandError;
+            }
             IsBusy = false;
         }
     }
@@ -241,6 +256,7 @@ public sealed partial class DnsManagerViewModel : PageViewModel
         IsBusy = true;
         InfoMessage = null;
         ErrorMessage = null;
+        string? commandError = null;
         try
         {
             var (success, message) = await _dnsEngine.SwitchResolverAsync("cloudflare-doh");
@@ -258,12 +274,16 @@ public sealed partial class DnsManagerViewModel : PageViewModel
             }
             else
             {
-                ErrorMessage = message;
+                commandError = message;
             }
         }
         finally
         {
             ApplyStats(_dnsEngine.GetStats());
+            if (!string.IsNullOrWhiteSpace(commandError))
+            {
+                ErrorMessage = commandError;
+            }
             IsBusy = false;
         }
     }
@@ -406,6 +426,7 @@ public sealed partial class DnsManagerViewModel : PageViewModel
     {
         IsBusy = true;
         InfoMessage = null;
+        string? commandError = null;
         try
         {
             var result = await _dnsEngine.ProbeActiveResolverAsync();
@@ -417,12 +438,16 @@ public sealed partial class DnsManagerViewModel : PageViewModel
             }
             else
             {
-                ErrorMessage = result.Error;
+                commandError = result.Error;
             }
         }
         finally
         {
             ApplyStats(_dnsEngine.GetStats());
+            if (!string.IsNullOrWhiteSpace(commandError))
+            {
+                ErrorMessage = commandError;
+            }
             IsBusy = false;
         }
     }
@@ -439,6 +464,7 @@ public sealed partial class DnsManagerViewModel : PageViewModel
 
         IsBusy = true;
         InfoMessage = null;
+        string? commandError = null;
         try
         {
             await _settings.UpdateAsync(s =>
@@ -455,13 +481,17 @@ public sealed partial class DnsManagerViewModel : PageViewModel
                 var (ok, error) = await _dnsEngine.RestartAsync();
                 if (!ok)
                 {
-                    ErrorMessage = error;
+                    commandError = error;
                 }
             }
         }
         finally
         {
             ApplyStats(_dnsEngine.GetStats());
+            if (!string.IsNullOrWhiteSpace(commandError))
+            {
+                ErrorMessage = commandError;
+            }
             IsBusy = false;
         }
     }
@@ -492,6 +522,7 @@ public sealed partial class DnsManagerViewModel : PageViewModel
     private async Task EmergencyRestoreDnsAsync()
     {
         IsBusy = true;
+        string? commandError = null;
         try
         {
             // Tries the helper service first. A missing service, a null reply or a failed reply
@@ -517,12 +548,16 @@ public sealed partial class DnsManagerViewModel : PageViewModel
             }
             else
             {
-                ErrorMessage = restoreResult.ErrorMessage;
+                commandError = restoreResult.ErrorMessage;
             }
         }
         finally
         {
             ApplyStats(_dnsEngine.GetStats());
+            if (!string.IsNullOrWhiteSpace(commandError))
+            {
+                ErrorMessage = commandError;
+            }
             IsBusy = false;
         }
     }
@@ -532,6 +567,7 @@ public sealed partial class DnsManagerViewModel : PageViewModel
     {
         IsBusy = true;
         InfoMessage = null;
+        string? commandError = null;
         try
         {
             // The pause lasts five minutes.
@@ -543,12 +579,16 @@ public sealed partial class DnsManagerViewModel : PageViewModel
             }
             else
             {
-                ErrorMessage = message;
+                commandError = message;
             }
         }
         finally
         {
             ApplyStats(_dnsEngine.GetStats());
+            if (!string.IsNullOrWhiteSpace(commandError))
+            {
+                ErrorMessage = commandError;
+            }
             IsBusy = false;
         }
     }
@@ -558,6 +598,7 @@ public sealed partial class DnsManagerViewModel : PageViewModel
     {
         IsBusy = true;
         InfoMessage = null;
+        string? commandError = null;
         try
         {
             var (ok, message) = await _dnsEngine.ResumeFromCaptivePortalAsync();
@@ -568,12 +609,16 @@ public sealed partial class DnsManagerViewModel : PageViewModel
             }
             else
             {
-                ErrorMessage = message;
+                commandError = message;
             }
         }
         finally
         {
             ApplyStats(_dnsEngine.GetStats());
+            if (!string.IsNullOrWhiteSpace(commandError))
+            {
+                ErrorMessage = commandError;
+            }
             IsBusy = false;
         }
     }
@@ -633,6 +678,7 @@ public sealed partial class DnsManagerViewModel : PageViewModel
         IsBusy = true;
         InfoMessage = null;
         ErrorMessage = null;
+        string? commandError = null;
         try
         {
             // The settings write happens only when the option is off. The restart below is what
@@ -656,17 +702,21 @@ public sealed partial class DnsManagerViewModel : PageViewModel
             }
             else
             {
-                ErrorMessage = error;
+                commandError = error;
             }
         }
         catch (Exception ex) when (ex is UnauthorizedAccessException or IOException or InvalidOperationException or OperationCanceledException)
         {
             _loading = false;
-            ErrorMessage = ex.Message;
+            commandError = ex.Message;
         }
         finally
         {
             ApplyStats(_dnsEngine.GetStats());
+            if (!string.IsNullOrWhiteSpace(commandError))
+            {
+                ErrorMessage = commandError;
+            }
             IsBusy = false;
         }
     }
@@ -717,11 +767,11 @@ public sealed partial class DnsManagerViewModel : PageViewModel
         // A failed switch shows the engine's message. Stats are reapplied in either case, so the
         // UI follows the engine's actual state.
         var (ok, message) = await _dnsEngine.SwitchResolverAsync(resolverId);
+        ApplyStats(_dnsEngine.GetStats());
         if (!ok)
         {
             ErrorMessage = message;
         }
-        ApplyStats(_dnsEngine.GetStats());
     }
 
     private async Task RefreshDnsCryptVersionAsync()
