@@ -264,7 +264,16 @@ public sealed partial class FilteringViewModel : PageViewModel
         // Cancelling the dialog leaves everything unchanged.
         if (dialog.ShowDialog() != true) return;
 
-        var text = await System.IO.File.ReadAllTextAsync(dialog.FileName);
+        string text;
+        try
+        {
+            text = await System.IO.File.ReadAllTextAsync(dialog.FileName);
+        }
+        catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException)
+        {
+            ErrorMessage = ex.Message;
+            return;
+        }
         // The file name without extension is passed as the name for the imported list.
         var (ok, count, message) = await _filtering.ImportHostsTextAsync(text, System.IO.Path.GetFileNameWithoutExtension(dialog.FileName));
         if (ok)
