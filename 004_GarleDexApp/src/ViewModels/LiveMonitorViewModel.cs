@@ -627,9 +627,10 @@ public sealed partial class LiveMonitorViewModel : PageViewModel
         ApplyEngineStats(_dnsEngine.GetStats());
 
         // This is a full reload from local diagnostics, capped at MaxLocalQueryBuffer. The cursor
-        // is only ever raised here, never lowered, so rows the service already delivered are not
-        // fetched again.
+        // is reset with the buffer and raised only to the reloaded rows, so rows the service
+        // delivered earlier are fetched again by the next poll.
         _allQueries.Clear();
+        _lastSyncedSequenceId = 0;
         foreach (var entry in _diagnostics.GetMonitorEntries().Take(MaxLocalQueryBuffer))
         {
             _allQueries.Add(entry);
