@@ -231,7 +231,13 @@ public sealed class BypassRuleMatcher
         {
             if (Uri.TryCreate(text, UriKind.Absolute, out var uri) && !string.IsNullOrWhiteSpace(uri.Host))
             {
-                var hasPort = !uri.IsDefaultPort && uri.Port > 0;
+                var authority = text[(schemeIdx + 3)..];
+                var authorityStop = authority.IndexOfAny(new[] { '/', '?', '#' });
+                if (authorityStop >= 0)
+                    authority = authority[..authorityStop];
+                authority = authority[(authority.LastIndexOf('@') + 1)..];
+                var portWritten = authority.LastIndexOf(':') > authority.LastIndexOf(']') && !authority.EndsWith(':');
+                var hasPort = uri.Port > 0 && (!uri.IsDefaultPort || portWritten);
                 return (NormalizeHost(uri.Host), hasPort ? uri.Port : defaultPort, hasPort);
             }
             // When Uri parsing fails, the scheme is stripped and the rest is parsed by hand.
