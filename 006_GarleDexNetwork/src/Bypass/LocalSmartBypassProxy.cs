@@ -829,8 +829,8 @@ public sealed class LocalSmartBypassProxy : IAsyncDisposable
         {
             ConfigureTcpKeepAlive(upstream.Client);
             using var relayCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
-            Task client2Upstream = CopyOneDirectionAsync(clientStream, upstreamStream, upstream.Client, relayCts.Token);
-            Task upstream2Client = CopyOneDirectionAsync(upstreamStream, clientStream, client.Client, relayCts.Token);
+            Task client2Upstream = CopyOneDirectionAsync(clientStream, upstreamStream, upstream.Client, relayCts);
+            Task upstream2Client = CopyOneDirectionAsync(upstreamStream, clientStream, client.Client, relayCts);
             Task completedTask = await Task.WhenAny(client2Upstream, upstream2Client).ConfigureAwait(false);
             Task remainingTask = completedTask == client2Upstream ? upstream2Client : client2Upstream;
             if (!remainingTask.IsCompleted)
@@ -859,13 +859,16 @@ public sealed class LocalSmartBypassProxy : IAsyncDisposable
         }
     }
 
-    private static async Task CopyOneDirectionAsync(NetworkStream source, NetworkStream destination, Socket destinationSocket, CancellationToken ct)
+    /// <summary>
+    /// Both directions share the relay's idle timer and restart it on every pass, so the relay is
+    /// cut only when neither side has sent anything; a one-way download stays open.
+    /// </summary>
+    private static async Task CopyOneDirectionAsync(NetworkStream source, NetworkStream destination, Socket destinationSocket, CancellationTokenSource idleCts)
     {
         try
         {
-            while (!ct.IsCancellationRequested)
+            while (!idleCts.IsCancellationRequested)
             {
-                using var idleCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
                 idleCts.CancelAfter(SocketIdleTimeout);
                 await source.ReadAsync(Memory<byte>.Empty, idleCts.Token).ConfigureAwait(false);
 
