@@ -167,8 +167,18 @@ public sealed class GamingEngineService : IGamingEngineService, IDisposable
         if (!string.IsNullOrWhiteSpace(resolverId) && IsGamingModeEnabled)
         {
             _pinnedResolverId = resolverId.Trim();
-            await _dnsEngine.SwitchResolverAsync(_pinnedResolverId, cancellationToken)
+            var resolver = GetSelectedGamingResolver();
+            await ApplyGamingRoutingRulesAsync(GetActiveGamingProfile(), resolver, cancellationToken)
                 .ConfigureAwait(false);
+            var (success, error) = await _dnsEngine.SwitchResolverAsync(_pinnedResolverId, cancellationToken)
+                .ConfigureAwait(false);
+            if (!success)
+            {
+                _logger.LogWarning(
+                    "Gaming Mode could not switch to override resolver {Resolver}: {Error}",
+                    resolver.Name,
+                    error);
+            }
         }
 
         RaiseGamingStateChanged();
