@@ -490,7 +490,7 @@ public sealed partial class LiveMonitorViewModel : PageViewModel
         if (!await TryUpdateSettingsAsync(s =>
             {
                 s.Routing.IsRoutingEnabled = true;
-                s.Routing.Rules ??= new List<DnsRoutingRule>();
+                s.Routing.Rules ??= BuiltInRoutingProfiles.CreateDefaultRules().ToList();
                 var profileId = s.Routing.ActiveProfileId;
                 // Only rules in the active profile with the same pattern are replaced; rules in
                 // other profiles are kept. The new rule matches by suffix, so subdomains are
