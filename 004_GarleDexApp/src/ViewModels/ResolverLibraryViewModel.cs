@@ -683,7 +683,16 @@ public sealed partial class ResolverLibraryViewModel : PageViewModel
         };
         if (dialog.ShowDialog() == true)
         {
-            string json = await File.ReadAllTextAsync(dialog.FileName).ConfigureAwait(true);
+            string json;
+            try
+            {
+                json = await File.ReadAllTextAsync(dialog.FileName).ConfigureAwait(true);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                ErrorMessage = ex.Message;
+                return;
+            }
             (bool ok, int imported, string? error) =
                 await _library.ImportProfileJsonAsync(json).ConfigureAwait(true);
             if (ok)
