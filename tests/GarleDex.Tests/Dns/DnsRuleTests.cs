@@ -118,6 +118,19 @@ public class DnsRuleTests
         Assert.Equal((true, "mullvad-doh"), (fallback.IsFallback, fallback.ResolverId));
     }
 
+    [Fact]
+    public async Task A_default_rule_can_be_disabled_or_removed_before_any_rule_is_saved()
+    {
+        var routing = new DnsRoutingService(CreateSettings(s => s.Routing.ActiveProfileId = BuiltInRoutingProfiles.GamingProfileId), NullLogger<DnsRoutingService>.Instance);
+        Assert.Equal("rule-gaming-steam-1", routing.ResolveForDomain("steamcommunity.com").MatchedRuleId);
+
+        await routing.SetRuleEnabledAsync("rule-gaming-steam-1", false);
+        Assert.True(await routing.RemoveRuleAsync("rule-gaming-steam-2"));
+
+        Assert.True(routing.ResolveForDomain("steamcommunity.com").IsFallback);
+        Assert.True(routing.ResolveForDomain("store.steampowered.com").IsFallback);
+    }
+
     [Theory]
     [InlineData(FailoverPolicy.PrimaryAndSecondaryOnly, false, 2)]
     [InlineData(FailoverPolicy.EncryptedOnly, false, 0)]

@@ -42,6 +42,13 @@ public class BypassRulesTests
     }
 
     [Fact]
+    public void Host_and_port_parser_keeps_a_port_written_in_a_url_even_when_it_is_the_scheme_default()
+    {
+        Assert.Equal(("example.com", 80, true), BypassRuleMatcher.ParseHostAndPort("http://Example.com:80/path"));
+        Assert.Equal(("example.com", 443, false), BypassRuleMatcher.ParseHostAndPort("http://example.com/path"));
+    }
+
+    [Fact]
     public void Fragmenter_cuts_the_client_hello_inside_the_sni_name()
     {
         var hello = ClientHello("blocked.example");

@@ -43,6 +43,22 @@ public class GamingTests
         Assert.Equal(graph.Stub.Id, graph.Get<IDnsEngine>().GetStats().ActiveResolverId);
     }
 
+    [Fact]
+    public async Task An_override_set_while_gaming_mode_is_on_takes_the_gaming_routing_and_the_engine()
+    {
+        using var relay = new DelayedUdpRelay(StubUpstream.UdpPort, TimeSpan.Zero);
+        await using var graph = await ServiceGraph.StartAsync();
+        var other = await ServiceGraph.AddResolverAsync(graph.Get<IResolverLibraryService>(), "Relay", relay.Port);
+        var gaming = graph.Get<IGamingEngineService>();
+        Assert.True((await gaming.SetGamingModeAsync(true)).Success);
+
+        await gaming.SetManualOverrideResolverAsync(other.Id);
+
+        var routing = graph.Get<GarleDex.Core.Configuration.ISettingsService>().Current.Routing;
+        Assert.Equal(other.Id, routing.ProfileFallbackOverrides[BuiltInRoutingProfiles.GamingProfileId]);
+        Assert.Equal(other.Id, graph.Get<IDnsEngine>().GetStats().ActiveResolverId);
+    }
+
     private sealed class SyncProgress(Action<GamingBenchmarkProgress> report) : IProgress<GamingBenchmarkProgress>
     {
         public void Report(GamingBenchmarkProgress value) => report(value);
