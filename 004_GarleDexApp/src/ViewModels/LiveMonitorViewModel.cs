@@ -973,7 +973,7 @@ public sealed partial class LiveMonitorViewModel : PageViewModel
         try
         {
             // 1. Sync Stats
-            if ((object?)_dnsEngine is HybridDnsEngineProxy proxy)
+            if (_dnsEngine is HybridDnsEngineProxy proxy)
             {
                 await proxy.RefreshFromServiceAsync().ConfigureAwait(false);
             }
