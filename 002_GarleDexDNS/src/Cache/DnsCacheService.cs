@@ -125,7 +125,7 @@ public sealed class DnsCacheService : IDnsCacheService
 
         if (_entries.TryGetValue(key, out var entry))
         {
-            if (now < entry.ExpiresAt && entry.WireBytes.Length >= 12)
+            if (now < entry.ExpiresAt && entry.WireBytes.Length >= DnsPacket.HeaderSize)
             {
                 // Clone so the transaction id and TTL rewrites never touch the stored bytes shared
                 // by other hits and the stale pool.
@@ -209,7 +209,7 @@ public sealed class DnsCacheService : IDnsCacheService
         {
             // Stale answers are sent with a fixed short TTL instead of the original one, so
             // clients hold reused data only briefly.
-            if (now < stale.StaleUntil && stale.WireBytes.Length >= 12)
+            if (now < stale.StaleUntil && stale.WireBytes.Length >= DnsPacket.HeaderSize)
             {
                 var clone = (byte[])stale.WireBytes.Clone();
                 DnsPacket.WriteTransactionId(clone, packet.Header.Id);
@@ -236,7 +236,7 @@ public sealed class DnsCacheService : IDnsCacheService
             return;
         }
 
-        if (responseWire.Length < 12)
+        if (responseWire.Length < DnsPacket.HeaderSize)
         {
             return;
         }
@@ -261,7 +261,7 @@ public sealed class DnsCacheService : IDnsCacheService
         // agree with the response, or nothing is stored.
         if (queryWire.Length > 0)
         {
-            if (queryWire.Length < 12 ||
+            if (queryWire.Length < DnsPacket.HeaderSize ||
                 !DnsPacket.TryParse(queryWire, out var queryPacket) ||
                 queryPacket is null ||
                 string.IsNullOrWhiteSpace(queryPacket.PrimaryQuestionName) ||
@@ -440,7 +440,7 @@ public sealed class DnsCacheService : IDnsCacheService
             return;
         }
 
-        if (entry.WireBytes.Length < 12)
+        if (entry.WireBytes.Length < DnsPacket.HeaderSize)
         {
             return;
         }

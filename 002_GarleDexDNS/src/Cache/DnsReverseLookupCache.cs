@@ -187,7 +187,7 @@ public sealed class DnsReverseLookupCache : GarleDex.Core.Interfaces.IDnsReverse
         }
 
         var now = _timeProvider.GetUtcNow();
-        var firstExpired = new List<KeyValuePair<string, Entry>>();
+        var matches = new List<KeyValuePair<string, Entry>>();
         var dotSuffix = "." + normalized;
 
         foreach (var kv in _entries)
@@ -203,14 +203,14 @@ public sealed class DnsReverseLookupCache : GarleDex.Core.Interfaces.IDnsReverse
             if (string.Equals(entry.Domain, normalized, StringComparison.OrdinalIgnoreCase) ||
                 entry.Domain.EndsWith(dotSuffix, StringComparison.OrdinalIgnoreCase))
             {
-                firstExpired.Add(kv);
+                matches.Add(kv);
             }
         }
 
-        var list = new List<string>(firstExpired.Count);
-        foreach (var k in firstExpired)
+        var list = new List<string>(matches.Count);
+        foreach (var match in matches)
         {
-            list.Add(k.Value.Ip);
+            list.Add(match.Value.Ip);
         }
 
         return list;
@@ -306,16 +306,16 @@ public sealed class DnsReverseLookupCache : GarleDex.Core.Interfaces.IDnsReverse
     private static string NormalizeIpString(IPAddress ip)
     {
         // An IPv4-mapped IPv6 address shares its key with the plain IPv4 form.
-        var bytes = ip.IsIPv4MappedToIPv6 ? ip.MapToIPv4() : ip;
-        if (bytes.AddressFamily == AddressFamily.InterNetworkV6 && bytes.ScopeId != 0)
+        var address = ip.IsIPv4MappedToIPv6 ? ip.MapToIPv4() : ip;
+        if (address.AddressFamily == AddressFamily.InterNetworkV6 && address.ScopeId != 0)
         {
             // Drop scope for cache key simplicity.
             Span<byte> v6 = stackalloc byte[16];
-            bytes.TryWriteBytes(v6, out _);
-            bytes = new IPAddress(v6);
+            address.TryWriteBytes(v6, out _);
+            address = new IPAddress(v6);
         }
 
-        return bytes.ToString();
+        return address.ToString();
     }
 
     private sealed class Entry

@@ -17,7 +17,7 @@ public sealed class LocalDnsProxy : IAsyncDisposable
     /// Caps UDP queries in flight. When all slots stay busy for over a second, further datagrams
     /// are dropped without a reply.
     /// </summary>
-    private const int MaxConcurrentQueries = 128;
+    private const int MaxConcurrentUdpQueries = 128;
     private const int MaxConcurrentTcpQueries = 32;
     private readonly IPAddress _listenAddress;
     private readonly int _port;
@@ -25,7 +25,7 @@ public sealed class LocalDnsProxy : IAsyncDisposable
     private readonly bool _autoBindIpv6IfFree;
     private readonly Func<ReadOnlyMemory<byte>, CancellationToken, Task<byte[]>> _queryHandler;
     private readonly ILogger _logger;
-    private readonly SemaphoreSlim _concurrency = new(MaxConcurrentQueries, MaxConcurrentQueries);
+    private readonly SemaphoreSlim _udpConcurrency = new(MaxConcurrentUdpQueries, MaxConcurrentUdpQueries);
     private readonly SemaphoreSlim _tcpConcurrency = new(MaxConcurrentTcpQueries, MaxConcurrentTcpQueries);
     private readonly List<Socket> _udpSockets = new();
     private readonly List<TcpListener> _tcpListeners = new();
@@ -188,8 +188,8 @@ public sealed class LocalDnsProxy : IAsyncDisposable
                 continue;
             }
 
-            // 12 bytes is the DNS header size. Shorter datagrams are dropped.
-            if (result.ReceivedBytes < 12)
+            // Datagrams shorter than the DNS header are dropped.
+            if (result.ReceivedBytes < DnsPacket.HeaderSize)
                 continue;
 
             // Copied because the shared buffer is overwritten by the next receive.
@@ -204,7 +204,7 @@ public sealed class LocalDnsProxy : IAsyncDisposable
     {
         try
         {
-            if (!await _concurrency.WaitAsync(TimeSpan.FromSeconds(1), ct).ConfigureAwait(false))
+            if (!await _udpConcurrency.WaitAsync(TimeSpan.FromSeconds(1), ct).ConfigureAwait(false))
                 return;
         }
         catch (OperationCanceledException)
@@ -220,10 +220,10 @@ public sealed class LocalDnsProxy : IAsyncDisposable
         {
             var response = await _queryHandler(query, ct).ConfigureAwait(false);
             // An empty or short handler result is answered with SERVFAIL instead.
-            if (response.Length < 12)
+            if (response.Length < DnsPacket.HeaderSize)
                 response = DnsPacket.CreateErrorResponse(query, DnsResponseCode.ServFail);
             // Nothing is sent if even the error response is under the header size.
-            if (response.Length >= 12)
+            if (response.Length >= DnsPacket.HeaderSize)
                 await udp.SendToAsync(response, SocketFlags.None, clientEndpoint, ct).ConfigureAwait(false);
         }
         catch (Exception ex) when (ex is SocketException or ObjectDisposedException or OperationCanceledException)
@@ -232,7 +232,7 @@ public sealed class LocalDnsProxy : IAsyncDisposable
         }
         finally
         {
-            ReleaseSafe(_concurrency);
+            ReleaseSafe(_udpConcurrency);
         }
     }
 
@@ -305,7 +305,7 @@ public sealed class LocalDnsProxy : IAsyncDisposable
                 await stream.ReadExactlyAsync(lenBuf, timeoutCts.Token).ConfigureAwait(false);
                 var length = BinaryPrimitives.ReadUInt16BigEndian(lenBuf);
                 // A declared length under the header size closes the connection without a reply.
-                if (length < 12)
+                if (length < DnsPacket.HeaderSize)
                     return;
                 var query = new byte[length];
                 await stream.ReadExactlyAsync(query, timeoutCts.Token).ConfigureAwait(false);
@@ -315,10 +315,10 @@ public sealed class LocalDnsProxy : IAsyncDisposable
                 // time.
                 queryCts.CancelAfter(TimeSpan.FromSeconds(8));
                 var response = await _queryHandler(query, queryCts.Token).ConfigureAwait(false);
-                if (response.Length < 12)
+                if (response.Length < DnsPacket.HeaderSize)
                     response = DnsPacket.CreateErrorResponse(query, DnsResponseCode.ServFail);
 
-                if (response.Length >= 12)
+                if (response.Length >= DnsPacket.HeaderSize)
                 {
                     var framed = new byte[2 + response.Length];
                     // DNS over TCP frames each message with a 2-byte big-endian length.
@@ -398,7 +398,7 @@ public sealed class LocalDnsProxy : IAsyncDisposable
         _cts?.Dispose();
         _cts = null;
         // Handlers still running will hit ObjectDisposedException, which ReleaseSafe absorbs.
-        _concurrency.Dispose();
+        _udpConcurrency.Dispose();
         _tcpConcurrency.Dispose();
     }
 }

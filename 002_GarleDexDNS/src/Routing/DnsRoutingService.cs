@@ -340,11 +340,11 @@ public sealed class DnsRoutingService : IDnsRoutingService
         // Rules in each profile list are already sorted by priority, then match kind, then longer
         // pattern first. The first enabled rule that matches wins, so that order decides
         // precedence.
-        var matchingRules = snapshot.RulesByProfile.TryGetValue(profile.Id, out var profileRules)
+        var candidateRules = snapshot.RulesByProfile.TryGetValue(profile.Id, out var profileRules)
             ? profileRules
             : Array.Empty<DnsRoutingRule>();
 
-        foreach (var rule in matchingRules)
+        foreach (var rule in candidateRules)
         {
             if (!rule.IsEnabled)
             {

@@ -285,8 +285,7 @@ public sealed class DnsPacket
         if (offset + rdLength > buffer.Length)
             return false;
 
-        var rdataOffset = offset;
-        var dataSummary = FormatRData(buffer, type, rdataOffset, rdLength);
+        var dataSummary = FormatRData(buffer, type, offset, rdLength);
         offset += rdLength;
         record = new DnsResourceRecord(name, type, cls, ttl, dataSummary);
         return true;
