@@ -83,8 +83,8 @@ namespace GarleDex.Core.Interfaces
     }
 
     /// <summary>
-    /// Client-side entry point for firewall work. Shown beside the IWindowsFirewallManager methods,
-    /// which take an extra ProtectedIpContext that these methods do not.
+    /// Client-side entry point for firewall work. Unlike the IWindowsFirewallManager methods, these
+    /// take no ProtectedIpContext.
     /// </summary>
     public interface IFirewallBlocklistCoordinator
     {

@@ -20,7 +20,7 @@ public interface INetworkDiagnosticsService
 
     /// <summary>
     /// Same ordering as <see cref="GetMonitorEntries"/>; only rows with <see cref="LiveQueryMonitorEntry.SequenceId"/>
-    /// strictly greater than <paramref name="afterSequenceId"/> (for timeline pagination and proof assertions).
+    /// strictly greater than <paramref name="afterSequenceId"/> (for timeline pagination).
     /// </summary>
     IReadOnlyList<LiveQueryMonitorEntry> GetMonitorEntriesSince(long afterSequenceId, int maxCount = 1000)
     {

@@ -67,7 +67,7 @@ public sealed record WindowsDnsOperationResult(
     string? ErrorMessage = null,
     bool RolledBack = false);
 
-/// <summary>Result of applying or reverting per-process WinHTTP proxy configuration on Windows.</summary>
+/// <summary>Result of applying or reverting per-user WinINet (Internet Settings) proxy configuration on Windows.</summary>
 public sealed record WindowsProxyOperationResult(
     bool Success,
     string? ErrorMessage = null,

@@ -15,7 +15,7 @@ public static class IpcFraming
     /// 2 * 1024 * 1024 = 2,097,152 bytes. This is the hard upper bound; a smaller per-call cap can
     /// only tighten it.
     /// </summary>
-    private const int MaxMessageBytes = 2 * 1024 * 1024;
+    private const int MaxMessageBytes = IpcConstants.MaxMessageBytes;
     private const int HeaderLengthBytes = 4;
 
     public static async Task WriteMessageAsync<T>(Stream stream, T value, CancellationToken cancellationToken = default)

@@ -14,7 +14,7 @@ public static class BuiltInResolvers
     /// </summary>
     public const string DefaultResolverId = "cloudflare-doh";
     /// <summary>
-    /// The shown code only defines this id and does not check it against the list. It matches the
+    /// This id is not checked against the list. It matches the
     /// Quad9 DoH entry, so renaming that entry's Id leaves this constant pointing at nothing.
     /// </summary>
     public const string DefaultSecondaryResolverId = "quad9-doh";

@@ -23,7 +23,7 @@ public sealed record LearnedHostEntry(
 
 /// <summary>
 /// A single bypass rule: a pattern, the routing decision to apply, and bookkeeping.
-/// Built-in rules are seeded by <see cref="Services.BypassRuleCatalog"/> and cannot be removed,
+/// Built-in rules are seeded by <see cref="BuiltInBypassRules"/> and cannot be removed,
 /// only disabled. User rules may be added, edited, or deleted.
 /// </summary>
 public sealed record BypassRule
@@ -49,13 +49,13 @@ public sealed record BypassRule
     /// <summary>When false, the rule is inert and never matches.</summary>
     public bool Enabled { get; init; } = true;
 
-    /// <summary>True for entries seeded by <see cref="Services.BypassRuleCatalog"/>.</summary>
+    /// <summary>True for entries seeded by <see cref="BuiltInBypassRules"/>.</summary>
     public bool IsBuiltIn { get; init; }
 }
 
 /// <summary>
 /// Local upstream tunnel route configuration used by
-/// <see cref="Services.HttpsRelayEngine"/>. Defaults target the Cloudflare WARP
+/// the bypass engine's UpstreamTunnelConnector. Defaults target the Cloudflare WARP
 /// local SOCKS proxy on 127.0.0.1:40000.
 /// </summary>
 public sealed class UpstreamTunnelSettings
@@ -72,11 +72,11 @@ public sealed class UpstreamTunnelSettings
     /// <summary>Upstream tunnel kind. Defaults to Cloudflare WARP local SOCKS.</summary>
     public UpstreamTunnelKind Kind { get; set; } = UpstreamTunnelKind.CloudflareWarpLocal;
 
-    /// <summary>Optional custom host for <see cref="UpstreamTunnelKind.Custom"/>.</summary>
+    /// <summary>Optional custom host for <see cref="UpstreamTunnelKind.Socks5"/> and <see cref="UpstreamTunnelKind.HttpConnect"/>.</summary>
     public string Host { get; set; } = DefaultHost;
 
     /// <summary>
-    /// Optional custom port for <see cref="UpstreamTunnelKind.Custom"/>. Defaults to
+    /// Optional custom port for <see cref="UpstreamTunnelKind.Socks5"/> and <see cref="UpstreamTunnelKind.HttpConnect"/>. Defaults to
     /// <see cref="DefaultWarpPort"/> for the local WARP preset.
     /// </summary>
     public int Port { get; set; } = DefaultWarpPort;
@@ -138,7 +138,7 @@ public sealed class UpstreamTunnelSettings
 }
 
 /// <summary>
-/// Snapshot of <see cref="Services.BypassEngine"/> runtime state and per-session counters.
+/// Snapshot of <see cref="Interfaces.IBypassEngineService"/> runtime state and per-session counters.
 /// Counters reset every time the engine starts; <see cref="BypassEngineState"/> resets on stop.
 /// Never contains full URLs, query strings, cookies, headers, bodies, or tokens.
 /// </summary>
@@ -168,13 +168,13 @@ public sealed record BypassRuntimeStats
     /// <summary>Total proxied connections handled in this session.</summary>
     public long TotalConnections { get; init; }
 
-    /// <summary>Connections bypassed via <see cref="BypassMode.AppFragment"/>.</summary>
+    /// <summary>Connections bypassed via <see cref="BypassMode.DpiFragment"/>.</summary>
     public long DpiBypassedConnections { get; init; }
 
     /// <summary>Connections routed via <see cref="BypassMode.UpstreamTunnel"/>.</summary>
     public long TunneledConnections { get; init; }
 
-    /// <summary>Connections routed via <see cref="BypassMode.DirectPassThrough"/>.</summary>
+    /// <summary>Connections routed via <see cref="BypassMode.Direct"/>.</summary>
     public long DirectConnections { get; init; }
 
     /// <summary>Connections that failed (timeout, refused, no upstream, etc.) before being completed.</summary>

@@ -112,7 +112,7 @@ public static partial class IpRangeComplement
             var prefix = range.PrefixLength;
             // A shift of 32 is avoided for /0, which would not give an empty mask; /0 maps to mask
             // 0, giving the whole space.
-            var mask = prefix == 0 ? 0UL : (0xFFFFFFFFUL << (32 - prefix) & 0xFFFFFFFFUL);
+            var mask = prefix == 0 ? 0UL : (MaxIpv4 << (32 - prefix) & MaxIpv4);
             var end = start | (~mask & MaxIpv4);
             ranges.Add((start, end));
         }

@@ -244,28 +244,28 @@ public sealed class FirewallBlocklistCoordinator : IFirewallBlocklistCoordinator
         }
 
         // 1. Addresses configured on the primary and secondary resolvers.
-        var well_known = _resolverLibrary.GetPrimaryResolver();
-        var alt = _resolverLibrary.GetSecondaryResolver();
-        foreach (var profile in new[] { well_known, alt })
+        var primaryResolver = _resolverLibrary.GetPrimaryResolver();
+        var secondaryResolver = _resolverLibrary.GetSecondaryResolver();
+        foreach (var resolver in new[] { primaryResolver, secondaryResolver })
         {
-            Add(profile.PrimaryIp);
-            Add(profile.SecondaryIp);
-            Add(profile.PrimaryIpv6);
+            Add(resolver.PrimaryIp);
+            Add(resolver.SecondaryIp);
+            Add(resolver.PrimaryIpv6);
         }
 
         // 2. Addresses recorded in the reverse-DNS cache for each resolver's endpoint host.
-        foreach (var profile in new[] { well_known, alt })
+        foreach (var resolver in new[] { primaryResolver, secondaryResolver })
         {
-            if (System.Uri.TryCreate(profile.Endpoint, UriKind.Absolute, out var endpointUri))
+            if (System.Uri.TryCreate(resolver.Endpoint, UriKind.Absolute, out var endpointUri))
             {
                 // Take(2) caps each resolver at two cached addresses so the allowed list stays
                 // small.
                 foreach (var ip in _reverseCache.GetIpsForDomain(endpointUri.Host).Take(2))
                     Add(ip);
             }
-            else if (!string.IsNullOrWhiteSpace(profile.Endpoint))
+            else if (!string.IsNullOrWhiteSpace(resolver.Endpoint))
             {
-                foreach (var ip in _reverseCache.GetIpsForDomain(profile.Endpoint).Take(2))
+                foreach (var ip in _reverseCache.GetIpsForDomain(resolver.Endpoint).Take(2))
                     Add(ip);
             }
         }

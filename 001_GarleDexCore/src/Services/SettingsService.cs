@@ -260,8 +260,8 @@ public sealed class SettingsService : ISettingsService, IDisposable
         var copy = source.Clone();
         mutate(copy);
         copy.Normalize();
-        // Every in-memory change is stamped with schema 19, whatever version was loaded.
-        copy.SchemaVersion = 19;
+        // Every in-memory change is stamped with the current schema, whatever version was loaded.
+        copy.SchemaVersion = AppSettings.CurrentSchemaVersion;
         return copy;
     }
 
