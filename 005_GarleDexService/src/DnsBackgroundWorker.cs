@@ -89,7 +89,7 @@ namespace GarleDex.Service
             try
             {
                 using var key = Registry.LocalMachine.OpenSubKey(
-                    @"SYSTEM\CurrentControlSet\Services\GarleDexService", writable: true);
+                    $@"SYSTEM\CurrentControlSet\Services\{Program.WindowsServiceName}", writable: true);
                 // Only a DWORD value that is non-zero is rewritten; a missing key, missing value
                 // or other value type is left alone.
                 if (key?.GetValue("DelayedAutostart") is int delayed && delayed != 0)

@@ -124,7 +124,7 @@ public sealed class ServiceStateManager : GarleDex.Core.Ipc.IServiceIpcHandler
 
         if (settings.General.AutoStartDnsEngine)
         {
-            // v1.8.7: pick an alternate loopback address when 127.0.0.1:53 is occupied
+            // Pick an alternate loopback address when 127.0.0.1:53 is occupied
             // by ICS / system resolver, so auto-start does not loop on LoopbackPortInUse.
             var dnsSettings = settings.Dns;
             if (string.Equals(dnsSettings.ListenAddress, "127.0.0.1",
@@ -190,7 +190,7 @@ public sealed class ServiceStateManager : GarleDex.Core.Ipc.IServiceIpcHandler
     }
 
     /// <summary>
-    /// v1.5.8: When DNS leak guard is enabled, restore WFP Security Shield rules on service boot
+    /// When DNS leak guard is enabled, restore WFP Security Shield rules on service boot
     /// without requiring the UI/client thread to send an explicit firewall-sync IPC call.
     /// </summary>
     private async System.Threading.Tasks.Task ReapplySecurityShieldOnStartupAsync(
@@ -382,7 +382,7 @@ public sealed class ServiceStateManager : GarleDex.Core.Ipc.IServiceIpcHandler
                 {
                     // The engine reports the saved resolver, so its id is taken before the reload.
                     var engineResolverId = _dnsEngine.GetStats().ActiveResolverId;
-                    // v1.4.9: Reload from disk first so CLI writes that updated settings.json
+                    // Reload from disk first so CLI writes that updated settings.json
                     // out-of-process are picked up by a running service.
                     await _settings.ReloadFromDiskAsync(cancellationToken).ConfigureAwait(false);
                     GarleDex.Infrastructure.Logging.LoggingSetup.SetLevel(_settings.Current.Performance.LogLevel);
@@ -508,7 +508,7 @@ public sealed class ServiceStateManager : GarleDex.Core.Ipc.IServiceIpcHandler
                             GarleDex.Core.Configuration.SettingsJson.Options);
                     }
 
-                    // v1.4.3: Lenient parse fallback — when the UI sends an empty payload,
+                    // Lenient parse fallback — when the UI sends an empty payload,
                     // sync an empty rule set.
                     payload ??= new GarleDex.Core.Models.FirewallSyncRequestPayload(
                             System.Array.Empty<GarleDex.Core.Models.BlockedIpRule>(),
@@ -569,7 +569,7 @@ public sealed class ServiceStateManager : GarleDex.Core.Ipc.IServiceIpcHandler
                             "FirewallUnavailable", "Windows Firewall manager is not registered.");
                     }
 
-                    // v1.4.4: BoolValue true targets only the dynamic Gaming Mode lockdown rules
+                    // BoolValue true targets only the dynamic Gaming Mode lockdown rules
                     // so the user's persisted Blocked Apps / Blocked IPs custom rules survive a
                     // Clear Lockdown action. The legacy full purge (BoolValue false or unset)
                     // is preserved for any caller that needs the destructive shape.
@@ -595,9 +595,9 @@ public sealed class ServiceStateManager : GarleDex.Core.Ipc.IServiceIpcHandler
                             "FirewallUnavailable", "Windows Firewall manager is not registered.");
                     }
 
-                    var statusJsonSnap = await _firewallManager.GetStatusAsync(cancellationToken).ConfigureAwait(false);
+                    var firewallStatus = await _firewallManager.GetStatusAsync(cancellationToken).ConfigureAwait(false);
                     var statusPayload = JsonSerializer.Serialize(
-                        statusJsonSnap,
+                        firewallStatus,
                         GarleDex.Core.Configuration.SettingsJson.Options);
 
                     return new GarleDex.Core.Ipc.IpcResponse(true, GetSnapshot(),
@@ -799,7 +799,7 @@ public sealed class ServiceStateManager : GarleDex.Core.Ipc.IServiceIpcHandler
                     // When filtering is not registered, the counts report zero and the log list is
                     // empty.
                     var blocked = _filtering?.BlockedQueryCount ?? 0;
-                    var entriesCount = _filtering?.TotalBlockedDomains ?? 0;
+                    var blockedDomainCount = _filtering?.TotalBlockedDomains ?? 0;
                     // At most 100 recent filter log entries are returned.
                     var logs = _filtering?.GetRecentLogs().Take(100).ToList()
                         ?? new System.Collections.Generic.List<GarleDex.Core.Models.FilterLogEntry>();
@@ -807,7 +807,7 @@ public sealed class ServiceStateManager : GarleDex.Core.Ipc.IServiceIpcHandler
                     var combined = new GarleDex.Core.Ipc.ServiceFilterAndCacheSnapshot(
                         cacheStats,
                         blocked,
-                        entriesCount,
+                        blockedDomainCount,
                         logs,
                         null);
 

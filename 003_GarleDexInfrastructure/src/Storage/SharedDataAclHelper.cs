@@ -276,8 +276,7 @@ public static class SharedDataAclHelper
                 return true;
             }
 
-            var principal = new WindowsPrincipal(identity);
-            return principal.IsInRole(WindowsBuiltInRole.Administrator);
+            return new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator);
         }
         catch
         {

@@ -10,7 +10,7 @@ namespace GarleDex.Infrastructure.Windows;
 public sealed class LeasedWindowsDnsManager(IBootRecoveryRegistrar recovery): IWindowsDnsManager,IDisposable{
  const string NotSupported="Adapter DNS configuration is only supported on Windows.";
  static readonly string Helper = Path.Combine(AppContext.BaseDirectory,"GarleDex.AdapterHelper.exe");
- readonly IBootRecoveryRegistrar cr = recovery;
+ readonly IBootRecoveryRegistrar _bootRecovery = recovery;
  readonly SemaphoreSlim _gate = new(1);
  readonly WindowsDns _journal = new();
  Process? _worker;
@@ -87,7 +87,7 @@ public sealed class LeasedWindowsDnsManager(IBootRecoveryRegistrar recovery): IW
    // A backup left from an earlier session is restored first, so the original servers are never
    // overwritten by proxy settings.
    if(HasActiveBackup())await CommandAsync("RESTORE").ConfigureAwait(false);
-   cr.Arm("dns");
+   _bootRecovery.Arm("dns");
    _ownsJournal=true;
    // The journal is owned and recovery armed before APPLY is sent, so a crash mid-apply still
    // leaves a path back to the original servers.
@@ -97,7 +97,7 @@ public sealed class LeasedWindowsDnsManager(IBootRecoveryRegistrar recovery): IW
    ClosePipe();
    // Recovery stays armed when a backup exists, because the adapters may already point at the
    // proxy.
-   if(!HasActiveBackup())cr.Disarm("dns");
+   if(!HasActiveBackup())_bootRecovery.Disarm("dns");
    return new(false,ex.Message,false);
   }finally{_gate.Release();}
  }
@@ -113,7 +113,7 @@ public sealed class LeasedWindowsDnsManager(IBootRecoveryRegistrar recovery): IW
   }
   await ReleaseAsync().ConfigureAwait(false);
   _ownsJournal=false;
-  cr.Disarm("dns");
+  _bootRecovery.Disarm("dns");
   return new(true,null,false);
  }catch(Exception ex) when(Recoverable(ex)){if(_worker is {HasExited:true})ClosePipe();return new(false,ex.Message,false);}finally{_gate.Release();}}
  public async Task RecoverAfterCrashIfNeededAsync(bool proxyIsRunning,CancellationToken cancellationToken=default){

@@ -274,7 +274,7 @@ public sealed class WindowsNetworkDnsService : IWindowsDnsManager, IDisposable
                 // disarmed instead of running a rollback. When an older active backup exists, a
                 // full rollback runs so the earlier state is still restored.
                 if (!hadExistingActiveBackup &&
-                    string.Equals(applyError, "Administrator permission prompt (UAC) was cancelled.", StringComparison.Ordinal))
+                    string.Equals(applyError, NetshAdapterDnsConfigurator.UacCancelledMessage, StringComparison.Ordinal))
                 {
                     await WriteBackupAsync(verified with { IsActive = false }, cancellationToken).ConfigureAwait(false);
                     _bootRecovery?.Disarm("dns");
@@ -440,8 +440,7 @@ public sealed class WindowsNetworkDnsService : IWindowsDnsManager, IDisposable
         {
             // The backup is kept but marked inactive after a successful restore, so
             // HasActiveBackup becomes false.
-            var inactiveDoc = doc with { IsActive = false };
-            await WriteBackupAsync(inactiveDoc, ct).ConfigureAwait(false);
+            await WriteBackupAsync(doc with { IsActive = false }, ct).ConfigureAwait(false);
             _bootRecovery?.Disarm("dns");
             return null;
         }
