@@ -19,7 +19,7 @@ public sealed class BypassRuleMatcher
 
     public BypassMode Evaluate(string host, BypassSettings settings)
     {
-        return EvaluateDecision(host, settings).Item1;
+        return EvaluateDecision(host, settings).Mode;
     }
 
     public (BypassMode Mode, LearnedHostStrategy? Strategy) EvaluateDecision(string host, BypassSettings settings)
@@ -34,7 +34,7 @@ public sealed class BypassRuleMatcher
 
         // Upstream counts as available only when it is enabled and its kind is not the enum's
         // default value.
-        var hasWorkingSocks = settings.Upstream.Enabled && settings.Upstream.Kind != default(UpstreamTunnelKind);
+        var upstreamAvailable = settings.Upstream.Enabled && settings.Upstream.Kind != default(UpstreamTunnelKind);
         var learnedActive = TryGetActiveLearnedEntry(normalizedHost, out var learnedEntry);
 
         if (settings.Rules is not null)
@@ -51,7 +51,7 @@ public sealed class BypassRuleMatcher
                 if (rule.Mode is BypassMode.AutoHybrid && learnedActive && learnedEntry is not null
                     && settings.EnableSmartSelfHealing)
                 {
-                    var adaptive = MapLearnedMode(learnedEntry.Strategy, hasWorkingSocks);
+                    var adaptive = MapLearnedMode(learnedEntry.Strategy, upstreamAvailable);
                     if (adaptive is not null)
                         return (adaptive.Value, learnedEntry.Strategy);
                 }
@@ -63,7 +63,7 @@ public sealed class BypassRuleMatcher
         // Hints also apply to hosts that no rule matched, but only when self-healing is enabled.
         if (learnedActive && learnedEntry is not null && settings.EnableSmartSelfHealing)
         {
-            var adaptive = MapLearnedMode(learnedEntry.Strategy, hasWorkingSocks);
+            var adaptive = MapLearnedMode(learnedEntry.Strategy, upstreamAvailable);
             if (adaptive is not null)
                 return (adaptive.Value, learnedEntry.Strategy);
         }

@@ -316,7 +316,7 @@ public sealed class LocalSmartBypassProxy : IAsyncDisposable
                 string hostVal = hostHdrLine is null ? string.Empty : hostHdrLine[5..].Trim();
                 if (!TryParseHostPort(hostVal, 80, out plainHost, out plainPort))
                 {
-                    await stream.WriteAsync("HTTP/1.1 400 Bad Request\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"u8.ToArray(), ct).ConfigureAwait(false);
+                    await stream.WriteAsync(Http400BadRequestBytes, ct).ConfigureAwait(false);
                     return;
                 }
 
@@ -325,7 +325,7 @@ public sealed class LocalSmartBypassProxy : IAsyncDisposable
 
             if (IsSelfLoop(plainHost, plainPort))
             {
-                await stream.WriteAsync("HTTP/1.1 403 Forbidden\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"u8.ToArray(), ct).ConfigureAwait(false);
+                await stream.WriteAsync(Http403ForbiddenBytes, ct).ConfigureAwait(false);
                 _recordEvent(BypassActionKind.Failed, plainHost, plainPort, "HTTP", "LoopPrevented", 0, "Blocked proxy self-loop.");
                 return;
             }
@@ -651,9 +651,9 @@ public sealed class LocalSmartBypassProxy : IAsyncDisposable
             int firstRead;
             try
             {
-                using var idleCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
-                idleCts.CancelAfter(Math.Clamp(firstByteTimeoutMs, 800, 5000));
-                firstRead = await directStream.ReadAsync(responseBuffer.AsMemory(0, 4096), idleCts.Token).ConfigureAwait(false);
+                using var firstByteCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+                firstByteCts.CancelAfter(Math.Clamp(firstByteTimeoutMs, 800, 5000));
+                firstRead = await directStream.ReadAsync(responseBuffer.AsMemory(0, 4096), firstByteCts.Token).ConfigureAwait(false);
                 handshakeWatch.Stop();
                 double handshakeWaitMs = handshakeWatch.Elapsed.TotalMilliseconds;
 
@@ -794,7 +794,7 @@ public sealed class LocalSmartBypassProxy : IAsyncDisposable
                 await Task.Delay(fragmentDelayMs, ct).ConfigureAwait(false);
             }
 
-            await upstreamStream.WriteAsync(initial.FirstPayload.AsMemory((int)httpSplit), ct).ConfigureAwait(false);
+            await upstreamStream.WriteAsync(initial.FirstPayload.AsMemory(httpSplit), ct).ConfigureAwait(false);
             await upstreamStream.FlushAsync(ct).ConfigureAwait(false);
         }
         else

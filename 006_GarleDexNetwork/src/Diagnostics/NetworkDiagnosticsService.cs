@@ -85,9 +85,9 @@ public sealed class NetworkDiagnosticsService : INetworkDiagnosticsService
             if (_entries.Count > MaxMonitorEntries)
                 _entries.RemoveLast();
             _totalObserved++;
-            if (Is(stored, "Block")) _totalBlocked++;
-            if (Is(stored, "Cache")) _totalCached++;
-            if (Is(stored, "Fail")) _totalFailed++;
+            if (HasOutcomePrefix(stored, "Block")) _totalBlocked++;
+            if (HasOutcomePrefix(stored, "Cache")) _totalCached++;
+            if (HasOutcomePrefix(stored, "Fail")) _totalFailed++;
         }
 
         QueryObserved?.Invoke(this, stored);
@@ -125,11 +125,11 @@ public sealed class NetworkDiagnosticsService : INetworkDiagnosticsService
                 {
                     Domain = g.Key,
                     TotalCount = g.Count(),
-                    BlockedCount = g.Count(e => Is(e, "Block")),
-                    CachedCount = g.Count(e => Is(e, "Cache")),
-                    FailedCount = g.Count(e => Is(e, "Fail")),
-                    RoutedCount = g.Count(e => Is(e, "Rout")),
-                    RewrittenCount = g.Count(e => Is(e, "Rewrit")),
+                    BlockedCount = g.Count(e => HasOutcomePrefix(e, "Block")),
+                    CachedCount = g.Count(e => HasOutcomePrefix(e, "Cache")),
+                    FailedCount = g.Count(e => HasOutcomePrefix(e, "Fail")),
+                    RoutedCount = g.Count(e => HasOutcomePrefix(e, "Rout")),
+                    RewrittenCount = g.Count(e => HasOutcomePrefix(e, "Rewrit")),
                     AverageLatencyMs = latencies.Count > 0 ? Math.Round(latencies.Average(), 1) : 0,
                     QueriesPerMinute = perMinute,
                     IsHighFrequency = perMinute >= 30,
@@ -160,7 +160,7 @@ public sealed class NetworkDiagnosticsService : INetworkDiagnosticsService
     {
         var since = DateTimeOffset.UtcNow.AddMinutes(-1);
         lock (_monitorLock)
-            return _entries.TakeWhile(e => e.Timestamp >= since).Count(e => Is(e, "Block"));
+            return _entries.TakeWhile(e => e.Timestamp >= since).Count(e => HasOutcomePrefix(e, "Block"));
     }
 
     public async Task<DnsLookupReport> LookupAsync(string domain, string recordType, string? resolverId = null, CancellationToken cancellationToken = default)
@@ -376,6 +376,6 @@ public sealed class NetworkDiagnosticsService : INetworkDiagnosticsService
             rcode == DnsResponseCode.NoError ? null : $"Resolver answered {rcode}.");
     }
 
-    private static bool Is(LiveQueryMonitorEntry entry, string outcomePrefix) =>
+    private static bool HasOutcomePrefix(LiveQueryMonitorEntry entry, string outcomePrefix) =>
         entry.Outcome.StartsWith(outcomePrefix, StringComparison.OrdinalIgnoreCase);
 }

@@ -271,18 +271,18 @@ public sealed class IpEnrichmentService : IIpEnrichmentService, IDisposable
 
                 if (doc.RootElement.TryGetProperty("connection", out JsonElement connEl) && connEl.ValueKind == JsonValueKind.Object)
                 {
-                    string? o2 = connEl.TryGetProperty("org", out JsonElement oEl) && oEl.ValueKind == JsonValueKind.String ? oEl.GetString() : null;
-                    if (string.IsNullOrWhiteSpace(o2) && connEl.TryGetProperty("isp", out JsonElement iEl) && iEl.ValueKind == JsonValueKind.String)
-                        o2 = iEl.GetString();
+                    string? connectionOrg = connEl.TryGetProperty("org", out JsonElement oEl) && oEl.ValueKind == JsonValueKind.String ? oEl.GetString() : null;
+                    if (string.IsNullOrWhiteSpace(connectionOrg) && connEl.TryGetProperty("isp", out JsonElement iEl) && iEl.ValueKind == JsonValueKind.String)
+                        connectionOrg = iEl.GetString();
 
-                    if (!string.IsNullOrWhiteSpace(o2))
+                    if (!string.IsNullOrWhiteSpace(connectionOrg))
                     {
                         // The ASN is prefixed only when it is a positive integer, giving for
                         // example "AS64500 Example Net".
                         if (connEl.TryGetProperty("asn", out JsonElement aEl) && aEl.TryGetInt64(out long asn) && asn > 0)
-                            org = $"AS{asn} {o2}";
+                            org = $"AS{asn} {connectionOrg}";
                         else
-                            org = o2;
+                            org = connectionOrg;
                     }
                 }
             }

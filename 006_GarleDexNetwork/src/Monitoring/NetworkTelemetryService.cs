@@ -293,7 +293,7 @@ public sealed partial class NetworkTelemetryService : INetworkTelemetryService, 
                     .ConfigureAwait(false);
                 // Only an answered probe moves the reference time, so the 6-second expiry counts
                 // from the last success.
-                if (sample.PingSucceeded is { } latest)
+                if (sample.ProbeLatencyMs is { } latest)
                 {
                     lastPingMs = latest;
                     lastPingAt = sample.Sample.Timestamp;
@@ -314,7 +314,7 @@ public sealed partial class NetworkTelemetryService : INetworkTelemetryService, 
         }
     }
 
-    private async Task<(NetworkTelemetrySample Sample, double? PingSucceeded)> CaptureSampleAsync(
+    private async Task<(NetworkTelemetrySample Sample, double? ProbeLatencyMs)> CaptureSampleAsync(
         Ping ping,
         long tickIndex,
         double? lastPingMs,
@@ -332,8 +332,7 @@ public sealed partial class NetworkTelemetryService : INetworkTelemetryService, 
         var timestamp = Stopwatch.GetTimestamp();
         // The timestamp is taken just before reading counters so that elapsed time matches the
         // byte delta.
-        var counters = ReadAdapterBytes(adapterId);
-        var (rxBytes, txBytes, adapterResolved) = counters;
+        var (rxBytes, txBytes, adapterResolved) = ReadAdapterBytes(adapterId);
 
         double downRate = 0;
         double upRate = 0;
@@ -364,7 +363,7 @@ public sealed partial class NetworkTelemetryService : INetworkTelemetryService, 
             }
         }
 
-        double? probeSuccess = null;
+        double? probeLatencyMs = null;
         var pingMs = lastPingMs;
         var now = DateTimeOffset.UtcNow;
 
@@ -372,10 +371,10 @@ public sealed partial class NetworkTelemetryService : INetworkTelemetryService, 
         if (tickIndex % 2 == 0)
         {
             var target = ResolvePingTarget(preferredHost);
-            probeSuccess = await ProbePingAsync(ping, target, ct).ConfigureAwait(false);
+            probeLatencyMs = await ProbePingAsync(ping, target, ct).ConfigureAwait(false);
             // On a failed probe, the last good latency is still shown if it is at most 6 s old;
             // otherwise the reading becomes null.
-            pingMs = probeSuccess ?? (now - lastPingAt <= TimeSpan.FromSeconds(6) ? lastPingMs : null);
+            pingMs = probeLatencyMs ?? (now - lastPingAt <= TimeSpan.FromSeconds(6) ? lastPingMs : null);
         }
         else if (now - lastPingAt > TimeSpan.FromSeconds(6))
         {
@@ -397,16 +396,16 @@ public sealed partial class NetworkTelemetryService : INetworkTelemetryService, 
 
                 // A null probe result is recorded as a timeout; only answered probes feed the
                 // latency window.
-                _pingOutcomes.Add(probeSuccess.HasValue);
+                _pingOutcomes.Add(probeLatencyMs.HasValue);
 
-                if (probeSuccess is { } success)
+                if (probeLatencyMs is { } latencyMs)
                 {
                     if (_recentPings.Count >= MaxStabilityWindow)
                     {
                         _recentPings.RemoveAt(0);
                     }
 
-                    _recentPings.Add(success);
+                    _recentPings.Add(latencyMs);
                 }
             }
 
@@ -422,7 +421,7 @@ public sealed partial class NetworkTelemetryService : INetworkTelemetryService, 
                 stability.PacketLossPercent,
                 stability.StabilityScore,
                 stability.SampleCount,
-                stability.TimeoutCount), probeSuccess);
+                stability.TimeoutCount), probeLatencyMs);
         }
     }
 
