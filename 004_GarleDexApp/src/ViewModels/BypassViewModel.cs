@@ -1025,11 +1025,11 @@ public sealed partial class BypassViewModel : PageViewModel
             {
                 // InvokeAsync is awaited so that _isServicePollInFlight stays set until the
                 // snapshot has been applied.
-                await dispatcher.InvokeAsync(() => ApplySingleFileSnapshot(serviceLearned));
+                await dispatcher.InvokeAsync(() => ApplyServiceSnapshot(serviceLearned));
                 return;
             }
 
-            ApplySingleFileSnapshot(serviceLearned);
+            ApplyServiceSnapshot(serviceLearned);
         }
         catch (Exception ex) when (ex is OperationCanceledException or ObjectDisposedException or InvalidOperationException)
         {
@@ -1047,7 +1047,7 @@ public sealed partial class BypassViewModel : PageViewModel
     /// The recent events are rebuilt from the engine each poll rather than appended. The engine
     /// list is read newest-last, so it is reversed and capped at MaxUiEvents.
     /// </summary>
-    private void ApplySingleFileSnapshot(List<LearnedHostEntry>? serviceLearned)
+    private void ApplyServiceSnapshot(List<LearnedHostEntry>? serviceLearned)
     {
         ApplyStats(_bypassEngine.GetStats());
         RecentEvents.Clear();

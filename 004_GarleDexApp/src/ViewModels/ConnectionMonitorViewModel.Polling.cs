@@ -147,10 +147,10 @@ public sealed partial class ConnectionMonitorViewModel
         foreach (var (key, agg) in snapshotAggregates)
         {
             var raw = agg.Raw;
-            var isSocket = raw.RemoteIp == WildcardIp;
+            var isWildcardPeer = raw.RemoteIp == WildcardIp;
             // Sockets with no remote endpoint ("*", e.g. UDP listeners) are excluded from LAN
             // tagging, alerts and enrichment; every other row is treated as a remote endpoint.
-            var isLanNumeric = !isSocket && CidrNetwork.IsLanOrLocalString(raw.RemoteIp);
+            var isLanNumeric = !isWildcardPeer && CidrNetwork.IsLanOrLocalString(raw.RemoteIp);
 
             var status = EvaluateRowStatus(raw.RemoteIp, activeInSnapshot: true);
             var domain = ResolveDisplayDomain(raw.RemoteIp);
@@ -208,7 +208,7 @@ public sealed partial class ConnectionMonitorViewModel
                 }
             }
 
-            if (!isSocket && !isLanNumeric)
+            if (!isWildcardPeer && !isLanNumeric)
             {
                 // Only after the first snapshot, and only once per process name, since the name is
                 // recorded either way.
@@ -312,7 +312,7 @@ public sealed partial class ConnectionMonitorViewModel
                 }
             }
 
-            if (EnableOnlineLookup && !isSocket && !isLanNumeric && !_enrichment.TryGetCached(raw.RemoteIp, out _))
+            if (EnableOnlineLookup && !isWildcardPeer && !isLanNumeric && !_enrichment.TryGetCached(raw.RemoteIp, out _))
             {
                 _enrichment.EnqueueLookup(raw.RemoteIp);
             }

@@ -1524,7 +1524,7 @@ public sealed partial class DashboardViewModel : PageViewModel
                 var response = await _serviceClient.SendAsync(
                     new IpcRequest(
                         IpcRequestKind.GetLiveQueriesSnapshot,
-                        StringValue: "after=0&limit=60",
+                        StringValue: $"after=0&limit={MaxDashboardQueries}",
                         ProtocolVersion: 1),
                     token).ConfigureAwait(false);
 

@@ -860,7 +860,7 @@ public sealed partial class DiagnosticsViewModel : PageViewModel
         // dispatcher asynchronously, and calls already on the UI thread apply immediately.
         if (Application.Current?.Dispatcher is { } dispatcher && !dispatcher.CheckAccess())
         {
-            dispatcher.BeginInvoke((Action)(() => ApplyEngineStats(stats)));
+            dispatcher.BeginInvoke(() => ApplyEngineStats(stats));
             return;
         }
         ApplyEngineStats(stats);

@@ -257,10 +257,9 @@ public sealed partial class LiveMonitorViewModel : PageViewModel
 
             if (ActiveTabIndex == 1)
             {
-                var analyticsClient = _serviceClient;
                 // When the service is connected, analytics arrive with each poll. Otherwise a
                 // local snapshot is taken so the tab is not stale when it opens.
-                if (analyticsClient is null || analyticsClient.ConnectionState != ServiceConnectionState.Connected)
+                if (_serviceClient is null || _serviceClient.ConnectionState != ServiceConnectionState.Connected)
                 {
                     ApplyAnalyticsSnapshot(_diagnostics.GetQueryAnalyticsSnapshot(50));
                 }
@@ -644,8 +643,7 @@ public sealed partial class LiveMonitorViewModel : PageViewModel
         ApplyAnalyticsSnapshot(_diagnostics.GetQueryAnalyticsSnapshot(50));
 
         FailoverEvents.Clear();
-        var failovers = _failover.GetFailoverHistory();
-        foreach (var ev in failovers)
+        foreach (var ev in _failover.GetFailoverHistory())
         {
             FailoverEvents.Add(ev);
         }
@@ -1003,9 +1001,9 @@ public sealed partial class LiveMonitorViewModel : PageViewModel
                 var analyticsResponse = await _serviceClient.SendAsync(
                     new IpcRequest(IpcRequestKind.GetQueryAnalyticsSnapshot, default, "50")).ConfigureAwait(false);
 
-                if (analyticsResponse?.Success == true && analyticsResponse.Message is { } analJson)
+                if (analyticsResponse?.Success == true && analyticsResponse.Message is { } analyticsJson)
                 {
-                    analytics = JsonSerializer.Deserialize<QueryAnalyticsSnapshot>(analJson, SettingsJson.Options);
+                    analytics = JsonSerializer.Deserialize<QueryAnalyticsSnapshot>(analyticsJson, SettingsJson.Options);
                 }
             }
 

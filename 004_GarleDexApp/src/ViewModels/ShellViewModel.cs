@@ -493,8 +493,7 @@ public sealed partial class ShellViewModel : ObservableObject
             case "toggle-dpi":
                 if (_bypassEngine is not null)
                 {
-                    var dpiState = _bypassEngine.GetStats().State;
-                    if (dpiState is BypassEngineState.Starting or BypassEngineState.Running or BypassEngineState.Degraded)
+                    if (_bypassEngine.GetStats().State is BypassEngineState.Starting or BypassEngineState.Running or BypassEngineState.Degraded)
                     {
                         await _bypassEngine.StopAsync().ConfigureAwait(true);
                     }
