@@ -257,27 +257,27 @@ public static class GaugeMath
 
         // These are absolute seconds, not fractions of the duration: sweep for 0–0.42 s, flicker
         // until 0.56 s, then return until 1.15 s.
-        const double sweepFraction = 0.42;
-        const double settleFraction = 0.56;
+        const double sweepEndSeconds = 0.42;
+        const double settleEndSeconds = 0.56;
 
-        if (elapsedSeconds < sweepFraction)
+        if (elapsedSeconds < sweepEndSeconds)
         {
             // Drive the needle through its full travel with an ease-out ramp, leaving it
             // resting on the maximum.
-            var sweepProgress = elapsedSeconds / sweepFraction;
+            var sweepProgress = elapsedSeconds / sweepEndSeconds;
             var sweepEased = 1.0 - Math.Pow(1.0 - sweepProgress, 3);
             return (start + (1.0 - start) * sweepEased, Completed: false);
         }
 
-        if (elapsedSeconds < settleFraction)
+        if (elapsedSeconds < settleEndSeconds)
         {
             // Brief flicker just below the maximum.
             return (Math.Clamp(0.996 + 0.004 * Math.Sin(elapsedSeconds * 40), 0.0, 1.0), Completed: false);
         }
 
         // Ease back from the maximum toward the live target value instead of snapping there.
-        var returnProgress = (elapsedSeconds - settleFraction)
-            / (IgnitionSweepDurationSeconds - settleFraction);
+        var returnProgress = (elapsedSeconds - settleEndSeconds)
+            / (IgnitionSweepDurationSeconds - settleEndSeconds);
         var eased = returnProgress < 0.5
             ? 4 * returnProgress * returnProgress * returnProgress
             : 1 - Math.Pow(-2 * returnProgress + 2, 3) / 2; // InOutCubic

@@ -335,11 +335,11 @@ public sealed class NetworkTelemetryWaveControl : FrameworkElement
         var minorStep = sampleSpacing * minorPerGap;
         // Grid lines shift with the same phase as the samples, so the grid appears to scroll with
         // the data.
-        var objectShift = _scrollPhase * sampleSpacing;
+        var scrollOffset = _scrollPhase * sampleSpacing;
         var gridPen = new Pen(FrozenBrush(WithAlpha(gridColor, 0.42)), 1);
         gridPen.Freeze();
 
-        var x = plot.Right - objectShift;
+        var x = plot.Right - scrollOffset;
         while (x >= plot.Left)
         {
             dc.DrawLine(gridPen, new Point(x, plot.Top), new Point(x, plot.Bottom));
@@ -545,9 +545,8 @@ public sealed class NetworkTelemetryWaveControl : FrameworkElement
                     // and to the bottom edge, so the curve does not overshoot above a peak or
                     // below the baseline.
                     var peakY = Math.Min(p1.Y, p2.Y) - 6;
-                    var smoothBottom = bottomY;
-                    cp1.Y = Math.Clamp(cp1.Y, Math.Max(2, peakY), smoothBottom);
-                    cp2.Y = Math.Clamp(cp2.Y, Math.Max(2, peakY), smoothBottom);
+                    cp1.Y = Math.Clamp(cp1.Y, Math.Max(2, peakY), bottomY);
+                    cp2.Y = Math.Clamp(cp2.Y, Math.Max(2, peakY), bottomY);
                     context.BezierTo(cp1, cp2, p2, isStroked: !closeToBottom, isSmoothJoin: true);
                 }
             }

@@ -391,14 +391,14 @@ namespace GarleDex.App.Controls
         private void DrawTickMarks(DrawingContext dc, double cx, double cy, double radius, double arcThickness,
             double visualNormalized, Color accentColor, Color dangerColor, Color secColor)
         {
-            var filledAccentPen = CreateFrozenTickPen(accentColor, 1.7);
-            var unfilledAccentPen = CreateFrozenTickPen(accentColor, 1.0);
-            var filledDangerPen = CreateFrozenTickPen(dangerColor, 1.7);
-            var unfilledDangerPen = CreateFrozenTickPen(dangerColor, 1.0);
-            var filledDangerDimPen = CreateFrozenTickPen(WithAlpha(dangerColor, 0.45), 1.7);
-            var unfilledDangerDimPen = CreateFrozenTickPen(WithAlpha(dangerColor, 0.45), 1.0);
-            var filledNeutralPen = CreateFrozenTickPen(WithAlpha(secColor, 0.58), 1.7);
-            var unfilledNeutralPen = CreateFrozenTickPen(WithAlpha(secColor, 0.34), 1.0);
+            var majorAccentPen = CreateFrozenTickPen(accentColor, 1.7);
+            var minorAccentPen = CreateFrozenTickPen(accentColor, 1.0);
+            var majorDangerPen = CreateFrozenTickPen(dangerColor, 1.7);
+            var minorDangerPen = CreateFrozenTickPen(dangerColor, 1.0);
+            var majorDangerDimPen = CreateFrozenTickPen(WithAlpha(dangerColor, 0.45), 1.7);
+            var minorDangerDimPen = CreateFrozenTickPen(WithAlpha(dangerColor, 0.45), 1.0);
+            var majorNeutralPen = CreateFrozenTickPen(WithAlpha(secColor, 0.58), 1.7);
+            var minorNeutralPen = CreateFrozenTickPen(WithAlpha(secColor, 0.34), 1.0);
 
             // Ticks sit just inside the arc stroke and grow inward from this radius by their
             // length.
@@ -429,14 +429,14 @@ namespace GarleDex.App.Controls
                 if (ShowRedlineZone && normalized >= 0.75)
                 {
                     penToUse = filled
-                        ? (major ? filledDangerPen : unfilledDangerPen)
-                        : (major ? filledDangerDimPen : unfilledDangerDimPen);
+                        ? (major ? majorDangerPen : minorDangerPen)
+                        : (major ? majorDangerDimPen : minorDangerDimPen);
                 }
                 else
                 {
                     penToUse = filled
-                        ? (major ? filledAccentPen : unfilledAccentPen)
-                        : (major ? filledNeutralPen : unfilledNeutralPen);
+                        ? (major ? majorAccentPen : minorAccentPen)
+                        : (major ? majorNeutralPen : minorNeutralPen);
                 }
 
                 dc.DrawLine(penToUse, p1, p2);
@@ -516,7 +516,7 @@ namespace GarleDex.App.Controls
             var needleHalfWidth = Math.Clamp(radius * 0.044, 2.0, 3.0);
             // The needle narrows to 0.7 px each side at the tip and is needleHalfWidth each side
             // at the tail, making a thin tapered quadrilateral.
-            var halfBase = 0.7;
+            var tipHalfWidth = 0.7;
 
             var dx = Math.Cos(angle);
             var dy = Math.Sin(angle);
@@ -529,8 +529,8 @@ namespace GarleDex.App.Controls
             // opposite side.
             var baseLeft = new Point(cx - dx * tailLen + nx * needleHalfWidth, cy - dy * tailLen + ny * needleHalfWidth);
             var baseRight = new Point(cx - dx * tailLen - nx * needleHalfWidth, cy - dy * tailLen - ny * needleHalfWidth);
-            var rightTip = new Point(cx + dx * needleLen - nx * halfBase, cy + dy * needleLen - ny * halfBase);
-            var leftTip = new Point(cx + dx * needleLen + nx * halfBase, cy + dy * needleLen + ny * halfBase);
+            var rightTip = new Point(cx + dx * needleLen - nx * tipHalfWidth, cy + dy * needleLen - ny * tipHalfWidth);
+            var leftTip = new Point(cx + dx * needleLen + nx * tipHalfWidth, cy + dy * needleLen + ny * tipHalfWidth);
 
             var needleGeo = new StreamGeometry();
             using (var ctx = needleGeo.Open())

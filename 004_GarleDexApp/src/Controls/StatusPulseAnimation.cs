@@ -34,8 +34,7 @@ public static class StatusPulseMath
         var phase = 2 * Math.PI * seconds / period;
         // Raised cosine runs 0 to 1 and back once per period: 0 at t=0, 1 at t=0.95s, 0 again at
         // t=1.9s.
-        var normalized = 0.5 - 0.5 * Math.Cos(phase);
-        var intensity = normalized;
+        var intensity = 0.5 - 0.5 * Math.Cos(phase);
         return new StatusPulseFrame(
             intensity,
             0.14 + 0.68 * intensity,
@@ -47,11 +46,10 @@ public static class StatusPulseMath
     {
         const double period = 1.8;
         var progress = seconds % period / period;
-        var glide = Math.Sin(progress * Math.PI);
+        var intensity = Math.Sin(progress * Math.PI);
         // Halo fades as the sweep advances: fade is 1 at the start of each cycle and 0.5^1.35 ≈
         // 0.39 halfway through.
         var fade = Math.Pow(1 - progress, 1.35);
-        var intensity = glide;
         return new StatusPulseFrame(
             intensity,
             0.88 * fade,

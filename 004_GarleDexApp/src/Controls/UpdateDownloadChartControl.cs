@@ -283,16 +283,16 @@ public sealed class UpdateDownloadChartControl : FrameworkElement
 
         try
         {
-            var fixedSampleCount = _speedSamples.Count;
+            var sampleCount = _speedSamples.Count;
             // Spacing is fixed by MaxSamples rather than the current count, so a partial window is
             // drawn right-aligned and scrolls left as it fills.
             var stepX = plotRect.Width / Math.Max(1, MaxSamples - 1);
-            var startX = fixedSampleCount >= MaxSamples
+            var startX = sampleCount >= MaxSamples
                 ? plotRect.Left
-                : plotRect.Right - ((fixedSampleCount - 1) * stepX);
-            var points = new Point[fixedSampleCount];
+                : plotRect.Right - ((sampleCount - 1) * stepX);
+            var points = new Point[sampleCount];
 
-            for (var i = 0; i < fixedSampleCount; i++)
+            for (var i = 0; i < sampleCount; i++)
             {
                 var speed = _speedSamples[i];
                 // Speeds above the smoothed ceiling are clamped to the top; the 1 floor on the

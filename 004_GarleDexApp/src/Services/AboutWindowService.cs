@@ -10,9 +10,9 @@ namespace GarleDex.App.Services;
 /// <summary>
 /// Shows the App Reference window. It is a single application surface: a second request brings
 /// the already-open window forward and selects the requested page instead of opening another one.
-/// The View Model is created with the window and disposed with it (lifecycle rule 4). Closing the
-/// window trims the working set through the published port (rule 2); <c>DoEvents</c> and
-/// <c>UpdateLayout</c> are never used (rule 5).
+/// The View Model is created with the window and disposed with it. Closing the window trims the
+/// working set through <see cref="IProcessPerformanceService.TrimWorkingSet"/>; <c>DoEvents</c>
+/// and <c>UpdateLayout</c> are never used.
 /// </summary>
 public sealed class AboutWindowService : IAboutWindowService
 {

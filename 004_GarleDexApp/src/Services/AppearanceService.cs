@@ -57,7 +57,7 @@ public sealed class AppearanceService : IAppearanceService
 
         // One line per launch says what this machine can show and what it will actually attempt,
         // so an operator reporting "the acrylic window is opaque" also says which one it is — and
-        // the OS names the build through the sole Windows identity reader.
+        // the OS names the build through WindowsVersion.DisplayName.
         _logger.LogInformation("Backdrop support on {Os}: {Support}", WindowsVersion.DisplayName, Support);
     }
 

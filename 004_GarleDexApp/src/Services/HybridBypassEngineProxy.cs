@@ -429,7 +429,7 @@ public sealed class HybridBypassEngineProxy : IBypassEngineService, IAsyncDispos
     /// <summary>Used from tray &quot;full restore&quot; to avoid bouncing the system service.</summary>
     public async Task StopLocalFallbackOnlyAsync(CancellationToken cancellationToken = default)
     {
-        // Only the in-process engine is touched, and only if it is not already Off; the service
+        // Only the in-process engine is touched, and only if it is not already Stopped; the service
         // engine keeps running.
         if (_local.GetStats().State != BypassEngineState.Stopped)
             await _local.StopAsync(cancellationToken).ConfigureAwait(false);
@@ -489,7 +489,7 @@ public sealed class HybridBypassEngineProxy : IBypassEngineService, IAsyncDispos
     /// <summary>
     /// Builds stats from the pipe status snapshot, keeping local values for anything the snapshot
     /// leaves blank or non-positive. A null snapshot returns the local stats unchanged. State is
-    /// only Running or Off here, because the snapshot carries a bool.
+    /// only Running or Stopped here, because the snapshot carries a bool.
     /// </summary>
     private static BypassRuntimeStats BuildFallbackStatsFromSnapshot(
         ServiceStatusSnapshot? snap,

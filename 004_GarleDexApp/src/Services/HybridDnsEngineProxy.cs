@@ -157,11 +157,11 @@ public sealed class HybridDnsEngineProxy : IDnsEngine, IAsyncDisposable
 
         // A null response or Success false throws instead of returning, so callers cannot treat an
         // unconfirmed stop as done.
-        var stopped = await _serviceClient.SendAsync(new IpcRequest(IpcRequestKind.SetEngineEnabled, false), cancellationToken).ConfigureAwait(false);
+        var response = await _serviceClient.SendAsync(new IpcRequest(IpcRequestKind.SetEngineEnabled, false), cancellationToken).ConfigureAwait(false);
         await RefreshFromServiceAsync(cancellationToken).ConfigureAwait(false);
-        if (stopped?.Success != true)
+        if (response?.Success != true)
         {
-            throw new InvalidOperationException(stopped?.Message ?? "DNS service did not confirm restoration.");
+            throw new InvalidOperationException(response?.Message ?? "DNS service did not confirm restoration.");
         }
     }
 

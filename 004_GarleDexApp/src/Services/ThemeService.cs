@@ -245,11 +245,11 @@ public sealed class ThemeService : IThemeService, IDisposable
         Color hover = dark ? ColorMath.Mix(accent, Colors.White, 0.15) : ColorMath.Mix(accent, Colors.Black, 0.10);
         Color pressed = dark ? ColorMath.Mix(accent, Colors.Black, 0.15) : ColorMath.Mix(accent, Colors.Black, 0.20);
 
+        Color accentText = dark ? ColorMath.Mix(accent, Colors.White, 0.35) : ColorMath.Mix(accent, Colors.Black, 0.20);
         // The active-row tint needs to read over both the surface and the hover wash.
-        Color subtle = dark ? ColorMath.Mix(accent, Colors.White, 0.35) : ColorMath.Mix(accent, Colors.Black, 0.20);
         // Alpha 48 is about 19% opacity in dark and 31 about 12% in light. The RGB comes from the
         // already adjusted accent.
-        Color tint = Color.FromArgb(dark ? (byte)48 : (byte)31, accent.R, accent.G, accent.B);
+        Color subtle = Color.FromArgb(dark ? (byte)48 : (byte)31, accent.R, accent.G, accent.B);
 
         // Text drawn ON the accent, for the handful of places it is used as a fill: whichever
         // of black or white contrasts more with the accent.
@@ -258,7 +258,7 @@ public sealed class ThemeService : IThemeService, IDisposable
             : Colors.White;
 
         // The order is fixed by ApplyAccent, which indexes this array alongside AccentKeys.
-        return new[] { accent, hover, pressed, tint, subtle, onAccent };
+        return new[] { accent, hover, pressed, subtle, accentText, onAccent };
     }
 
     /// <summary>

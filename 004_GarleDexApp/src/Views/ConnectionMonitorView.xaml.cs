@@ -26,10 +26,10 @@ public partial class ConnectionMonitorView : UserControl
     private void OnLoaded(object sender, RoutedEventArgs e)
     {
         if (_hostWindow is not null)
-            _hostWindow.StateChanged -= OnVisibilityOrStateChanged;
+            _hostWindow.StateChanged -= OnHostWindowStateChanged;
         _hostWindow = Window.GetWindow(this);
         if (_hostWindow is not null)
-            _hostWindow.StateChanged += OnVisibilityOrStateChanged;
+            _hostWindow.StateChanged += OnHostWindowStateChanged;
 
         // Subscribes only if no view model is bound yet, which keeps a later Loaded from adding
         // duplicate handlers.
@@ -50,7 +50,7 @@ public partial class ConnectionMonitorView : UserControl
     {
         if (_hostWindow is not null)
         {
-            _hostWindow.StateChanged -= OnVisibilityOrStateChanged;
+            _hostWindow.StateChanged -= OnHostWindowStateChanged;
             _hostWindow = null;
         }
         DetachViewModelEvents();
@@ -85,7 +85,7 @@ public partial class ConnectionMonitorView : UserControl
     private void OnIsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e) =>
         UpdateWindowActiveState();
 
-    private void OnVisibilityOrStateChanged(object? sender, EventArgs e) =>
+    private void OnHostWindowStateChanged(object? sender, EventArgs e) =>
         UpdateWindowActiveState();
 
     /// <summary>

@@ -20,7 +20,7 @@ namespace GarleDex.App.Views;
 public partial class TrayControlCenterWindow : Window
 {
     private readonly IServiceClient? _serviceClient;
-    private readonly IDnsEngine? _localEngine;
+    private readonly IDnsEngine? _dnsEngine;
     private readonly IBypassEngineService? _bypassEngine;
     private readonly IGamingEngineService? _gamingEngine;
     private readonly ISettingsService? _settings;
@@ -37,7 +37,7 @@ public partial class TrayControlCenterWindow : Window
 
     public TrayControlCenterWindow(
         IServiceClient? serviceClient,
-        IDnsEngine? localEngine,
+        IDnsEngine? dnsEngine,
         IBypassEngineService? bypassEngine,
         IGamingEngineService? gamingEngine,
         ISettingsService? settings,
@@ -47,7 +47,7 @@ public partial class TrayControlCenterWindow : Window
         Action? exitRequested)
     {
         _serviceClient = serviceClient;
-        _localEngine = localEngine;
+        _dnsEngine = dnsEngine;
         _bypassEngine = bypassEngine;
         _gamingEngine = gamingEngine;
         _settings = settings;
@@ -163,31 +163,31 @@ public partial class TrayControlCenterWindow : Window
     {
         var loc = LocalizationManager.Instance;
         var snapshot = _serviceClient?.LastStatus;
-        var localDns = _localEngine?.GetStats();
-        var localBypass = _bypassEngine?.GetStats();
+        var dnsStats = _dnsEngine?.GetStats();
+        var bypassStats = _bypassEngine?.GetStats();
 
-        // A feature counts as on when either the service snapshot or the in-process engine reports
-        // it, so the toggle stays checked in both hosting modes; Starting and Degraded also count
-        // as on.
+        // A feature counts as on when either the service snapshot or the engine (which runs in the
+        // service or in-process) reports it, so the toggle stays checked in both hosting modes;
+        // Starting and Degraded also count as on.
         var dnsOn = snapshot?.IsEngineEnabled == true ||
-                    localDns?.State is DnsEngineState.Running or DnsEngineState.Starting or DnsEngineState.Degraded;
+                    dnsStats?.State is DnsEngineState.Running or DnsEngineState.Starting or DnsEngineState.Degraded;
 
         var dpiOn = snapshot?.IsBypassRunning == true ||
-                    localBypass?.State is BypassEngineState.Running or BypassEngineState.Starting or BypassEngineState.Degraded;
+                    bypassStats?.State is BypassEngineState.Running or BypassEngineState.Starting or BypassEngineState.Degraded;
 
         var gameOn = snapshot?.IsGamingModeEnabled == true ||
                      _gamingEngine?.IsGamingModeEnabled == true;
 
-        // Only the in-process engine reports the captive pause state, so without it the button
-        // always offers pause.
-        _isCaptivePaused = localDns?.IsCaptivePortalPaused ?? false;
+        // Only the DNS engine reports the captive pause state, so without it the button always
+        // offers pause.
+        _isCaptivePaused = dnsStats?.IsCaptivePortalPaused ?? false;
 
         DnsToggle.IsChecked = dnsOn;
         DpiToggle.IsChecked = dpiOn;
         GameToggle.IsChecked = gameOn;
 
         var resolver = snapshot?.ActiveResolverName
-                       ?? localDns?.ActiveResolverName
+                       ?? dnsStats?.ActiveResolverName
                        ?? loc["Common_NotAvailable"];
 
         var dnsState = dnsOn ? loc["Strip_On"] : loc["Strip_Off"];
@@ -267,17 +267,18 @@ public partial class TrayControlCenterWindow : Window
             // WPF has already flipped IsChecked before Click fires, so the checkbox holds the
             // state being requested.
             var enable = DnsToggle.IsChecked == true;
-            // The in-process engine takes precedence over the service for DNS and bypass; when
-            // neither is available the click does nothing and the refresh puts the checkbox back.
-            if (_localEngine is not null)
+            // The DNS engine takes precedence over a direct service request, as the bypass engine
+            // does for bypass; when neither is available the click does nothing and the refresh
+            // puts the checkbox back.
+            if (_dnsEngine is not null)
             {
                 if (enable)
                 {
-                    await _localEngine.StartAsync().ConfigureAwait(true);
+                    await _dnsEngine.StartAsync().ConfigureAwait(true);
                 }
                 else
                 {
-                    await _localEngine.StopAsync().ConfigureAwait(true);
+                    await _dnsEngine.StopAsync().ConfigureAwait(true);
                 }
             }
             else if (_serviceClient?.ConnectionState == ServiceConnectionState.Connected)
@@ -402,7 +403,7 @@ public partial class TrayControlCenterWindow : Window
 
     private async void OnCaptiveToggleClick(object sender, RoutedEventArgs e)
     {
-        if (_localEngine is null)
+        if (_dnsEngine is null)
         {
             return;
         }
@@ -411,12 +412,12 @@ public partial class TrayControlCenterWindow : Window
         {
             if (_isCaptivePaused)
             {
-                await _localEngine.ResumeFromCaptivePortalAsync().ConfigureAwait(true);
+                await _dnsEngine.ResumeFromCaptivePortalAsync().ConfigureAwait(true);
             }
             else
             {
                 // The pause lasts five minutes, which is long enough to complete a login page.
-                await _localEngine.PauseForCaptivePortalAsync(TimeSpan.FromMinutes(5)).ConfigureAwait(true);
+                await _dnsEngine.PauseForCaptivePortalAsync(TimeSpan.FromMinutes(5)).ConfigureAwait(true);
             }
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
