@@ -177,11 +177,7 @@ public sealed partial class DnsManagerViewModel : PageViewModel
         }
         finally
         {
-            ApplyStats(_dnsEngine.GetStats());
-            if (!string.IsNullOrWhiteSpace(commandError))
-            {
-                ErrorMessage = commandError;
-            }
+            ApplyStatsAfterCommand(commandError);
             IsBusy = false;
         }
     }
@@ -202,11 +198,7 @@ public sealed partial class DnsManagerViewModel : PageViewModel
         }
         finally
         {
-            ApplyStats(_dnsEngine.GetStats());
-            if (!string.IsNullOrWhiteSpace(commandError))
-            {
-                ErrorMessage = commandError;
-            }
+            ApplyStatsAfterCommand(commandError);
             IsBusy = false;
         }
     }
@@ -232,11 +224,7 @@ public sealed partial class DnsManagerViewModel : PageViewModel
         }
         finally
         {
-            ApplyStats(_dnsEngine.GetStats());
-            if (!string.IsNullOrWhiteSpace(commandError))
-            {
-                ErrorMessage = commandError;
-            }
+            ApplyStatsAfterCommand(commandError);
             IsBusy = false;
         }
     }
@@ -279,11 +267,7 @@ public sealed partial class DnsManagerViewModel : PageViewModel
         }
         finally
         {
-            ApplyStats(_dnsEngine.GetStats());
-            if (!string.IsNullOrWhiteSpace(commandError))
-            {
-                ErrorMessage = commandError;
-            }
+            ApplyStatsAfterCommand(commandError);
             IsBusy = false;
         }
     }
@@ -345,11 +329,7 @@ public sealed partial class DnsManagerViewModel : PageViewModel
         {
             // ApplyStats in this block rewrites ErrorMessage, so the command's own error is held
             // in commandError and applied after it; otherwise it would be replaced.
-            ApplyStats(_dnsEngine.GetStats());
-            if (!string.IsNullOrWhiteSpace(commandError))
-            {
-                ErrorMessage = commandError;
-            }
+            ApplyStatsAfterCommand(commandError);
             IsBusy = false;
         }
     }
@@ -412,11 +392,7 @@ public sealed partial class DnsManagerViewModel : PageViewModel
         }
         finally
         {
-            ApplyStats(_dnsEngine.GetStats());
-            if (!string.IsNullOrWhiteSpace(commandError))
-            {
-                ErrorMessage = commandError;
-            }
+            ApplyStatsAfterCommand(commandError);
             IsBusy = false;
         }
     }
@@ -443,11 +419,7 @@ public sealed partial class DnsManagerViewModel : PageViewModel
         }
         finally
         {
-            ApplyStats(_dnsEngine.GetStats());
-            if (!string.IsNullOrWhiteSpace(commandError))
-            {
-                ErrorMessage = commandError;
-            }
+            ApplyStatsAfterCommand(commandError);
             IsBusy = false;
         }
     }
@@ -487,11 +459,7 @@ public sealed partial class DnsManagerViewModel : PageViewModel
         }
         finally
         {
-            ApplyStats(_dnsEngine.GetStats());
-            if (!string.IsNullOrWhiteSpace(commandError))
-            {
-                ErrorMessage = commandError;
-            }
+            ApplyStatsAfterCommand(commandError);
             IsBusy = false;
         }
     }
@@ -553,11 +521,7 @@ public sealed partial class DnsManagerViewModel : PageViewModel
         }
         finally
         {
-            ApplyStats(_dnsEngine.GetStats());
-            if (!string.IsNullOrWhiteSpace(commandError))
-            {
-                ErrorMessage = commandError;
-            }
+            ApplyStatsAfterCommand(commandError);
             IsBusy = false;
         }
     }
@@ -584,11 +548,7 @@ public sealed partial class DnsManagerViewModel : PageViewModel
         }
         finally
         {
-            ApplyStats(_dnsEngine.GetStats());
-            if (!string.IsNullOrWhiteSpace(commandError))
-            {
-                ErrorMessage = commandError;
-            }
+            ApplyStatsAfterCommand(commandError);
             IsBusy = false;
         }
     }
@@ -614,11 +574,7 @@ public sealed partial class DnsManagerViewModel : PageViewModel
         }
         finally
         {
-            ApplyStats(_dnsEngine.GetStats());
-            if (!string.IsNullOrWhiteSpace(commandError))
-            {
-                ErrorMessage = commandError;
-            }
+            ApplyStatsAfterCommand(commandError);
             IsBusy = false;
         }
     }
@@ -712,11 +668,7 @@ public sealed partial class DnsManagerViewModel : PageViewModel
         }
         finally
         {
-            ApplyStats(_dnsEngine.GetStats());
-            if (!string.IsNullOrWhiteSpace(commandError))
-            {
-                ErrorMessage = commandError;
-            }
+            ApplyStatsAfterCommand(commandError);
             IsBusy = false;
         }
     }
@@ -727,6 +679,19 @@ public sealed partial class DnsManagerViewModel : PageViewModel
     /// </summary>
     partial void OnEngineStateChanged(DnsEngineState value) =>
         OnPropertyChanged(nameof(IsEngineRunning));
+
+    /// <summary>
+    /// Reapplies the engine's stats, then shows the command's own failure, if any, over the
+    /// engine's last error that ApplyStats wrote.
+    /// </summary>
+    private void ApplyStatsAfterCommand(string? commandError)
+    {
+        ApplyStats(_dnsEngine.GetStats());
+        if (!string.IsNullOrWhiteSpace(commandError))
+        {
+            ErrorMessage = commandError;
+        }
+    }
 
     internal void ApplyStats(DnsEngineRuntimeStats stats)
     {
