@@ -272,13 +272,6 @@ public sealed class SettingsService : ISettingsService, IDisposable
             return;
         }
 
-        // Clearing the flag before waiting means a deferred update arriving during the save sets
-        // it again and gets its own later save.
-        if (Interlocked.Exchange(ref _pendingDeferred, 0) == 0)
-        {
-            return;
-        }
-
         AppSettings copy;
         try
         {
@@ -298,6 +291,14 @@ public sealed class SettingsService : ISettingsService, IDisposable
             lock (_stateLock)
             {
                 if (Volatile.Read(ref _disposed) != 0)
+                {
+                    return;
+                }
+
+                // The flag is cleared under the gate, so a flush that finds a save under way waits
+                // for it, and a deferred update arriving during the save sets it again and gets its
+                // own later save.
+                if (Interlocked.Exchange(ref _pendingDeferred, 0) == 0)
                 {
                     return;
                 }

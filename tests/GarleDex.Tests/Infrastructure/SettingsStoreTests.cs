@@ -30,6 +30,21 @@ public sealed class SettingsStoreTests : IDisposable
     }
 
     [Fact]
+    public async Task Flush_waits_for_a_deferred_save_that_a_timer_tick_has_already_started()
+    {
+        var store = new HeldStore(Store());
+        using var service = new SettingsService(store, NullLogger<SettingsService>.Instance, store.Load());
+        service.UpdateDeferred(s => s.Dns.ListenPort = 5456);
+        await store.Entered.Task.WaitAsync(TimeSpan.FromSeconds(5));
+
+        var flush = service.FlushAsync();
+        Assert.False(flush.IsCompleted);
+        store.Release.SetResult();
+        await flush;
+        Assert.Equal(5456, Store().Load().Settings.Dns.ListenPort);
+    }
+
+    [Fact]
     public async Task Corrupt_file_is_restored_from_the_backup_and_kept_aside()
     {
         var store = Store();
@@ -54,5 +69,20 @@ public sealed class SettingsStoreTests : IDisposable
         Assert.Equal(53, result.Settings.Dns.ListenPort);
         Assert.False(File.Exists(_paths.SettingsFile));
         Assert.Single(Directory.GetFiles(_paths.DataDirectory, "settings.corrupt-*.json"));
+    }
+
+    private sealed class HeldStore(JsonSettingsStore inner) : ISettingsStore
+    {
+        public TaskCompletionSource Entered { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        public TaskCompletionSource Release { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+        public SettingsLoadResult Load() => inner.Load();
+
+        public async Task SaveAsync(AppSettings settings, CancellationToken cancellationToken = default)
+        {
+            Entered.TrySetResult();
+            await Release.Task;
+            await inner.SaveAsync(settings, cancellationToken);
+        }
     }
 }
